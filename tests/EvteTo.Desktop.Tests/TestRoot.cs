@@ -1,0 +1,30 @@
+using System.Runtime.CompilerServices;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EvteTo.Desktop.Tests;
+
+/// <summary>Every test runs with HOME (the user root ~/.evteto) and the app-data folder in a fresh temp folder.</summary>
+internal static class TestRoot
+{
+    public static string Home { get; private set; } = "";
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Home = Path.Combine(Path.GetTempPath(), "evteto-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("USERPROFILE", Home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+    }
+
+    /// <summary>The user root emptied, for a test that needs a clean state.</summary>
+    public static string Fresh()
+    {
+        var root = Path.Combine(Home, ".evteto");
+        if (Directory.Exists(root)) Directory.Delete(root, true);
+        return Services.LocalPrefsStore.UserRoot();
+    }
+}
