@@ -253,4 +253,6 @@ public static class DailyTradingLimit
         if (idx < 0) return "";
         return message[idx..].Trim();
     }
+    // TEMPORARY scaffold (views branch only)
+    public static string? SuggestNextBrokerAfterBlock() => null;
 }

@@ -39,4 +39,31 @@ public sealed class PythonProcessBridge
                     return Path.Combine(dir, name);
         return names[0];
     }
+    // TEMPORARY scaffold members (views branch only); replaced at merge by issue 4's bridge.
+    public sealed record RecoverResult(bool Ok, string Message);
+    public static PythonProcessBridge Live { get; } = new();
+    public static bool IsResultRecoveryRunning => false;
+    public static event Action<string>? CodigoPedido;
+    public static void EnviarCodigo(string codigo) { }
+    public string RepoRoot => FindRepoRoot() ?? "";
+    public string PythonExe => ResolvePython();
+    public string ModelsDir => Path.Combine(RepoRoot, "models");
+    public string CandlesDir => Path.Combine(RepoRoot, "candles");
+    public bool IsMotorRunning => false;
+    public bool IsOrphanLiveMotorAlive() => false;
+    public bool IsAutoSequenceActive => false;
+    public bool IsProMotorAlive => false;
+    public DailyTradingBlock? MotorLimit => null;
+    public string? SequenceMessage => null;
+    public string? RotatedToBroker => null;
+    public string? ActiveBroker => null;
+    public string ActiveAccount => "demo";
+    public string? LoginErrorKind => null;
+    public string MotorFailureMessage => "";
+    public string StartMotor(string broker, string account) { CodigoPedido?.Invoke(""); return "ERRO: scaffold"; }
+    public string StopMotor() => "Stop OK";
+    public RecoverResult RecoverPendingResults(string broker, string account) => new(false, "");
+    public Task<(bool Ok, string? Kind, string Message)> TestBrokerLoginAsync(string broker, string account) =>
+        Task.FromResult<(bool Ok, string? Kind, string Message)>((false, "sem_login", ""));
+    public (bool Ok, string Message) TestIqMcp(int timeoutMs) => (false, "");
 }
