@@ -163,7 +163,7 @@ public static class ContaServidor
 
     // ── subprocesso ancorado ──
 
-    private static async Task<JsonDocument> RunAsync(object payload, CancellationToken ct)
+    internal static async Task<JsonDocument> RunAsync(object payload, CancellationToken ct)
     {
         var falha = JsonDocument.Parse(
             "{\"ok\":false,\"error\":\"exception\",\"message\":\"Falha ao falar com a conta EvteTo.\"}");
@@ -241,12 +241,12 @@ public static class ContaServidor
     /// <summary>
     /// Gives null for missing keys and non-string values, including JSON null.
     /// </summary>
-    private static string? Str(JsonElement e, string k) =>
+    internal static string? Str(JsonElement e, string k) =>
         e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
     /// <summary>
     /// Only a JSON true counts. The string "true", the number 1, or a missing key all give false.
     /// </summary>
-    private static bool Bool(JsonElement e, string k) =>
+    internal static bool Bool(JsonElement e, string k) =>
         e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.True;
     /// <summary>
     /// A missing key, a non-number, a fraction or a value outside the long range all give 0.

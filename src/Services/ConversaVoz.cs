@@ -301,7 +301,7 @@ public static class ConversaVoz
     /// (Traider, Trigger, Trainer...). Também vale o "WS" sozinho no começo da frase,
     /// com ou sem um "oi"/"ok" antes.</summary>
     static readonly Regex Chamada = new(
-        @"\b(w\.?\s?s\.?|w[eê]ss?|u[eê]ss?|d[aá]bli?[ou]\s?[eé]ss?e|dablio\s?s)[\s,.-]*(tr[eéêa]i?d[eê]r|trade|traider|tr[iy]gg?er|tr[ae]i?ner)\b[\s,.!?:-]*" +
+        @"\bevteto\b[\s,.!?:-]*|\b(w\.?\s?s\.?|w[eê]ss?|u[eê]ss?|d[aá]bli?[ou]\s?[eé]ss?e|dablio\s?s)[\s,.-]*(tr[eéêa]i?d[eê]r|trade|traider|tr[iy]gg?er|tr[ae]i?ner)\b[\s,.!?:-]*" +
         @"|^\s*((ei|oi|ok|ola|olá)[\s,]+)?(w\.?\s?s\.?|d[aá]bli?[ou]\s?[eé]ss?e)(?=[\s,.!?:-]|$)[\s,.!?:-]*",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
