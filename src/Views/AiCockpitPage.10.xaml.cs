@@ -58,7 +58,7 @@ public sealed partial class AiCockpitPage : Page
             var result = LocalPrefsStore.SaveBrokerLogin(_loginHelpBroker, emailBox.Text, senhaBox.Password);
             if (!result.Ok)
             {
-                errBlock.Text = result.Error;
+                errBlock.Text = result.Message;
                 // Cancelling here makes ShowAsync keep waiting, so it only returns Primary after a
                 // successful save.
                 args.Cancel = true;
@@ -69,6 +69,49 @@ public sealed partial class AiCockpitPage : Page
         {
             await RunLoginTestAsync();
         }
+    }
+
+    /// <summary>
+    /// O motor pediu o código que a corretora mandou (e-mail ou SMS): abre uma caixa por vez e
+    /// devolve o código ao motor pela ponte.
+    /// </summary>
+    private void OnCodigoPedido(string pedido)
+    {
+        // The event comes from the bridge's thread; the dialog must open on the page's thread.
+        DispatcherQueue.TryEnqueue(async () =>
+        {
+            if (XamlRoot == null || _codigoAberto) return;
+            _codigoAberto = true;
+            try
+            {
+                var codigoBox = new TextBox { Header = "Código", PlaceholderText = "000000" };
+                var content = new StackPanel { Spacing = 12, MinWidth = 360 };
+                content.Children.Add(new TextBlock
+                {
+                    Text = string.IsNullOrWhiteSpace(pedido)
+                        ? "A corretora mandou um código por e-mail ou SMS. Digite aqui para a IA entrar."
+                        : pedido,
+                    TextWrapping = TextWrapping.Wrap
+                });
+                content.Children.Add(codigoBox);
+                var dialog = new ContentDialog
+                {
+                    XamlRoot = XamlRoot,
+                    Title = "Código da corretora",
+                    Content = content,
+                    PrimaryButtonText = "Enviar",
+                    CloseButtonText = "Cancelar",
+                    DefaultButton = ContentDialogButton.Primary,
+                    RequestedTheme = ActualTheme
+                };
+                if (await dialog.ShowAsync() == ContentDialogResult.Primary && !string.IsNullOrWhiteSpace(codigoBox.Text))
+                    PythonProcessBridge.EnviarCodigo(codigoBox.Text.Trim());
+            }
+            finally
+            {
+                _codigoAberto = false;
+            }
+        });
     }
 
     private bool _dailyDialogOpen;

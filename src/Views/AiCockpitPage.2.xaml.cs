@@ -9,6 +9,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 using Windows.UI;
 using EvteTo.Desktop.Services;
 
@@ -443,4 +444,63 @@ public sealed partial class AiCockpitPage : Page
         }
         catch { }
     }
+
+    // ---------------- Paleta e geometria do cérebro ----------------
+
+    // Laranja dos nós, o brilho claro deles, as arestas, o verde de "ligado"/REAL e o fundo do botão desligado.
+    private static readonly Color Node = Color.FromArgb(255, 255, 122, 18);
+    private static readonly Color Soft = Color.FromArgb(255, 255, 179, 92);
+    private static readonly Color NetLine = Color.FromArgb(255, 255, 150, 60);
+    private static readonly Color StatusOn = Color.FromArgb(255, 122, 201, 155);
+    private static readonly Color Accent = Color.FromArgb(255, 255, 122, 18);
+
+    private static readonly (double X, double Y)[] BrainPoly = CreateBrainOutline();
+    // Rede clássica: nós sorteados (semente fixa) dentro do contorno, em 0..1; cada nó liga aos 3 mais próximos.
+    private static readonly (double, double)[] BrainSvgNodes = CreateBrainNodes();
+    private static readonly (int, int)[] BrainSvgEdges = CreateBrainEdges();
+
+    private static (double, double)[] CreateBrainNodes()
+    {
+        var rng = new Random(640);
+        var nodes = new List<(double, double)>();
+        while (nodes.Count < 110)
+        {
+            var (u, v) = (rng.NextDouble(), rng.NextDouble());
+            if (InBrainPolygon(u, v))
+                nodes.Add((u, v));
+        }
+        return nodes.ToArray();
+    }
+
+    private static (int, int)[] CreateBrainEdges()
+    {
+        var edges = new HashSet<(int, int)>();
+        for (var i = 0; i < BrainSvgNodes.Length; i++)
+        {
+            var (xi, yi) = BrainSvgNodes[i];
+            var perto = Enumerable.Range(0, BrainSvgNodes.Length).Where(j => j != i)
+                .OrderBy(j => Math.Pow(BrainSvgNodes[j].Item1 - xi, 2) + Math.Pow(BrainSvgNodes[j].Item2 - yi, 2));
+            foreach (var j in perto.Take(3))
+                edges.Add((Math.Min(i, j), Math.Max(i, j)));
+        }
+        return edges.ToArray();
+    }
+
+    // Cérebro de perfil do DotBrainRenderer: contorno fechado e sulcos, em 0..1 (frente à esquerda).
+    private static readonly (double X, double Y)[] SideBrainOutline =
+    {
+        (0.12, 0.52), (0.13, 0.41), (0.18, 0.31), (0.26, 0.23), (0.36, 0.18), (0.47, 0.16), (0.58, 0.17),
+        (0.68, 0.21), (0.77, 0.28), (0.84, 0.37), (0.88, 0.47), (0.87, 0.57), (0.82, 0.64), (0.74, 0.68),
+        (0.66, 0.70), (0.61, 0.77), (0.55, 0.82), (0.51, 0.77), (0.47, 0.70), (0.38, 0.68), (0.29, 0.69),
+        (0.21, 0.66), (0.15, 0.60),
+    };
+
+    private static readonly (double X, double Y)[][] SideBrainSulci =
+    {
+        new[] { (0.53, 0.17), (0.51, 0.31), (0.47, 0.46) },
+        new[] { (0.27, 0.60), (0.42, 0.53), (0.58, 0.51), (0.68, 0.55) },
+        new[] { (0.33, 0.21), (0.30, 0.34), (0.22, 0.45) },
+        new[] { (0.67, 0.22), (0.65, 0.36), (0.74, 0.47) },
+        new[] { (0.36, 0.63), (0.52, 0.61), (0.72, 0.62) },
+    };
 }

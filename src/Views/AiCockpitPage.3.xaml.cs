@@ -190,6 +190,8 @@ public sealed partial class AiCockpitPage
             SetDailyStopped(block);
     }
 
+    private static string NameOf(string broker) => LocalPrefsStore.BrokerDisplay(broker);
+
     private void SetDailyStopped(DailyTradingBlock block)
     {
         // Disarming goes first, so that nothing still reading MotorSession can treat the session

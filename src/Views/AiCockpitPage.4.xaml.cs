@@ -65,7 +65,7 @@ public sealed partial class AiCockpitPage : Page
         // way.
         if (openTrades.Count > 0)
         {
-            var resolved = await RecoverResultsAsync(apply: true);
+            var resolved = await RecoverResultsAsync(forceWhileArmed: true);
             if (!resolved)
             {
                 GateBar.Title = AppLanguage.T("Religando o motor", "Restarting the engine");
@@ -477,6 +477,12 @@ public sealed partial class AiCockpitPage : Page
             return true;
         }
 
+        return await StartNextBrokerAfterMetaAsync(next, completedBlock);
+    }
+
+    /// <summary>Liga a IA na corretora <paramref name="next"/> (rotação ou "Usar ..." do aviso de meta).</summary>
+    private async Task<bool> StartNextBrokerAfterMetaAsync(string next, DailyTradingBlock? completedBlock)
+    {
         // The filter uses "iq" for IQ Option, which is the reverse of the daily-limit mapping.
         _brokerFilter = next == "iq_option" ? "iq" : next;
         PersistBrokerSelection();
@@ -486,7 +492,7 @@ public sealed partial class AiCockpitPage : Page
         PullLiveTrades();
         RebuildOpsTable();
 
-        if (!await RecoverResultsAsync(apply: true))
+        if (!await RecoverResultsAsync(forceWhileArmed: true))
         {
             GateBar.Title = "Próxima corretora";
             GateBar.Message =

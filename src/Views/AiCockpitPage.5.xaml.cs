@@ -191,6 +191,9 @@ public sealed partial class AiCockpitPage : Page
                 LiveAlignment = t.LiveAlignment,
                 Support = t.Support,
                 DecisionMode = t.DecisionMode,
+                Id = t.OrderId,
+                State = t.Status ?? "",
+                RealPnl = t.Resultado,
             });
         }
 
@@ -326,6 +329,14 @@ public sealed partial class AiCockpitPage : Page
         }
         VozIa.Falar(msg);
     }
+
+    // Nome falado de cada moeda, para "euro contra o dólar neozelandês".
+    private static readonly Dictionary<string, string> NomeMoeda = new()
+    {
+        ["EUR"] = "euro", ["USD"] = "dólar", ["GBP"] = "libra", ["JPY"] = "iene",
+        ["AUD"] = "dólar australiano", ["NZD"] = "dólar neozelandês", ["CAD"] = "dólar canadense",
+        ["CHF"] = "franco suíço", ["BRL"] = "real",
+    };
 
     private static string AtivoFalado(string? asset)
     {

@@ -1,4 +1,5 @@
 using Microsoft.UI;
+using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
@@ -6,6 +7,7 @@ using Microsoft.UI.Xaml.Shapes;
 using System.Text.Json;
 using Windows.System;
 using Windows.UI;
+using WinColor = Windows.UI.Color;
 using EvteTo.Desktop.Services;
 
 namespace EvteTo.Desktop.Views;
@@ -111,6 +113,37 @@ public sealed partial class AiCockpitPage : Page
         }
         var gray = Color.FromArgb(255, 161, 161, 170);
         var laranja = Color.FromArgb(255, 245, 166, 35);
+        // Ajudantes do gráfico (fecham sobre canvas, low/high/span, plotW e step).
+        /// <summary>
+        /// Maps a price to a canvas Y: the range is clamped to [low, high], high lands at 14 and
+        /// low at 186 (14+172), so higher prices sit higher. Example: low=1.0, high=1.2, span=0.2,
+        /// price 1.15 gives 14+0.05/0.2*172 = 57. span must be nonzero or the result is infinite or
+        /// NaN.
+        /// </summary>
+        double vb(double price){var clamped=Math.Clamp(price,low,high);return 14+(high-clamped)/span*172;}
+        TextBlock Vc(string text,WinColor color,double x,double y){var tb=new TextBlock{Text=text,FontSize=8.5,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(color)};var bg=new Border{Child=tb,Padding=new Thickness(4,1,4,1),CornerRadius=new CornerRadius(3),Background=new SolidColorBrush(WinColor.FromArgb(225,18,20,26)),BorderBrush=new SolidColorBrush(WinColor.FromArgb(120,color.R,color.G,color.B)),BorderThickness=new Thickness(1)};Canvas.SetLeft(bg,x);Canvas.SetTop(bg,y);canvas.Children.Add(bg);return tb;}
+        /// <summary>
+        /// Draws nothing for null, non-finite or out-of-range prices, because vb would clamp them
+        /// onto the edge and draw a misleading line.
+        /// </summary>
+        void Vf(double? price,WinColor color,string? label=null)
+        {
+            if(price is not double p||!double.IsFinite(p)||p<low||p>high)return;
+            // Sem rótulo: a linha fina e apagada de um nível avulso.
+            if(label==null){var fina=new Line{X1=0,X2=plotW,Y1=vb(p),Y2=vb(p),Stroke=new SolidColorBrush(color),StrokeThickness=.8,StrokeDashArray=new Microsoft.UI.Xaml.Media.DoubleCollection{2,4},Opacity=.45};canvas.Children.Add(fina);return;}
+            var line=new Line{X1=0,X2=plotW,Y1=vb(p),Y2=vb(p),Stroke=new SolidColorBrush(color),StrokeThickness=1.1,StrokeDashArray=new Microsoft.UI.Xaml.Media.DoubleCollection{4,3},Opacity=.9};canvas.Children.Add(line);Vc(label,color,2,vb(p)-15);
+        }
+        /// <summary>
+        /// A 4-value list is (index1, price1, index2, price2) with indexes mapped to candle
+        /// centres; a 2-value list is (startPrice, endPrice) drawn from the left edge to the centre
+        /// of the last candle. Any other count draws nothing.
+        /// </summary>
+        void Vc2(List<double> pts,WinColor color,string label,bool canal=false){if(pts==null||(pts.Count!=2&&pts.Count!=4))return;double x1,x2,y1,y2;if(pts.Count==4){x1=step*pts[0]+step/2;x2=step*pts[2]+step/2;y1=pts[1];y2=pts[3];}else{x1=0;x2=plotW-step/2;y1=pts[0];y2=pts[1];}
+            // The label goes about 30 px left of the line end, kept at least 44 px from the right
+            // edge. Solid "LTA" or "canal" lines put it just below the end point, all others put
+            // it above.
+            var line=new Line{X1=x1,X2=x2,Y1=vb(y1),Y2=vb(y2),Stroke=new SolidColorBrush(color),StrokeThickness=canal?1.1:1.6,Opacity=canal?.75:.9};if(canal)line.StrokeDashArray=new Microsoft.UI.Xaml.Media.DoubleCollection{5,3};canvas.Children.Add(line);Vc(label, color, Math.Min(x2 - 30, plotW - 44), vb(y2) + ((label == "LTA" || label == "canal") && !canal ? 3 : -16));}
+        TextBlock Vg(string text,WinColor color,double x,double y){var tb=new TextBlock{Text=text,FontSize=7,Foreground=new SolidColorBrush(WinColor.FromArgb(200,color.R,color.G,color.B))};Canvas.SetLeft(tb,x);Canvas.SetTop(tb,y);canvas.Children.Add(tb);return tb;}
 
         // Zonas do backend: cada nível é desenhado na altura exata do seu preço.
         var zonas = g.Zonas;

@@ -2,6 +2,7 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Shapes;
 using EvteTo.Desktop.Services;
 
 namespace EvteTo.Desktop.Views;
@@ -73,6 +74,17 @@ public sealed partial class AiCockpitPage : Page
 
         // --- voto por camada dos motores (IA1/IA2) ---
         var (camFavor, camContra) = VotosCamadas(motivo, side);
+        // Coluna a favor/contra: votos das camadas (■), fatos citados pela IA (●) e os demais fatos (○).
+        StackPanel Secao(string titulo,List<string> citados,List<string>? todos,Windows.UI.Color cor,SolidColorBrush muted)
+        {var pel=titulo.StartsWith(AppLanguage.T("A favor","For"))?camFavor:camContra;var fatos=citados.Concat(todos??new()).Distinct().ToList();int total=fatos.Count+pel.Count;var s=new StackPanel{Spacing=5};
+            s.Children.Add(new TextBlock{Text=$"{titulo} · {total}",FontSize=11,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(cor)});
+            if(total==0)s.Children.Add(new TextBlock{Text=AppLanguage.T("nada","none"),FontSize=11,Foreground=muted});
+            foreach(var c in pel){var row=new StackPanel{Orientation=Orientation.Horizontal,Spacing=6};row.Children.Add(new Rectangle{Width=6,Height=6,RadiusX=1,RadiusY=1,Fill=new SolidColorBrush(cor),VerticalAlignment=VerticalAlignment.Center});row.Children.Add(new TextBlock{Text=c,FontSize=11.5,TextWrapping=TextWrapping.Wrap,MaxWidth=150});s.Children.Add(row);}
+            // Cited facts show as filled dots at full opacity, uncited ones as outlined dots dimmed to
+            // 0.7.
+            foreach(var f in fatos){bool cit=citados.Contains(f);var row=new StackPanel{Orientation=Orientation.Horizontal,Spacing=6};row.Children.Add(cit?(UIElement)new Ellipse{Width=6,Height=6,Fill=new SolidColorBrush(cor),VerticalAlignment=VerticalAlignment.Center}:(UIElement)new Ellipse{Width=6,Height=6,Stroke=new SolidColorBrush(cor),StrokeThickness=1,VerticalAlignment=VerticalAlignment.Center});row.Children.Add(new TextBlock{Text=FatoLegivel(f),FontSize=11.5,TextWrapping=TextWrapping.Wrap,MaxWidth=150,Opacity=cit?1:.7});s.Children.Add(row);}
+            return s;
+        }
 
         // --- duas colunas: a favor x contra ---------
         var columns = new Grid { ColumnSpacing = 14 };
@@ -146,8 +158,8 @@ public sealed partial class AiCockpitPage : Page
     // Leitura do motivo do motor v8.
     // "P(CALL) 0.63 x P(PUT) 0.24 -> CALL com 63% (limiar 51%)"
     // ================================================================
-    private static (double pCall, double pPut, double conf, string limiar, string regime,
-        List<string> favorables, List<string> against)? LerV8(string motivo)
+    private static (double pUp, double pDown, double conf, string min, string regime,
+        List<string> fa, List<string> fb)? LerV8(string motivo)
     {
         static System.Text.RegularExpressions.Match M(string t, string p)
             => System.Text.RegularExpressions.Regex.Match(t, p);

@@ -156,6 +156,9 @@ public sealed partial class AiCockpitPage : Page
         if (string.IsNullOrWhiteSpace(motivo)) return (new(), new());
         string alta = AppLanguage.T("alta", "up");
         var favor = new List<string>(); var contra = new List<string>();
+        // Um voto vai para "favor" quando aponta o lado da entrada, senão para "contra"; sem lado, não conta.
+        void Vota(string texto,string? lado)
+        {if(lado==null)return;(lado==side?favor:contra).Add(texto);}
         // lê o motivo bloco a bloco (separados por "||"), uma camada por bloco
         foreach (var bloco in motivo.Split("||", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {

@@ -37,7 +37,7 @@ public sealed partial class AiCockpitPage : Page
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(104) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(36) });
 
-        void SetCol(int col, UIElement el) { Grid.SetColumn(el, col); grid.Children.Add(el); }
+        void SetCol(int col, FrameworkElement el) { Grid.SetColumn(el, col); grid.Children.Add(el); }
 
         SetCol(0, new TextBlock { Text = row.Asset, FontSize = 12.5, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromArgb(255, 232, 236, 244)), VerticalAlignment = VerticalAlignment.Center });
 
@@ -118,5 +118,75 @@ public sealed partial class AiCockpitPage : Page
             MinHeight = 38, HorizontalAlignment = HorizontalAlignment.Stretch,
             Background = new SolidColorBrush(bgCol), BorderBrush = new SolidColorBrush(bdCol), BorderThickness = new Thickness(1),
         };
+    }
+
+    /// <summary>
+    /// Abre os detalhes da entrada por cima da página: um Grid "TradeDetailsOverlay" na raiz com o
+    /// painel da entrada num ScrollViewer "TradeDetailsScroll" (que RefreshOpenTradeDetails
+    /// refaz) e, ao lado, os itens fixos que <paramref name="build"/> acrescentar.
+    /// </summary>
+    private void ShowDetailsDialog(Func<StackPanel, FrameworkElement?> build)
+    {
+        if (Content is not Grid host) return;
+        if (FindDetailsOverlay() is { } aberto) CloseTradeDetails(host, aberto);
+        var items = new StackPanel { Spacing = 12, Width = 360 };
+        var details = build(items);
+        if (details is null) return;
+
+        var overlay = new Grid { Tag = "TradeDetailsOverlay", Background = new SolidColorBrush(Color.FromArgb(170, 5, 7, 11)) };
+        Grid.SetRowSpan(overlay, 99);
+        Grid.SetColumnSpan(overlay, 99);
+        var scroll = new ScrollViewer { Tag = "TradeDetailsScroll", Content = details, Padding = new Thickness(0, 0, 12, 0) };
+        Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(scroll, "TradeDetailsScroll");
+        var side = new ScrollViewer { Content = items, Padding = new Thickness(0, 0, 12, 0) };
+        var close = new HandButton
+        {
+            Content = new FontIcon { Glyph = "\uE711", FontSize = 14 },
+            Style = (Style)Application.Current.Resources["BrandQuietButtonStyle"],
+            HorizontalAlignment = HorizontalAlignment.Right,
+        };
+        ToolTipService.SetToolTip(close, "Fechar");
+        close.Click += (_, _) => CloseTradeDetails(host, overlay);
+
+        var body = new Grid { ColumnSpacing = 24, RowSpacing = 8 };
+        body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        body.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        body.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        body.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Grid.SetColumnSpan(close, 2);
+        Grid.SetRow(scroll, 1);
+        Grid.SetRow(side, 1);
+        Grid.SetColumn(side, 1);
+        body.Children.Add(close);
+        body.Children.Add(scroll);
+        body.Children.Add(side);
+        overlay.Children.Add(new Border
+        {
+            Child = body,
+            Margin = new Thickness(24),
+            Padding = new Thickness(20, 12, 20, 20),
+            CornerRadius = new CornerRadius(12),
+            HorizontalAlignment = HorizontalAlignment.Center,
+            Background = new SolidColorBrush(Color.FromArgb(255, 16, 20, 28)),
+            BorderBrush = new SolidColorBrush(Color.FromArgb(255, 30, 37, 51)),
+            BorderThickness = new Thickness(1),
+        });
+        _openDetailsScroll = scroll;
+        host.Children.Add(overlay);
+        // The brain animation pauses under the overlay; CloseTradeDetails restarts it while the AI is on.
+        StopBrainTimer(false);
+    }
+
+    /// <summary>
+    /// Conteúdo dos detalhes de uma entrada: o painel da entrada (gráfico, "Conhecimento da IA" e
+    /// narrativa) e, em <paramref name="items"/>, as cinco velas da entrada e a decisão da árvore.
+    /// </summary>
+    private FrameworkElement? BuildSignalDetailsPopup(OpRow row, StackPanel items)
+    {
+        RememberDetailsRow(row);
+        items.Children.Add(new TextBlock { Text = "Velas antes da entrada", FontSize = 13, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
+        items.Children.Add(BuildEntryCandles(row.EntryCandles, row.LiveAlignment));
+        items.Children.Add(BuildTreeDecision(row.LiveAlignment));
+        return BuildTradeDetails(row);
     }
 }

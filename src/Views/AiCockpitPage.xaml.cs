@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace EvteTo.Desktop.Views
 {
@@ -64,11 +65,12 @@ namespace EvteTo.Desktop.Views
         private readonly List<Ellipse> _nodeSpecs = new();
         private readonly List<SolidColorBrush> _specBrushes = new();
         private readonly List<(double p, double fase, double amp)> _nodeMotion = new();
-        private readonly List<(double x, double y)> _brainBase = new();
-        private readonly List<(int from, int to, Line line, double fase, double vel)> _brainEdges = new();
+        private readonly List<(double X, double Y)> _brainBase = new();
+        private readonly List<(int from, int to, Line Line, double fase, double vel)> _brainEdges = new();
         private readonly List<(int ei, Ellipse outer, Ellipse core, TranslateTransform xf, bool backward)> _packets = new();
         private readonly List<OpRow> _ops = new();
         private string _lastOpsSig = "";
+        private string _lastOpsChartSig = "";
         private readonly Dictionary<string, TextBlock> _countdownLabels = new();
         private readonly List<Action> _priceTraceRefreshers = new();
         private readonly Random _rng = new();
@@ -112,7 +114,6 @@ namespace EvteTo.Desktop.Views
         private bool _signalLightHold;
         private bool _codigoAberto;
 
-        private bool _dailyDialogOpen;
         private bool _showingReconnect;
 
         public AiCockpitPage()
