@@ -210,6 +210,19 @@ public static class DailyTradingLimit
         }
     }
 
+    /// <summary>Próxima corretora da rotação salva, depois da atual, sem bloqueio hoje na conta
+    /// escolhida; null quando não sobra nenhuma (parar por hoje).</summary>
+    public static string? SuggestNextBrokerAfterBlock()
+    {
+        var prefs = LocalPrefsStore.LoadPrefs();
+        var order = BrokerSequence.Normalize(LocalPrefsStore.LoadOperationPrefs().AutoBrokerRotationOrder);
+        // Like BrokerSequence.Next it never wraps back to earlier brokers; a current broker
+        // outside the rotation starts from the first one.
+        var current = BrokerSequence.Normalize([prefs.Broker]).FirstOrDefault();
+        var start = current is null ? 0 : order.ToList().IndexOf(current) + 1;
+        return order.Skip(start).FirstOrDefault(broker => Read(broker, null, prefs.AccountMode) == null);
+    }
+
     /// <summary>Le o <c>baseline</c> (capital da banca hoje, do qual o % e calculado) e o
     /// <c>pnl_percent</c> do arquivo que o motor grava ao parar. Usado SO por
     /// <see cref="WithLiveDayPnL"/> para refazer o % com o prejuizo/lucro recalculado ao
@@ -253,6 +266,4 @@ public static class DailyTradingLimit
         if (idx < 0) return "";
         return message[idx..].Trim();
     }
-    // TEMPORARY scaffold (views branch only)
-    public static string? SuggestNextBrokerAfterBlock() => null;
 }
