@@ -1,0 +1,1 @@
+"""Stand-in do pacote treino_ia do EvteTo Pro (so a sala dos agentes)."""
