@@ -660,7 +660,7 @@ public sealed partial class SettingsPage : Page {
   }
 
   private void SaveToken_Click(object sender, RoutedEventArgs e) {
-    var (ok, _) = LocalPrefsStore.SaveIqMcpToken(TokenBox.Password ?? string.Empty);
+    var (ok, _, _) = LocalPrefsStore.SaveIqMcpToken(TokenBox.Password ?? string.Empty);
     if (ok && !string.IsNullOrWhiteSpace(TokenBox.Password))
       TokenTitle.Text = "Inserir / alterar token";
     ShowSettingsNotice(ok
@@ -676,7 +676,7 @@ public sealed partial class SettingsPage : Page {
       return;
     }
     // The token is saved before testing, so the test process reads the same value.
-    var (ok, _) = LocalPrefsStore.SaveIqMcpToken(token);
+    var (ok, _, _) = LocalPrefsStore.SaveIqMcpToken(token);
     if (!ok) {
       ShowSettingsNotice("Não foi possível salvar o token. Tente novamente.", InfoBarSeverity.Error);
       return;
@@ -739,7 +739,9 @@ public sealed partial class SettingsPage : Page {
         StakeMode = GetComboTag(StakeModeCombo) ?? "dynamic",
         MotorIa = "maestro",
         MaestroMercados = GetComboTag(MaestroMercadosCombo) ?? "ambos",
-        FixedStakePercent = ParseStakePercent(FixedStakeBox?.Text, 0.5)
+        FixedStakePercent = ParseStakePercent(FixedStakeBox?.Text, 0.5),
+        // Marks the Masaniello default as applied, so the next load keeps the stake mode chosen here.
+        MasaPadrao781 = true
       };
       // The boxes are rewritten with the clamped values that were actually saved.
       if (StopLossBox != null) StopLossBox.Text = FormatPercent(options.TradingStopLossPercent);
@@ -750,7 +752,7 @@ public sealed partial class SettingsPage : Page {
       var token = TokenBox.Password?.Trim() ?? string.Empty;
       // An empty token box does not erase the stored token.
       if (!string.IsNullOrEmpty(token)) {
-        var (tokOk, _) = LocalPrefsStore.SaveIqMcpToken(token);
+        var (tokOk, _, _) = LocalPrefsStore.SaveIqMcpToken(token);
         if (!tokOk) {
           RefreshSummary();
           ShowSettingsNotice("Configurações salvas, mas não foi possível salvar o token. Tente novamente.",
