@@ -149,7 +149,7 @@ public sealed partial class AiCockpitPage : Page
         return tr;
     }
 
-    private static (List<string> favor, List<string> contra) VotosCamadas(string motivo, string side)
+    internal static (List<string> favor, List<string> contra) VotosCamadas(string motivo, string side)
     {
         Match M(string t, string p) => Regex.Match(t, p);
         // An empty or blank reasoning yields two empty lists, with no votes.

@@ -131,7 +131,7 @@ namespace EvteTo.Desktop.Views
         /// entry, what argued against it, and how the price behaved afterwards. Patterns match the
         /// unaccented Portuguese keywords in motivo. Fields that are not found are simply left out.
         /// </summary>
-        private static string BuildAiNarrative(string motivo, string finalSide)
+        internal static string BuildAiNarrative(string motivo, string finalSide)
         {
             static Match M(string text, string pattern) => Regex.Match(text, pattern);
             var parts = motivo.Split("||", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
