@@ -49,6 +49,10 @@ BROKERS = {
 }
 ALIASES = {"iq": "iq_option", "iqoption": "iq_option", "casa": "casatrader", "casa_trader": "casatrader",
            "bullux": "bullex", "pocket": "pocketoption", "pocket_option": "pocketoption"}
+# The engine's fact codes (fatos_favor/fatos_contra) and the words its own reason text uses for them.
+FATOS = {"perto_suporte": "preco perto do suporte", "perto_resistencia": "preco perto da resistencia",
+         "meio_faixa": "preco no meio do range", "tendencia_alta": "tendencia de alta", "tendencia_baixa": "tendencia de baixa",
+         "momento_contra": "momento contra", "faixa_estreita": "range estreito", "sem_direcao": "mercado sem direcao clara"}
 PAIRS = {"EURUSD": 1.0850, "GBPUSD": 1.2650, "USDJPY": 151.20, "AUDUSD": 0.6580, "EURJPY": 163.40, "USDCAD": 1.3620}
 
 
@@ -249,14 +253,15 @@ def decide(market, asset, k):
     probs["N"] = round(1 - probs["U"] - probs["D"], 6)
     direction = "CALL" if probs["U"] >= probs["D"] else "PUT"
     conf = max(probs["U"], probs["D"]) / (probs["U"] + probs["D"])
-    zone = "suporte" if pos < 0.25 else "resistencia" if pos > 0.75 else "meio"
-    trend = "alta" if closes[-1] > closes[-20] else "baixa"
-    path_ = [{"feature": "range_position", "value": round(pos, 4), "threshold": 0.5, "operator": "<=" if pos <= 0.5 else ">"},
-             {"feature": "momentum_5", "value": round(mom, 4), "threshold": 0.0, "operator": "<=" if mom <= 0 else ">"}]
-    favor = [{"suporte": "preco perto do suporte", "resistencia": "preco perto da resistencia"}.get(zone, "preco no meio do range"),
-             f"tendencia de {trend}"]
-    contra = ["momento contra" if (mom > 0) != (direction == "CALL") else "range estreito" if span < closes[-1] * VOL * 3 else "mercado sem direcao clara"]
-    layers = sum([(0.5 - pos > 0) == (direction == "CALL"), (mom > 0) == (direction == "CALL"), (trend == "alta") == (direction == "CALL")])
+    zone = "near_support" if pos < 0.25 else "near_resistance" if pos > 0.75 else "inside"
+    trend = "up" if closes[-1] > closes[-20] else "down"
+    path_ = [{"feature": "channel_position_20", "value": round(pos, 4), "threshold": 0.5, "operator": "<=" if pos <= 0.5 else ">"},
+             {"feature": "trend_5", "value": round(mom, 4), "threshold": 0.0, "operator": "<=" if mom <= 0 else ">"}]
+    # Fact codes, as the app's TraderTerms reads them.
+    favor = [{"near_support": "perto_suporte", "near_resistance": "perto_resistencia"}.get(zone, "meio_faixa"),
+             f"tendencia_{'alta' if trend == 'up' else 'baixa'}"]
+    contra = ["momento_contra" if (mom > 0) != (direction == "CALL") else "faixa_estreita" if span < closes[-1] * VOL * 3 else "sem_direcao"]
+    layers = sum([(0.5 - pos > 0) == (direction == "CALL"), (mom > 0) == (direction == "CALL"), (trend == "up") == (direction == "CALL")])
     return {
         "velas": velas, "support": sup, "resistance": res, "zone": zone, "trend": trend, "probs": probs,
         "direction": direction, "conf": conf, "path": path_, "favor": favor, "contra": contra, "layers": layers,
@@ -391,7 +396,7 @@ def trade_on(broker, account, prefs):
                 "horizon_selection": {"action": "ENTER", "target_candle": 1, "direction": d["direction"],
                                       "probability": round(d["conf"], 4)}},
             "motivo_ia": (f"DECISAO FINAL: {d['direction']} | {d['layers']}/3 camadas a favor ({d['layers'] * 100 // 3}%) "
-                          f"|| a favor: {', '.join(d['favor'])} || contra: {', '.join(d['contra'])} || expiracao {exp_min} min"),
+                          f"|| a favor: {', '.join(FATOS[f] for f in d['favor'])} || contra: {', '.join(FATOS[f] for f in d['contra'])} || expiracao {exp_min} min"),
             "grafico_ia": {"velas": d["velas"], "suporte": d["support"], "resistencia": d["resistance"],
                            "zonas": [{"preco": d["support"], "tipo": "suporte", "rotulo": "suporte 20 velas"},
                                      {"preco": d["resistance"], "tipo": "resistencia", "rotulo": "resistência 20 velas"}]},

@@ -5,20 +5,14 @@ public static class TraderTerms
 {
     private static readonly Dictionary<string, string> Fatos = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["tendencia_alta"] = "Tendência de alta",
-        ["tendencia_baixa"] = "Tendência de baixa",
         ["perto_suporte"] = "Preço perto do suporte",
         ["perto_resistencia"] = "Preço perto da resistência",
-        ["rompeu_resistencia"] = "Rompeu a resistência",
-        ["rompeu_suporte"] = "Rompeu o suporte",
-        ["vela_forca_alta"] = "Vela de força compradora",
-        ["vela_forca_baixa"] = "Vela de força vendedora",
-        ["pavio_rejeicao_baixo"] = "Pavio de rejeição embaixo",
-        ["pavio_rejeicao_alto"] = "Pavio de rejeição em cima",
-        ["lateral"] = "Mercado lateral",
-        ["volatilidade_alta"] = "Volatilidade alta",
-        ["pullback"] = "Pullback na tendência",
-        ["exaustao"] = "Sinal de exaustão",
+        ["meio_faixa"] = "Preço no meio da faixa",
+        ["tendencia_alta"] = "Tendência de alta",
+        ["tendencia_baixa"] = "Tendência de baixa",
+        ["momento_contra"] = "Momento contra a entrada",
+        ["faixa_estreita"] = "Faixa de preço estreita",
+        ["sem_direcao"] = "Mercado sem direção clara",
     };
 
     /// <summary>Null para código vazio ou desconhecido.</summary>
