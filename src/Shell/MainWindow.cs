@@ -16,6 +16,8 @@ public sealed class MainWindow : Window
     {
         Title = "EvteTo";
         try { AppWindow.SetIcon(BrandAssets.IconPath); } catch { /* sem ícone */ }
+        // A tabela de operações da IA precisa de uma janela larga.
+        AppWindow.Resize(new Windows.Graphics.SizeInt32(1280, 800));
         Content = _frame;
         HandCursor.InstallGlobal(_frame);
         _frame.Navigate(typeof(HomePage));
