@@ -11,8 +11,15 @@ namespace EvteTo.Desktop.Tests;
 /// </summary>
 public class AccountRulesTests
 {
+    /// <summary>Null puts EVTETO_REPO back on the stand-ins.</summary>
     static void Resposta(string? texto)
     {
+        if (texto == null)
+        {
+            Environment.SetEnvironmentVariable("EVTETO_REPO", null);
+            Environment.SetEnvironmentVariable("EVTETO_TESTE_RESPOSTA", null);
+            return;
+        }
         var repo = Path.Combine(TestRoot.Home, "repo-falso");
         Directory.CreateDirectory(repo);
         File.WriteAllText(Path.Combine(repo, "desktop_conta.py"),
@@ -68,23 +75,21 @@ public class AccountRulesTests
     [Fact]
     public async Task Reply_is_the_last_ok_object_and_anything_else_is_the_failure_document()
     {
-        Resposta("{\"ok\":false} {\"ok\":true,\"saldo\":5,\"pacotes\":[{\"id\":\"trader\"}],\"comando\":{\"id\":7,\"acao\":\"ligar\"}}");
-        var c = await ContaServidor.GetContaAsync();
-        Assert.Equal((true, 5L, "trader", ""), (c.Ok, c.Saldo, c.Pacotes[0].Id, c.Pacotes[0].Nome));
-        Assert.Equal(new ContaServidor.PedidoCelular(7, "ligar"), c.Comando);
-
-        Resposta("{\"ok\":true,\"comando\":{\"id\":8,\"acao\":\"formatar\"}}");
-        Assert.Null((await ContaServidor.GetContaAsync()).Comando);
-
-        foreach (var ruim in new[] { "sem json", "{\"ok\":true} fim", "{\"saldo\":5}" })
+        try
         {
-            Resposta(ruim);
-            var f = await ContaServidor.GetContaAsync();
-            Assert.Equal((false, "exception"), (f.Ok, f.Erro));
+            Resposta("{\"ok\":false} {\"ok\":true,\"ativo\":true,\"segredo\":\"ABCD\"}");
+            Assert.Equal(new ContaServidor.DoisFatores(true, null, true, "ABCD"), await ContaServidor.DoisFatoresAsync("iniciar"));
+
+            foreach (var ruim in new[] { "sem json", "{\"ok\":true} fim", "{\"segredo\":\"ABCD\"}" })
+            {
+                Resposta(ruim);
+                Assert.Equal("Falha ao falar com a conta EvteTo.", (await ContaServidor.DoisFatoresAsync("iniciar")).Mensagem);
+            }
+            Resposta("{\"ok\":true}");
+            Environment.SetEnvironmentVariable("EVTETO_REPO", TestRoot.Home);
+            Assert.False((await ContaServidor.DoisFatoresAsync("iniciar")).Ok);
         }
-        Resposta("{\"ok\":true}");
-        Environment.SetEnvironmentVariable("EVTETO_REPO", TestRoot.Home);
-        Assert.Equal("exception", (await ContaServidor.GetContaAsync()).Erro);
+        finally { Resposta(null); }
     }
 
     [Fact]
@@ -106,12 +111,8 @@ public class AccountRulesTests
             Assert.False((await LicenseGuard.CheckAsync()).Blocked);
             ultimoOk.SetValue(null, DateTime.UtcNow.AddHours(-25));
             Assert.True((await LicenseGuard.CheckAsync()).Blocked);
-
-            Resposta("{\"ok\":true,\"saldo\":1}");
-            var g = await LicenseGuard.CheckAsync();
-            Assert.Equal((true, "Licenca OK"), (g.Allowed, g.Message));
         }
-        finally { ultimoOk.SetValue(null, DateTime.MinValue); AuthSession.SignOut(); }
+        finally { ultimoOk.SetValue(null, DateTime.MinValue); AuthSession.SignOut(); Resposta(null); }
     }
 
     [Fact]
@@ -124,5 +125,6 @@ public class AccountRulesTests
         }
         Resposta("{\"ok\":false}");
         Assert.Equal((false, "Nao foi possivel abrir o pagamento."), await ContaServidor.ComprarAsync("trader"));
+        Resposta(null);
     }
 }

@@ -47,9 +47,16 @@ public class ConversaVozTests
         Assert.False(ConversaVoz.Ativa);
         Assert.False(ConversaVoz.Salva);
         Assert.True(File.Exists(Path.Combine(lad, "conversa_desligada.txt")));
+        // The listener this test run started: a child of this process running the script.
         bool Vivo() => Directory.EnumerateDirectories("/proc").Any(d =>
         {
-            try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(script); } catch { return false; }
+            try
+            {
+                var stat = File.ReadAllText(Path.Combine(d, "stat"));
+                return stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[1] == Environment.ProcessId.ToString()
+                    && File.ReadAllText(Path.Combine(d, "cmdline")).Contains(script);
+            }
+            catch { return false; }
         });
         for (var i = 0; i < 25 && Vivo(); i++) await Task.Delay(200);
         Assert.False(Vivo());

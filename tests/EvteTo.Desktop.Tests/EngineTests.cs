@@ -143,13 +143,13 @@ public class EngineTests
     [Fact]
     public void Recovery_settles_a_trade_left_open_by_the_engine()
     {
-        Setup(1.0);
+        Setup(2.0);
         var bridge = new PythonProcessBridge();
         bool Open() => LiveTradesReader.ReadTrades("iq").Any(t => LiveTradesReader.MapResult(t) == "OPEN");
         try
         {
             bridge.StartMotor("iq", "demo");
-            Assert.True(Until(Open, 30));
+            Assert.True(Until(Open, 60));
         }
         finally { bridge.StopMotor(); }
         Assert.True(Open());

@@ -18,6 +18,10 @@ internal static class TestRoot
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("USERPROFILE", Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        // The stand-ins' own folders and settings follow the temp HOME, whatever the shell set.
+        foreach (var v in new[] { "EVTETO_REPO", "EVTETO_CONTA_DIR", "EVTETO_OUVIR_FRASES", "EVTETO_STUB_PACE", "EVTETO_STUB_SEED" })
+            Environment.SetEnvironmentVariable(v, null);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Home, true); } catch { } };
     }
 
     /// <summary>The user root emptied, for a test that needs a clean state.</summary>
