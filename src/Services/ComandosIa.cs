@@ -22,7 +22,7 @@ public static class ComandosIa
     private static readonly Regex Muda = new(
         @"^(?:muda|mude|mudar|troca|troque|trocar|passa|passe|vai|va|vamos)\b.*\b(?:para|pra|pro|pela|pelo)\b", RegexOptions.Compiled);
     private static readonly Regex Abre = new(
-        @"\b(?:abre|abra|abrir|mostra|mostre|mostrar|vai|va|ir|volta|volte|muda|mude|troca|troque)\b", RegexOptions.Compiled);
+        @"^(?:abre|abra|abrir|mostra|mostre|mostrar|vai|va|ir|volta|volte|muda|mude|troca|troque)\b", RegexOptions.Compiled);
     /// <summary>Telas do menu pela chave de <see cref="MenuShellPage.OpenSection"/>; "ia" por último, por ser a palavra mais comum.</summary>
     private static readonly (string Chave, string Nome, Regex Palavra)[] Secoes =
     {
@@ -75,14 +75,15 @@ public static class ComandosIa
 
     private static async Task<string> CumprirAsync(string acao)
     {
+        // Sem conta aberta (fora do menu) nenhum comando age.
+        if (Menu() is not { } menu) return "Entre na sua conta para usar os comandos do app.";
         if (acao.StartsWith("secao:", StringComparison.Ordinal))
         {
             var chave = acao["secao:".Length..];
-            if (Menu() is not { } menu) return "Entre na sua conta para abrir as telas do app.";
             menu.OpenSection(chave);
             return "Abrindo " + Secoes.First(s => s.Chave == chave).Nome + ".";
         }
-        var ia = await TelaIaAsync();
+        var ia = await TelaIaAsync(menu);
         if (ia is null) return "O app não conseguiu abrir a tela da IA.";
         if (acao is "ligar" or "desligar")
             // Mesmo toque do botão de força que o pedido do celular usa.
@@ -98,14 +99,14 @@ public static class ComandosIa
     private static MenuShellPage? Menu() => App.RootWindow?.Content is Frame { Content: MenuShellPage menu } ? menu : null;
 
     /// <summary>A tela da IA aberta; se não estiver, abre pelo menu e espera até 5 s por ela.</summary>
-    private static async Task<AiCockpitPage?> TelaIaAsync()
+    private static async Task<AiCockpitPage?> TelaIaAsync(MenuShellPage menu)
     {
-        if (AiCockpitPage.Atual is null && Menu() is { } menu)
+        if (AiCockpitPage.Atual is not { IsLoaded: true })
         {
             menu.OpenSection("ia");
-            for (var i = 0; i < 20 && AiCockpitPage.Atual is null; i++) await Task.Delay(250);
+            for (var i = 0; i < 20 && AiCockpitPage.Atual is not { IsLoaded: true }; i++) await Task.Delay(250);
         }
-        return AiCockpitPage.Atual;
+        return AiCockpitPage.Atual is { IsLoaded: true } ia ? ia : null;
     }
 
     /// <summary>A conversa por voz chama de fora da tela: o pedido roda na fila da janela.</summary>

@@ -91,7 +91,8 @@ public static class DesktopAuthBridge
 
     public static string? SenhaLembrada(string email)
     {
-        return (string?)Lembrado()["senhas"]?[Chave(email)];
+        try { return (string?)Lembrado()["senhas"]?[Chave(email)]; }
+        catch { return null; }
     }
 
     /// <summary>lembrar=true guarda a senha do e-mail; false a esquece.</summary>

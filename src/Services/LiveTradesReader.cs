@@ -486,7 +486,7 @@ public static class LiveTradesReader
         return false;
     }
 
-    private static bool ProcessAlive(int pid)
+    internal static bool ProcessAlive(int pid)
     {
         try
         {

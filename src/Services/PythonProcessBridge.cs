@@ -216,9 +216,10 @@ public sealed class PythonProcessBridge
         {
             if (proc is null) return false;
             if (!proc.HasExited) return true;
-            // Once it has exited, the wait without a timeout also drains its last output lines
-            // (the limit, the login verdict), so they are read before anyone sees it stopped.
-            proc.WaitForExit();
+            // Once it has exited, the wait also drains its last output lines (the limit, the login
+            // verdict), so they are read before anyone sees it stopped. Bounded: a child of the
+            // engine still holding the pipes must not freeze the page that asks.
+            proc.WaitForExit(2000);
             return false;
         }
         catch { return false; }

@@ -23,7 +23,10 @@ public static class SessaoLogin
             if (!File.Exists(path)) return null;
             var a = JsonSerializer.Deserialize<Arquivo>(await File.ReadAllTextAsync(path).ConfigureAwait(false));
             if (a?.Result is not { Ok: true } || string.IsNullOrWhiteSpace(a.Result.Email)) return null;
-            if (a.ExpiresUtc <= DateTime.UtcNow) { Apagar(); return null; }
+            // Vencida, ou com prazo além do que uma sessão dura (arquivo mexido): não vale.
+            if (a.ExpiresUtc <= DateTime.UtcNow || a.ExpiresUtc > DateTime.UtcNow.Add(Validade)) { Apagar(); return null; }
+            // A conta REAL só vem do servidor: quem entra pela sessão salva fica no DEMO.
+            a.Result.RealAccount = false;
             return (a.Result, a.ExpiresUtc);
         }
         catch { return null; }

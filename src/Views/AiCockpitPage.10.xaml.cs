@@ -107,6 +107,10 @@ public sealed partial class AiCockpitPage : Page
                 if (await dialog.ShowAsync() == ContentDialogResult.Primary && !string.IsNullOrWhiteSpace(codigoBox.Text))
                     PythonProcessBridge.EnviarCodigo(codigoBox.Text.Trim());
             }
+            catch (Exception)
+            {
+                // Outra caixa já aberta (ShowAsync recusa duas): o pedido fica sem resposta.
+            }
             finally
             {
                 _codigoAberto = false;

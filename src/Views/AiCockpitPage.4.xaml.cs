@@ -483,6 +483,18 @@ public sealed partial class AiCockpitPage : Page
     /// <summary>Liga a IA na corretora <paramref name="next"/> (rotação ou "Usar ..." do aviso de meta).</summary>
     private async Task<bool> StartNextBrokerAfterMetaAsync(string next, DailyTradingBlock? completedBlock)
     {
+        // Sem créditos a IA só opera no DEMO, também na troca de corretora.
+        if (_accountMode.Equals("real", StringComparison.OrdinalIgnoreCase) && AuthSession.SemCreditos)
+        {
+            GateBar.Title = "Sem créditos";
+            GateBar.Message = "Sem créditos a IA só opera na conta DEMO. Selecione DEMO ou compre um pacote de créditos.";
+            GateBar.Severity = InfoBarSeverity.Warning;
+            GateBar.IsOpen = true;
+            MotorSession.UserArmed = false;
+            _aiOn = false;
+            ApplyPowerUi();
+            return true;
+        }
         // The filter uses "iq" for IQ Option, which is the reverse of the daily-limit mapping.
         _brokerFilter = next == "iq_option" ? "iq" : next;
         PersistBrokerSelection();

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -67,7 +66,7 @@ public sealed partial class DashboardPage : Page
         }
         catch { return "Status do robô ilegível."; }
         if (s is null) return "Status do robô ilegível.";
-        var vivo = s.Pid is not { } pid || Vivo(pid);
+        var vivo = s.Pid is not { } pid || LiveTradesReader.ProcessAlive(pid);
         var fase = !vivo ? "parado" : (s.Phase ?? "").ToLowerInvariant() switch
         {
             "connected" => "conectado",
@@ -80,12 +79,6 @@ public sealed partial class DashboardPage : Page
         if (!string.IsNullOrWhiteSpace(s.Model)) texto += "\nModelo: " + s.Model;
         if (!string.IsNullOrWhiteSpace(s.Engine)) texto += "\nMotor: " + s.Engine;
         return texto;
-    }
-
-    private static bool Vivo(int pid)
-    {
-        try { using var p = Process.GetProcessById(pid); return !p.HasExited; }
-        catch { return false; }
     }
 
     internal static string TextoPlug(string? modelsDir)
