@@ -483,18 +483,6 @@ public sealed partial class AiCockpitPage : Page
     /// <summary>Liga a IA na corretora <paramref name="next"/> (rotação ou "Usar ..." do aviso de meta).</summary>
     private async Task<bool> StartNextBrokerAfterMetaAsync(string next, DailyTradingBlock? completedBlock)
     {
-        // Sem créditos a IA só opera no DEMO, também na troca de corretora.
-        if (_accountMode.Equals("real", StringComparison.OrdinalIgnoreCase) && AuthSession.SemCreditos)
-        {
-            GateBar.Title = "Sem créditos";
-            GateBar.Message = "Sem créditos a IA só opera na conta DEMO. Selecione DEMO ou compre um pacote de créditos.";
-            GateBar.Severity = InfoBarSeverity.Warning;
-            GateBar.IsOpen = true;
-            MotorSession.UserArmed = false;
-            _aiOn = false;
-            ApplyPowerUi();
-            return true;
-        }
         // The filter uses "iq" for IQ Option, which is the reverse of the daily-limit mapping.
         _brokerFilter = next == "iq_option" ? "iq" : next;
         PersistBrokerSelection();
@@ -532,13 +520,15 @@ public sealed partial class AiCockpitPage : Page
             return await TryStartNextBrokerAfterMetaAsync(dailyBroker, nextLimit);
         }
 
-        // A real account without plan permission ends rotation with the AI disarmed. Returning
-        // true means "handled", not "started".
+        // A real account without plan permission, or without credits, ends rotation with the AI
+        // disarmed. Returning true means "handled", not "started".
         if (_accountMode.Equals("real", StringComparison.OrdinalIgnoreCase)
-            && !AuthSession.RealAccountAllowed)
+            && (!AuthSession.RealAccountAllowed || AuthSession.SemCreditos))
         {
-            GateBar.Title = "Conta REAL";
-            GateBar.Message = "Próxima corretora exige REAL; plano não libera.";
+            GateBar.Title = AuthSession.RealAccountAllowed ? "Sem créditos" : "Conta REAL";
+            GateBar.Message = AuthSession.RealAccountAllowed
+                ? "Sem créditos a IA só opera na conta DEMO. Selecione DEMO ou compre um pacote de créditos."
+                : "Próxima corretora exige REAL; plano não libera.";
             GateBar.Severity = InfoBarSeverity.Warning;
             GateBar.IsOpen = true;
             MotorSession.UserArmed = false;
