@@ -216,10 +216,12 @@ public sealed class PythonProcessBridge
         {
             if (proc is null) return false;
             if (!proc.HasExited) return true;
-            // Once it has exited, the wait also drains its last output lines (the limit, the login
-            // verdict), so they are read before anyone sees it stopped. Bounded: a child of the
-            // engine still holding the pipes must not freeze the page that asks.
-            proc.WaitForExit(2000);
+            // Once it has exited, the wait drains its last output lines (the limit, the login
+            // verdict), so they are read before anyone sees it stopped (WaitForExit with a timeout
+            // doesn't drain). Bounded: a child of the engine still holding the pipes must not
+            // freeze the page that asks; the timeout throws and still reads as stopped.
+            using var cts = new CancellationTokenSource(2000);
+            proc.WaitForExitAsync(cts.Token).Wait();
             return false;
         }
         catch { return false; }

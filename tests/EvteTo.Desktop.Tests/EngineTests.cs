@@ -185,7 +185,8 @@ public class EngineTests
             Assert.True(Until(() => (st = OwnMlTrainer.TryRead(bridge)) is { Last.Count: 2, Phase: "aguardando" }, 20));
             Assert.True(st!.Alive && st.AssetsTotal == 2 && st.Last.All(r => r.ProvaN > 0));
             Assert.Contains("EURUSD", st.Approved);
-            Assert.Contains("APROVADO", OwnMlTrainer.TailLog(bridge, 5));
+            // The log line arrives through the output reader, on its own time.
+            Assert.True(Until(() => OwnMlTrainer.TailLog(bridge, 5).Contains("APROVADO"), 10));
             Assert.Equal("O treino -op ja esta rodando", OwnMlTrainer.Start(bridge));
         }
         finally { Assert.StartsWith("Treino -op parado", OwnMlTrainer.Stop(bridge)); }
