@@ -13,6 +13,10 @@ internal static class TestRoot
     [ModuleInitializer]
     internal static void Init()
     {
+        // The bridges read their children's output on pool threads. On a 2-core machine the pool
+        // starts with 2, which the test runner and a test's waiting thread hold, so output lines
+        // waited for new threads and an engine's short-lived states went unseen.
+        ThreadPool.SetMinThreads(32, 32);
         Home = Path.Combine(Path.GetTempPath(), "evteto-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);
