@@ -112,7 +112,7 @@ public static class AssistenteWs
         { "EUR","USD","GBP","JPY","AUD","NZD","CAD","CHF","BRL","MXN","TRY","ZAR","SGD","NOK","SEK","PLN","HKD","XAU","XAG","BTC","ETH" };
 
     // ---------- Nome falado (curto e natural) — nunca o código, o barulho, nem o "OTC" solto ----------
-    private static readonly Dictionary<string, string> NomeFalado = new()
+    internal static readonly Dictionary<string, string> NomeFalado = new()
     {
         ["EUR"] = "euro", ["USD"] = "dólar", ["GBP"] = "libra", ["JPY"] = "iene", ["AUD"] = "dólar australiano",
         ["NZD"] = "dólar neozelandês", ["CAD"] = "dólar canadense", ["CHF"] = "franco suíço",

@@ -242,7 +242,7 @@ public sealed class PythonProcessBridge
     }
 
     /// <summary>Inicia ws_boot.py com as linhas de saída (stdout e stderr) entregues a onLine.</summary>
-    private Process Launch(string script, Action<Process, string> onLine, params string[] args)
+    private Process Launch(string script, Action<string> onLine, params string[] args)
     {
         var info = new ProcessStartInfo
         {
@@ -274,7 +274,7 @@ public sealed class PythonProcessBridge
                 try { CodigoPedido?.Invoke(line[">>> CODIGO_PEDIDO ".Length..]); } catch { }
                 return;
             }
-            onLine(proc, line);
+            onLine(line);
         };
         proc.OutputDataReceived += handler;
         proc.ErrorDataReceived += handler;
@@ -284,7 +284,7 @@ public sealed class PythonProcessBridge
         return proc;
     }
 
-    private static void OnMotorLine(Process proc, string line)
+    private static void OnMotorLine(string line)
     {
         if (DailyTradingLimit.ParseMotorLimit(line) is { } limit)
             _limit = limit;
@@ -319,7 +319,7 @@ public sealed class PythonProcessBridge
         if (!File.Exists(script)) return ["ERRO: motor ws_boot.py nao encontrado"];
         try
         {
-            using var proc = Launch(script, (_, line) => { lock (lines) lines.Add(line); }, args);
+            using var proc = Launch(script, line => { lock (lines) lines.Add(line); }, args);
             if (!proc.WaitForExit(timeout))
             {
                 proc.Kill(entireProcessTree: true);

@@ -231,22 +231,7 @@ public sealed partial class AiCockpitPage : Page
         return half.Concat(half.Reverse().Select(p => (1 - p.Item1, p.Item2))).ToArray();
     }
 
-    private static bool InBrainPolygon(double x, double y)
-    {
-        // Ray-casting polygon containment.
-        var poly = BrainPoly;
-        var inside = false;
-        for (int i = 0, j = poly.Length - 1; i < poly.Length; j = i++)
-        {
-            var (xi, yi) = poly[i];
-            var (xj, yj) = poly[j];
-            // The 1e-12 only guards the division; the first condition already means yi and yj lie
-            // on opposite sides of y, so they differ for any edge that counts.
-            var intersect = ((yi > y) != (yj > y)) && (x < (xj - xi) * (y - yi) / (yj - yi + 1e-12) + xi);
-            if (intersect) inside = !inside;
-        }
-        return inside;
-    }
+    private static bool InBrainPolygon(double x, double y) => DotBrainRenderer.Dentro(BrainPoly, x, y);
 
     // Converte nx/ny para as coordenadas 0..1 do contorno e testa se o ponto está dentro.
     private static bool InBrainShape(double nx, double ny)

@@ -330,13 +330,8 @@ public sealed partial class AiCockpitPage : Page
         VozIa.Falar(msg);
     }
 
-    // Nome falado de cada moeda, para "euro contra o dólar neozelandês".
-    private static readonly Dictionary<string, string> NomeMoeda = new()
-    {
-        ["EUR"] = "euro", ["USD"] = "dólar", ["GBP"] = "libra", ["JPY"] = "iene",
-        ["AUD"] = "dólar australiano", ["NZD"] = "dólar neozelandês", ["CAD"] = "dólar canadense",
-        ["CHF"] = "franco suíço", ["BRL"] = "real",
-    };
+    // Nome falado de cada moeda, para "euro contra o dólar neozelandês": a mesma tabela do Assistente.
+    private static Dictionary<string, string> NomeMoeda => AssistenteWs.NomeFalado;
 
     private static string AtivoFalado(string? asset)
     {

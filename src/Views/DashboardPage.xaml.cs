@@ -95,19 +95,17 @@ public sealed partial class DashboardPage : Page
 
     internal static string TextoTreino(OwnMlTrainStatus? s, int? saida)
     {
-        if (s is null || !s.Alive)
+        string texto;
+        if (s is { Alive: true })
         {
-            var parado = saida is { } c ? $"O treino terminou (código {c})." : "Treino parado.";
-            if (s is not null && s.Approved.Count > 0) parado += "\nAprovados: " + string.Join(", ", s.Approved);
-            if (!string.IsNullOrWhiteSpace(s?.LastError)) parado += "\nÚltimo erro: " + s!.LastError;
-            return parado;
+            texto = $"Rodando · {s.Phase}";
+            if (!string.IsNullOrWhiteSpace(s.Asset)) texto += $" · {s.Asset} ({s.AssetIndex}/{s.AssetsTotal})";
+            texto += $" · rodada {s.Round} · {s.RoundPct:0}%";
+            if (!string.IsNullOrWhiteSpace(s.Detail)) texto += "\n" + s.Detail;
         }
-        var texto = $"Rodando · {s.Phase}";
-        if (!string.IsNullOrWhiteSpace(s.Asset)) texto += $" · {s.Asset} ({s.AssetIndex}/{s.AssetsTotal})";
-        texto += $" · rodada {s.Round} · {s.RoundPct:0}%";
-        if (!string.IsNullOrWhiteSpace(s.Detail)) texto += "\n" + s.Detail;
-        if (s.Approved.Count > 0) texto += "\nAprovados: " + string.Join(", ", s.Approved);
-        if (!string.IsNullOrWhiteSpace(s.LastError)) texto += "\nÚltimo erro: " + s.LastError;
+        else texto = saida is { } c ? $"O treino terminou (código {c})." : "Treino parado.";
+        if (s is not null && s.Approved.Count > 0) texto += "\nAprovados: " + string.Join(", ", s.Approved);
+        if (!string.IsNullOrWhiteSpace(s?.LastError)) texto += "\nÚltimo erro: " + s!.LastError;
         return texto;
     }
 }
