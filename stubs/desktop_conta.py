@@ -70,11 +70,16 @@ def logado(est):
     return s["email"], est["contas"][s["email"]]
 
 
-def login(est, req, agora):
+def conta_do_email(est, req, mensagem):
     email = str(req.get("email") or "").strip().lower()
     conta = est["contas"].get(email)
     if not conta:
-        raise Recusa("account", "E-mail não encontrado. Confira o e-mail da sua conta.")
+        raise Recusa("account", mensagem)
+    return email, conta
+
+
+def login(est, req, agora):
+    email, conta = conta_do_email(est, req, "E-mail não encontrado. Confira o e-mail da sua conta.")
     if req.get("pedir_codigo"):
         codigo = f"{secrets.randbelow(1_000_000):06d}"
         est["codigos"][email] = {"codigo": codigo, "expira": agora + CODIGO_SEG}
@@ -110,10 +115,7 @@ def login(est, req, agora):
 
 
 def senha(est, req, agora):
-    email = str(req.get("email") or "").strip().lower()
-    conta = est["contas"].get(email)
-    if not conta:
-        raise Recusa("account", "E-mail não encontrado.")
+    email, conta = conta_do_email(est, req, "E-mail não encontrado.")
     if not senha_confere(conta, str(req.get("senha_atual") or "")):
         raise Recusa("bad_password", "Senha atual incorreta.")
     nova = str(req.get("senha_nova") or "")

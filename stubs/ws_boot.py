@@ -93,10 +93,16 @@ def read_env(name=".env"):
     return env
 
 
-def norm(broker):
+def canon(broker):
+    """The broker's key, or None for an unknown one."""
     b = (broker or "").strip().lower()
     b = ALIASES.get(b, b)
-    if b not in BROKERS:
+    return b if b in BROKERS else None
+
+
+def norm(broker):
+    b = canon(broker)
+    if b is None:
         raise SystemExit(f"ERRO: corretora desconhecida: {broker}")
     return b
 
@@ -199,6 +205,14 @@ def trades_path(broker):
     return path(f"ws_live_trades_{BROKERS[broker][0]}.json")
 
 
+def risk_path(broker, account):
+    return path(os.path.join("daily_risk", f"{broker}_{account}.json"))
+
+
+def trace_path(order):
+    return path(f"price_trace_{BROKERS[order['broker']][0]}_{order['id']}.json")
+
+
 def save_row(broker, row):
     """Adds or replaces (by order id) the row in the broker's live trades and the decision log."""
     p = trades_path(broker)
@@ -225,7 +239,7 @@ def settle(state, market, order, row):
     account_of(state, order["broker"], order["account"])["balance"] += res
     row.update(status=status, resultado=res)
     # ANALISE POS-OPERACAO: how the price went while the trade was open.
-    pts = [p["price"] for p in read_json(path(f"price_trace_{BROKERS[order['broker']][0]}_{order['id']}.json"), {}).get("points", [])] or [close]
+    pts = [p["price"] for p in read_json(trace_path(order), {}).get("points", [])] or [close]
     sign = 1 if order["dir"] == "CALL" else -1
     moves = [sign * (p - order["open_price"]) for p in pts]
     span = order["open_price"] * VOL  # one typical candle
@@ -234,7 +248,6 @@ def settle(state, market, order, row):
         "foi a favor so no comeco" if moves[0] > 0 and moves[-1] <= 0 else "comecou contra e virou"
     row["motivo_ia"] += (f" || ANALISE POS-OPERACAO: Durante a operacao o preco {path_txt}: ficou {good}% do tempo no lucro, "
                          f"chegou a +{max(moves) / span:.1f} vela a favor e -{max(-min(moves), 0) / span:.1f} contra")
-    return res
 
 
 def decide(market, asset, k):
@@ -312,7 +325,7 @@ def write_account(broker, acc):
 
 
 def blocked_today(broker, account):
-    risk = read_json(path(os.path.join("daily_risk", f"{broker}_{account}.json")), {})
+    risk = read_json(risk_path(broker, account), {})
     return risk if risk.get("blocked") and risk.get("day") == today() else None
 
 
@@ -334,8 +347,7 @@ def trade_on(broker, account, prefs):
     goal_pct = float(prefs.get("trading_goal_percent") or 1.5)
     stop_pct = float(prefs.get("trading_stop_loss_percent") or 3.5)
     assets = assets_for(prefs)
-    k = int(time.time() // PACE)
-    recorded = k
+    recorded = int(time.time() // PACE)
     while True:
         state = read_json(path("stub_broker.json"), {})
         market, acc = Market(state), account_of(state, broker, account)
@@ -350,7 +362,7 @@ def trade_on(broker, account, prefs):
             notice = {"kind": kind, "profit": round(pnl, 2), "pnl_percent": round(pnl / acc["day_start"] * 100, 4)}
             if protect and pnl < goal:
                 notice["reason"] = "protecao"
-            write_json(path(os.path.join("daily_risk", f"{broker}_{account}.json")), {
+            write_json(risk_path(broker, account), {
                 "broker": broker, "account": account, "blocked": True, "kind": kind, "day": today(), "notice": notice,
                 "baseline": acc["day_start"], "profit": notice["profit"], "pnl_percent": notice["pnl_percent"]})
             write_json(path("stub_broker.json"), state)
@@ -377,10 +389,11 @@ def trade_on(broker, account, prefs):
         now = time.time()
         done = [r for r in read_json(trades_path(broker), {}).get("trades", []) if r.get("ativo") == asset]
         wins, losses = sum(r.get("status") == "win" for r in done), sum(r.get("status") == "loss" for r in done)
+        conf = round(d["conf"], 4)
         row = {
             "ts": now, "time": stamp(now), "ativo": asset, "dir": d["direction"], "status": "entry", "stake": order["stake"],
-            "brain_score": round(d["conf"], 4), "p_dir": round(d["conf"], 4), "confidence": round(d["conf"], 4),
-            "soft_rank": round(d["conf"], 4), "ranking_pwin": round(d["conf"], 4), "exp_min": exp_min,
+            "brain_score": conf, "p_dir": conf, "confidence": conf,
+            "soft_rank": conf, "ranking_pwin": conf, "exp_min": exp_min,
             "expiry_ts": order["close_ts"], "clock_skew_sec": 0.0, "order_id": order["id"],
             "decision_id": f"{fk}-{order['id']}", "broker": fk,
             "entry_candles": [{"time": stamp((k - 5 + i) * PACE), "open": v[0], "high": v[1], "low": v[2], "close": v[3]}
@@ -392,9 +405,9 @@ def trade_on(broker, account, prefs):
                 "zone": d["zone"], "trend": d["trend"], "decision_path": d["path"], "trend_direction": d["trend"],
                 "late_entry_score": d["late"], "chop_score": d["chop"], "reversal_score": d["reversal"],
                 "momentum_quality_score": round(1 - d["chop"], 4), "breakout_confirmation": 0.0,
-                "final_confidence": round(d["conf"], 4), "no_trade_reason": None, "expiry_minutes": exp_min,
+                "final_confidence": conf, "no_trade_reason": None, "expiry_minutes": exp_min,
                 "horizon_selection": {"action": "ENTER", "target_candle": 1, "direction": d["direction"],
-                                      "probability": round(d["conf"], 4)}},
+                                      "probability": conf}},
             "motivo_ia": (f"DECISAO FINAL: {d['direction']} | {d['layers']}/3 camadas a favor ({d['layers'] * 100 // 3}%) "
                           f"|| a favor: {', '.join(FATOS[f] for f in d['favor'])} || contra: {', '.join(FATOS[f] for f in d['contra'])} || expiracao {exp_min} min"),
             "grafico_ia": {"velas": d["velas"], "suporte": d["support"], "resistencia": d["resistance"],
@@ -406,13 +419,12 @@ def trade_on(broker, account, prefs):
         save_row(broker, row)
         # Price trace while the order is open, six points per candle.
         trace = {"entry_price": order["open_price"], "points": []}
-        trace_path = path(f"price_trace_{fk}_{order['id']}.json")
         t = k * PACE
         while t < order["close_ts"]:
             t = min(t + PACE / 6, order["close_ts"])
             wait_until(t)
             trace["points"].append({"price": market.at(asset, t), "ts": t})
-            write_json(trace_path, trace)
+            write_json(trace_path(order), trace)
         state = read_json(path("stub_broker.json"), {})
         market = Market(state)
         settle(state, market, state["orders"][str(order["id"])], row)
@@ -432,8 +444,8 @@ def run(broker, account):
         prefs = read_json(path("preferences.json"), {})
         order = []
         for b in prefs.get("auto_broker_rotation_order") or []:
-            b = ALIASES.get(str(b).lower(), str(b).lower())
-            if b in BROKERS and b not in order:
+            b = canon(str(b))
+            if b and b not in order:
                 order.append(b)
         auto = prefs.get("auto_broker_rotation_enabled") is True and str(prefs.get("auto_broker_rotation_mode")).lower() == "auto"
         if auto:

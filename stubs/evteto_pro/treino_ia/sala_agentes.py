@@ -57,7 +57,8 @@ def dia(t):
 def dados():
     hoje = datetime.date.today().isoformat()
     robo = ler_json(os.path.join(raiz(), "bot_runtime_status.json")) or {}
-    robo_corr = ALIAS.get(str(robo.get("broker") or "").lower(), str(robo.get("broker") or "").lower())
+    robo_corr = str(robo.get("broker") or "").lower()
+    robo_corr = ALIAS.get(robo_corr, robo_corr)
     agentes = []
     for chave, nome in CORRETORAS:
         arq = ler_json(os.path.join(raiz(), "ws_live_trades_%s.json" % chave)) or {}
@@ -67,7 +68,8 @@ def dados():
         for t in linhas:
             r = resultado(t)
             conta[r] += 1
-            if r in ("WIN", "LOSS", "EMPATE") and isinstance(t.get("resultado"), (int, float)):
+            # A numeric result always reads as WIN, LOSS or EMPATE.
+            if isinstance(t.get("resultado"), (int, float)):
                 pnl += t["resultado"]
         fechadas = conta["WIN"] + conta["LOSS"]
         ultima = max(linhas, key=lambda t: t.get("ts") or 0, default=None)
