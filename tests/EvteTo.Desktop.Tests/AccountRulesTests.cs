@@ -11,7 +11,7 @@ namespace EvteTo.Desktop.Tests;
 /// </summary>
 public class AccountRulesTests
 {
-    /// <summary>Null puts EVTETO_REPO back on the stand-ins.</summary>
+    /// <summary>Null clears EVTETO_REPO and the reply.</summary>
     static void Resposta(string? texto)
     {
         if (texto == null)

@@ -11,22 +11,13 @@ public class AccountTests
 {
     const string Demo = "demo@evteto.example";
 
-    /// <summary>Fresh ~/.evteto (stand-in state included) and EVTETO_REPO at &lt;root&gt;/stubs.</summary>
-    internal static void Stubs()
-    {
-        TestRoot.Fresh();
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "global.json"))) dir = dir.Parent!;
-        Environment.SetEnvironmentVariable("EVTETO_REPO", Path.Combine(dir.FullName, "stubs"));
-    }
-
-    static Task<AuthLoginResult> Login(string email, string senha, string? codigo = null, bool pedir = false, bool forcar = false) =>
+    internal static Task<AuthLoginResult> Login(string email, string senha, string? codigo = null, bool pedir = false, bool forcar = false) =>
         DesktopAuthBridge.LoginAsync(email, senha, "pt", default, codigo, pedir, forcar);
 
     [Fact]
     public async Task Code_login_moves_the_account_to_this_computer_and_saves_the_session()
     {
-        Stubs();
+        TestRoot.UseStubs();
         File.WriteAllText(Path.Combine(LocalPrefsStore.UserRoot(), "device_id.txt"), "outro-pc");
         Assert.True((await Login(Demo, "demo1234")).Ok);
         File.Delete(Path.Combine(LocalPrefsStore.UserRoot(), "device_id.txt"));
@@ -53,7 +44,7 @@ public class AccountTests
     [Fact]
     public async Task Password_login_checks_the_password_and_remembers_it()
     {
-        Stubs();
+        TestRoot.UseStubs();
         Assert.Equal("account", (await Login("ninguem@evteto.example", "demo1234")).Error);
         Assert.Equal("bad_password", (await Login(Demo, "errada")).Error);
         Assert.True((await Login(" DEMO@evteto.example ", "demo1234")).Ok);
@@ -69,7 +60,7 @@ public class AccountTests
     [Fact]
     public async Task Change_password_needs_the_current_one_and_prefills_the_next_login_once()
     {
-        Stubs();
+        TestRoot.UseStubs();
         DesktopAuthBridge.LembrarSenha(Demo, "demo1234", true);
         Assert.False((await DesktopAuthBridge.SavePasswordAsync(Demo, "nova123", "errada")).Ok);
         var ok = await DesktopAuthBridge.SavePasswordAsync("Demo@evteto.example", "nova123", "demo1234");
@@ -86,7 +77,7 @@ public class AccountTests
     [Fact]
     public async Task Licence_refusal_of_the_stand_in_is_offline_grace_and_purchase_is_unpaid()
     {
-        Stubs();
+        TestRoot.UseStubs();
         AuthSession.SignIn(await Login(Demo, "demo1234"));
         var conta = await ContaServidor.GetContaAsync();
         Assert.Equal((false, "no_license", 0L), (conta.Ok, conta.Erro, conta.Saldo));
@@ -99,7 +90,7 @@ public class AccountTests
     [Fact]
     public async Task Phone_link_and_two_step_verification()
     {
-        Stubs();
+        TestRoot.UseStubs();
         Assert.False((await ContaServidor.TelegramAsync("estado")).Ok);
         await Login(Demo, "demo1234");
         var c = await ContaServidor.TelegramAsync("codigo");
@@ -118,7 +109,7 @@ public class AccountTests
     [Fact]
     public async Task Chat_usage_is_summed_for_the_credits_page()
     {
-        Stubs();
+        TestRoot.UseStubs();
         await Login(Demo, "demo1234");
         var (ok, content) = await ContaServidor.ChatAsync("sistema", "qual o placar de hoje");
         Assert.True(ok);

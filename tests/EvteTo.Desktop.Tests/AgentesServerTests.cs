@@ -11,10 +11,7 @@ public class AgentesServerTests
     [Fact]
     public async Task Agentes_page_starts_the_office_and_waits_for_dados()
     {
-        TestRoot.Fresh();
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "global.json"))) dir = Path.GetDirectoryName(dir)!;
-        Environment.SetEnvironmentVariable("EVTETO_REPO", Path.Combine(dir, "stubs"));
+        TestRoot.UseStubs();
         var t = typeof(AgentesPage);
         var noAr = t.GetMethod("NoArAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
         t.GetMethod("LigarSala", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);

@@ -11,8 +11,8 @@ public class ChatTests
     [Fact]
     public async Task A_question_is_answered_by_the_account_chat_with_secrets_hidden()
     {
-        AccountTests.Stubs();
-        Assert.True((await DesktopAuthBridge.LoginAsync("demo@evteto.example", "demo1234", "pt", default, null, false, false)).Ok);
+        TestRoot.UseStubs();
+        Assert.True((await AccountTests.Login("demo@evteto.example", "demo1234")).Ok);
         const string pergunta = "minha senha é abc12345, qual a melhor hora para operar?";
         Assert.Null(await ComandosIa.TentarAsync(pergunta));
         var resposta = AssistenteWs.Limpar(await ChatGptClient.AskAsync(pergunta, ChatPage.BuildLocalContext()));

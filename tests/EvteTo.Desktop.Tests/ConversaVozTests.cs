@@ -8,11 +8,8 @@ public class ConversaVozTests
     [Fact]
     public async Task Only_a_phrase_that_calls_EvteTo_is_answered_and_Desligar_stops_the_listener()
     {
-        var raiz = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(raiz, "global.json"))) raiz = Path.GetDirectoryName(raiz)!;
-        var script = Path.Combine(raiz, "stubs", "evteto_pro", "ouvir_ia.py");
-        Environment.SetEnvironmentVariable("EVTETO_REPO", Path.Combine(raiz, "stubs"));
-        var frases = Path.Combine(TestRoot.Fresh(), "ouvir_frases.txt");
+        var script = Path.Combine(TestRoot.Stubs, "evteto_pro", "ouvir_ia.py");
+        var frases = Path.Combine(TestRoot.UseStubs(), "ouvir_frases.txt");
         Environment.SetEnvironmentVariable("EVTETO_OUVIR_FRASES", frases);
         var lad = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvteTo");
 
@@ -58,7 +55,6 @@ public class ConversaVozTests
             }
             catch { return false; }
         });
-        for (var i = 0; i < 25 && Vivo(); i++) await Task.Delay(200);
-        Assert.False(Vivo());
+        Assert.True(TestRoot.Until(() => !Vivo(), 5));
     }
 }

@@ -94,4 +94,16 @@ public class DailyTradingLimitTests
         Assert.EndsWith("Limpar a lista não muda isso.", block.Message);
         Assert.DoesNotContain("Hoje ela não faz mais entradas.", DailyTradingLimit.WithoutDayLockText(block).Message);
     }
+
+    [Fact]
+    public void Next_broker_after_a_block_is_the_first_later_one_in_the_rotation_without_a_block_today()
+    {
+        TestRoot.Fresh();
+        LocalPrefsStore.SaveOperationPrefs(new OperationPrefs { AutoBrokerRotationOrder = ["iq_option", "bullex", "quotex"] });
+        LocalPrefsStore.SavePrefs(new DesktopPrefs { Broker = "iq", AccountMode = "DEMO" });
+        Risk("bullex_DEMO.json", $$"""{"broker":"bullex","account":"DEMO","blocked":true,"kind":"gain","day":"{{DateTime.Today:yyyy-MM-dd}}"}""");
+        Assert.Equal("quotex", DailyTradingLimit.SuggestNextBrokerAfterBlock());
+        LocalPrefsStore.SavePrefs(new DesktopPrefs { Broker = "quotex", AccountMode = "DEMO" });
+        Assert.Null(DailyTradingLimit.SuggestNextBrokerAfterBlock());
+    }
 }

@@ -30,8 +30,7 @@ public class DashboardTests
     [Fact]
     public void Training_progress_needs_a_fresh_heartbeat()
     {
-        var antes = Environment.GetEnvironmentVariable("EVTETO_REPO");
-        Environment.SetEnvironmentVariable("EVTETO_REPO", Directory.CreateDirectory(Path.Combine(TestRoot.Fresh(), "repo")).FullName);
+        TestRoot.Fresh();
         var bridge = new PythonProcessBridge();
         Directory.CreateDirectory(bridge.ModelsDir);
         var agora = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -41,6 +40,5 @@ public class DashboardTests
             DashboardPage.TextoTreino(OwnMlTrainer.TryRead(bridge), null));
         File.WriteAllText(OwnMlTrainer.StatusPath(bridge), $$"""{"running":true,"heartbeat":{{agora - 600}},"last_error":"sem velas"}""");
         Assert.Equal("O treino terminou (código 1).\nÚltimo erro: sem velas", DashboardPage.TextoTreino(OwnMlTrainer.TryRead(bridge), 1));
-        Environment.SetEnvironmentVariable("EVTETO_REPO", antes);
     }
 }

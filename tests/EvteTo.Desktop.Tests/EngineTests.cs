@@ -1,37 +1,20 @@
 using System.Diagnostics;
-using System.Text.Json;
 using EvteTo.Desktop.Services;
 using Xunit;
+using static EvteTo.Desktop.Tests.TestRoot;
 
 namespace EvteTo.Desktop.Tests;
 
 /// <summary>The engine bridge against the stand-in engine stubs/ws_boot.py, at a fast pace.</summary>
 public class EngineTests
 {
-    static readonly string Stubs = Stubs0();
-
-    static string Stubs0()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir!.FullName, "global.json"))) dir = dir.Parent;
-        return Path.Combine(dir.FullName, "stubs");
-    }
-
     /// <summary>Empty user root, the stand-ins' repo, a candle of `pace` seconds, and broker logins.</summary>
     static string Setup(double pace, string env = "IQ_EMAIL=ana@x.com\nIQ_PASSWORD=segredo1\nBULLEX_EMAIL=ana@x.com\nBULLEX_PASSWORD=segredo1\n")
     {
-        Environment.SetEnvironmentVariable("EVTETO_REPO", Stubs);
         Environment.SetEnvironmentVariable("EVTETO_STUB_PACE", pace.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        var root = TestRoot.Fresh();
+        var root = UseStubs();
         File.WriteAllText(Path.Combine(root, ".env"), env);
         return root;
-    }
-
-    static bool Until(Func<bool> done, double seconds)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done() && DateTime.UtcNow < end) Thread.Sleep(50);
-        return done();
     }
 
     [Fact]
@@ -190,21 +173,5 @@ public class EngineTests
             Assert.Equal("O treino -op ja esta rodando", OwnMlTrainer.Start(bridge));
         }
         finally { Assert.StartsWith("Treino -op parado", OwnMlTrainer.Stop(bridge)); }
-    }
-
-    [Fact]
-    public void Next_broker_after_a_block_is_the_first_later_one_in_the_rotation_without_a_block_today()
-    {
-        var root = Setup(1.0, "");
-        LocalPrefsStore.SaveOperationPrefs(new OperationPrefs { AutoBrokerRotationOrder = ["iq_option", "bullex", "quotex"] });
-        LocalPrefsStore.SavePrefs(new DesktopPrefs { Broker = "iq", AccountMode = "DEMO" });
-        Directory.CreateDirectory(Path.Combine(root, "daily_risk"));
-        File.WriteAllText(Path.Combine(root, "daily_risk", "bullex_DEMO.json"), JsonSerializer.Serialize(new
-        {
-            broker = "bullex", account = "DEMO", blocked = true, kind = "gain", day = DateTime.Today.ToString("yyyy-MM-dd"),
-        }));
-        Assert.Equal("quotex", DailyTradingLimit.SuggestNextBrokerAfterBlock());
-        LocalPrefsStore.SavePrefs(new DesktopPrefs { Broker = "quotex", AccountMode = "DEMO" });
-        Assert.Null(DailyTradingLimit.SuggestNextBrokerAfterBlock());
     }
 }

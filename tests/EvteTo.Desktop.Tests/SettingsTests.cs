@@ -12,7 +12,7 @@ public class SettingsTests
     [Fact]
     public async Task Broker_logins_land_under_the_keys_the_page_and_the_engine_read()
     {
-        AccountTests.Stubs();
+        TestRoot.UseStubs();
         // SaveCred_Click for Bullex, with the keys SettingsPage.CredChaves names (and the BULLUX_* spellings).
         File.WriteAllText(LocalPrefsStore.EnvPath(), "OUTRA=1\n");
         Assert.True(LocalPrefsStore.SaveEnvValues(new Dictionary<string, string>

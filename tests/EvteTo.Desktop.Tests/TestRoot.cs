@@ -28,6 +28,32 @@ internal static class TestRoot
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Home, true); } catch { } };
     }
 
+    /// <summary>The stand-ins' folder, &lt;root&gt;/stubs.</summary>
+    public static readonly string Stubs = StubsDir();
+
+    static string StubsDir()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "global.json"))) dir = dir.Parent!;
+        return Path.Combine(dir.FullName, "stubs");
+    }
+
+    /// <summary>Fresh user root (stand-in state included) and EVTETO_REPO at the stand-ins.</summary>
+    public static string UseStubs()
+    {
+        var root = Fresh();
+        Environment.SetEnvironmentVariable("EVTETO_REPO", Stubs);
+        return root;
+    }
+
+    /// <summary>Polls until done or the seconds run out; gives done's last answer.</summary>
+    public static bool Until(Func<bool> done, double seconds)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done() && DateTime.UtcNow < end) Thread.Sleep(50);
+        return done();
+    }
+
     /// <summary>The user root emptied, for a test that needs a clean state.</summary>
     public static string Fresh()
     {
