@@ -160,13 +160,19 @@ def telegram(est, req, agora):
     raise Recusa("sub", "Pedido desconhecido.")
 
 
+def resposta_chat(origem, texto, contexto=""):
+    """The chat's answer, here and in evteto_pro/chat_server.py: what was asked and the app's context lines."""
+    linhas = [l.strip() for l in str(contexto).splitlines() if "=" in l]
+    return (f"({origem}) Recebi {len(texto.split())} palavra(s): \u201c{texto[:200]}\u201d."
+            + (f" Contexto: {'; '.join(linhas)[:300]}." if linhas else ""))
+
+
 def chat(est, req, agora):
     _, conta = logado(est)
     sistema, texto = str(req.get("sistema") or ""), str(req.get("texto") or "").strip()
     if not texto:
         raise Recusa("vazio", "Mensagem vazia.")
-    resposta = (f"(conta {req.get('modo') or 'DEMO'}) Recebi {len(texto.split())} palavra(s): "
-                f"\u201c{texto[:200]}\u201d.")
+    resposta = resposta_chat(f"conta {req.get('modo') or 'DEMO'}", texto)
     # About 4 characters per token; one credit per token.
     entrada, saida = -(-len(sistema + texto) // 4), -(-len(resposta) // 4)
     conta.setdefault("uso", []).append({"ts": agora, "tokens_entrada": entrada, "tokens_saida": saida,

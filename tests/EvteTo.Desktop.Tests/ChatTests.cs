@@ -20,4 +20,25 @@ public class ChatTests
         Assert.Contains("senha (não mostro)", resposta);
         Assert.DoesNotContain("abc12345", resposta);
     }
+
+    // ChatPage.OnLoaded: with the merged weights in the repo, EnsureLoraChatServer starts the local chat
+    // model's server (stubs/evteto_pro/chat_server.py) and the status line turns ready once /health answers.
+    [Fact]
+    public void The_chat_page_starts_the_local_model_server_and_its_status_turns_ready()
+    {
+        TestRoot.UseStubs();
+        var script = Path.Combine(TestRoot.Stubs, "evteto_pro", "chat_server.py");
+        ChatGptClient.EnsureLoraChatServer();
+        try
+        {
+            Assert.Single(TestRoot.Children(script));
+            // The probe's answer is kept for 12 s, as the page reads it.
+            Assert.True(TestRoot.Until(() => ChatGptClient.ReadyStatusLine() == "IA EvteTo pronta (local)", 30));
+        }
+        finally
+        {
+            foreach (var pid in TestRoot.Children(script))
+                using (var p = System.Diagnostics.Process.GetProcessById(pid)) { p.Kill(); p.WaitForExit(); }
+        }
+    }
 }

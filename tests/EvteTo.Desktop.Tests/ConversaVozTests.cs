@@ -44,17 +44,6 @@ public class ConversaVozTests
         Assert.False(ConversaVoz.Ativa);
         Assert.False(ConversaVoz.Salva);
         Assert.True(File.Exists(Path.Combine(lad, "conversa_desligada.txt")));
-        // The listener this test run started: a child of this process running the script.
-        bool Vivo() => Directory.EnumerateDirectories("/proc").Any(d =>
-        {
-            try
-            {
-                var stat = File.ReadAllText(Path.Combine(d, "stat"));
-                return stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[1] == Environment.ProcessId.ToString()
-                    && File.ReadAllText(Path.Combine(d, "cmdline")).Contains(script);
-            }
-            catch { return false; }
-        });
-        Assert.True(TestRoot.Until(() => !Vivo(), 5));
+        Assert.True(TestRoot.Until(() => TestRoot.Children(script).Count == 0, 5));
     }
 }

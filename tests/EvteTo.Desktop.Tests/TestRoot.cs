@@ -54,6 +54,18 @@ internal static class TestRoot
         return done();
     }
 
+    /// <summary>The processes this test run started that run the script: children of this process.</summary>
+    public static List<int> Children(string script) => Directory.EnumerateDirectories("/proc").Where(d =>
+    {
+        try
+        {
+            var stat = File.ReadAllText(Path.Combine(d, "stat"));
+            return stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[1] == Environment.ProcessId.ToString()
+                && File.ReadAllText(Path.Combine(d, "cmdline")).Contains(script);
+        }
+        catch { return false; }
+    }).Select(d => int.Parse(Path.GetFileName(d))).ToList();
+
     /// <summary>The user root emptied, for a test that needs a clean state.</summary>
     public static string Fresh()
     {
