@@ -110,7 +110,7 @@ public sealed partial class LoginPage : Page
                 EmailBox.Text = session.Value.Result.Email;
                 EntrarButton.Content = "Entrar";
                 SubtituloText.Text =
-                    $"Você já confirmou o código neste computador. Entre sem código até {session.Value.ExpiresUtc:HH:mm}.";
+                    $"Você já confirmou o código neste computador. Entre sem código até {session.Value.ExpiresUtc.ToLocalTime():HH:mm}.";
             }
         }
         catch
