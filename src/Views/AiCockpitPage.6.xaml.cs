@@ -15,7 +15,7 @@ namespace EvteTo.Desktop.Views;
 public sealed partial class AiCockpitPage : Page
 {
     /// <summary>Preço de entrada + série de preços de um trade, do recorder price_trace_*_&lt;orderId&gt;.json.</summary>
-    private static (double entry, List<double> prices)? LoadTradeTrace(long? orderId)
+    private static (double entry, List<(double ts, double price)> points)? LoadTradeTrace(long? orderId)
     {
         // Only positive order ids can name a trace file; null, zero or negative ids skip the disk
         // lookup entirely.
@@ -29,14 +29,13 @@ public sealed partial class AiCockpitPage : Page
             if (file is null) return null;
             using var doc = JsonDocument.Parse(File.ReadAllText(file));
             var entry = doc.RootElement.GetProperty("entry_price").GetDouble();
-            // Points with non-finite or non-positive prices are dropped, so the list can come back
-            // empty while the entry stays valid.
-            var prices = doc.RootElement.GetProperty("points").EnumerateArray()
-                .Select(p => p.GetProperty("price").GetDouble())
-                .Where(p => double.IsFinite(p) && p > 0).ToList();
+            // Points with a non-finite time or a non-finite or non-positive price are dropped, so
+            // the list can come back empty while the entry stays valid.
+            var points = doc.RootElement.GetProperty("points").EnumerateArray()
+                .Select(ba.rs.uk).Where(p => !ba.rs.ul(p)).ToList();
             // The whole trace is rejected when the entry price is unusable, because it anchors the
             // current-price line in the chart.
-            return double.IsFinite(entry) && entry > 0 ? (entry, prices) : null;
+            return double.IsFinite(entry) && entry > 0 ? (entry, points) : null;
         }
         catch { return null; }
     }
@@ -46,7 +45,7 @@ public sealed partial class AiCockpitPage : Page
     /// desde a decisão + resultado. Tudo com Canvas puro → sem dependência de gráfico externo.
     /// </summary>
     private static FrameworkElement? BuildGraficoIa(GraficoIa? g, string? side, string? result,
-        (double entry, List<double> prices)? trace)
+        (double entry, List<(double ts, double price)> points)? trace)
     {
         // Every candle must be exactly [open, high, low, close]; fewer than ten candles, or any
         // malformed one, yields no chart at all.
@@ -59,7 +58,7 @@ public sealed partial class AiCockpitPage : Page
         var acc = side == "CALL" ? green : red;
         // O preço atual vem do trace local do recorder; sem ele, cai no Close da última vela.
         var atual = trace?.entry ?? g.Velas[^1][3];
-        var prices = trace?.prices ?? [];
+        var prices = trace?.points.Select(p => p.price).ToList() ?? [];
         // The vertical range covers every candle wick plus every traced price, so the real path
         // after the decision never leaves the plot.
         double low = Math.Min(g.Velas.Min(v => v[2]), prices.DefaultIfEmpty(atual).Min());

@@ -324,14 +324,49 @@ public sealed partial class AiCockpitPage : Page
             Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 160, 168, 184))
         };
         container.Children.Add(empty);
+        // The path and the entry level in the details chart's colours: the path by the trade's
+        // side, the entry as its dashed current-price line.
+        var side = row.Side == "CALL" ? Windows.UI.Color.FromArgb(255, 122, 201, 155) : Windows.UI.Color.FromArgb(255, 228, 136, 136);
+        var entryLine = new Microsoft.UI.Xaml.Shapes.Line
+        {
+            X2 = w,
+            Stroke = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(200, 228, 228, 231)),
+            StrokeThickness = 1,
+            StrokeDashArray = new Microsoft.UI.Xaml.Media.DoubleCollection { 2, 2 }
+        };
+        var path = new Microsoft.UI.Xaml.Shapes.Polyline
+        {
+            Stroke = new Microsoft.UI.Xaml.Media.SolidColorBrush(side),
+            StrokeThickness = 1.4,
+            StrokeLineJoin = Microsoft.UI.Xaml.Media.PenLineJoin.Round
+        };
+        canvas.Children.Add(entryLine);
+        canvas.Children.Add(path);
 
         void Refresh()
         {
-            empty.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
+            var trace = LoadTradeTrace(row.SourceTrade?.OrderId);
+            var points = trace?.points ?? [];
+            path.Points.Clear();
+            // Fewer than two usable points make no path: the cell keeps its "Sem cotação" state.
+            var drawn = points.Count >= 2;
+            empty.Visibility = drawn ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
+            entryLine.Visibility = drawn ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+            if (!drawn)
+                return;
+            // x runs from the first to the last time, y from the highest price (top) to the lowest
+            // one, the entry included; a flat range sits in the middle.
+            double t0 = points.Min(p => p.ts), tSpan = points.Max(p => p.ts) - t0;
+            double low = Math.Min(trace!.Value.entry, points.Min(p => p.price));
+            double span = Math.Max(trace.Value.entry, points.Max(p => p.price)) - low;
+            double Y(double price) => span > 0 ? topPad + (h - topPad - botPad) * (1 - (price - low) / span) : h / 2;
+            foreach (var (ts, price) in points)
+                path.Points.Add(new Windows.Foundation.Point(tSpan > 0 ? w * (ts - t0) / tSpan : 0, Y(price)));
+            entryLine.Y1 = entryLine.Y2 = Y(trace.Value.entry);
         }
 
-        // The refresher is kept in the page-level list so the cell can be updated later. It also
-        // runs once now so the cell starts in its "Sem cotação" state.
+        // The refresher is kept in the page-level list so the page's 1 s timer redraws the cell. It
+        // also runs once now so the cell starts with the trace it has.
         _priceTraceRefreshers.Add(Refresh);
         Refresh();
         return container;
