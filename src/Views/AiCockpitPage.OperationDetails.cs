@@ -326,7 +326,7 @@ public sealed partial class AiCockpitPage : Page
         container.Children.Add(empty);
         // The path and the entry level in the details chart's colours: the path by the trade's
         // side, the entry as its dashed current-price line.
-        var side = row.Side == "CALL" ? Windows.UI.Color.FromArgb(255, 122, 201, 155) : Windows.UI.Color.FromArgb(255, 228, 136, 136);
+        var pathColor = row.Side == "CALL" ? Windows.UI.Color.FromArgb(255, 122, 201, 155) : Windows.UI.Color.FromArgb(255, 228, 136, 136);
         var entryLine = new Microsoft.UI.Xaml.Shapes.Line
         {
             X2 = w,
@@ -336,7 +336,7 @@ public sealed partial class AiCockpitPage : Page
         };
         var path = new Microsoft.UI.Xaml.Shapes.Polyline
         {
-            Stroke = new Microsoft.UI.Xaml.Media.SolidColorBrush(side),
+            Stroke = new Microsoft.UI.Xaml.Media.SolidColorBrush(pathColor),
             StrokeThickness = 1.4,
             StrokeLineJoin = Microsoft.UI.Xaml.Media.PenLineJoin.Round
         };
