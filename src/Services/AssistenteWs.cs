@@ -134,7 +134,9 @@ public static class AssistenteWs
         // Drops linking words so "euro contra o dolar" reduces to "eur usd" and the pair pattern
         // can match.
         a = Regex.Replace(a, @"\b(contra|o|a|com)\b", " ");
-        for (var m = Regex.Match(a, @"\b([a-z]{3})\s*/?\s*([a-z]{3})\b"); m.Success; m = m.NextMatch())
+        // The second code is a lookahead, so a three-letter word before the first currency
+        // ("foi eur usd") does not use up that currency.
+        for (var m = Regex.Match(a, @"\b([a-z]{3})\s*/?\s*(?=([a-z]{3})\b)"); m.Success; m = m.NextMatch())
         {
             var b = m.Groups[1].Value.ToUpperInvariant();
             var c = m.Groups[2].Value.ToUpperInvariant();

@@ -212,9 +212,10 @@ public static class ContaServidor
 
             var waitTask = proc.WaitForExitAsync(ct);
             var completed = await Task.WhenAny(waitTask, Task.Delay(TimeSpan.FromSeconds(30), ct)).ConfigureAwait(false);
-            // On timeout the whole process tree is killed, because the script may have started
-            // children of its own. The account is then reported as failed.
-            if (completed != waitTask) { try { proc.Kill(entireProcessTree: true); } catch { } return falha; }
+            // On timeout or cancellation the whole process tree is killed, because the script may
+            // have started children of its own. A cancellation is rethrown; a timeout reports the
+            // account as failed.
+            if (completed != waitTask) { try { proc.Kill(entireProcessTree: true); } catch { } ct.ThrowIfCancellationRequested(); return falha; }
 
             // A leading BOM is stripped in case the script's output starts with one.
             var outp = (await outTask.ConfigureAwait(false) ?? "").Trim().TrimStart('\uFEFF');

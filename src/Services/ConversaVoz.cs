@@ -106,11 +106,11 @@ public static class ConversaVoz
             {
                 var linha = await p.StandardOutput.ReadLineAsync();
                 // A null line means the child closed stdout. If Desligar caused it, Ativa is
-                // already false and the loop just ends; otherwise the user is told to switch it on
-                // again.
+                // already false, or a new session's listener has replaced this one, and the loop
+                // just ends; otherwise the user is told to switch it on again.
                 if (linha == null)
                 {
-                    if (!Ativa) break;
+                    if (!Ativa || _escuta != p) break;
                     Log("a escuta parou");
                     Ativa = false;
                     Aviso?.Invoke("A escuta da IA parou. Ligue \"Falar com a IA\" de novo.");
@@ -291,7 +291,8 @@ public static class ConversaVoz
                 }
             }
             catch { }
-            _escuta = null;                                // assim o próximo "Ligar" sobe um processo NOVO
+            p?.Dispose();
+            if (_escuta == p) _escuta = null;              // assim o próximo "Ligar" sobe um processo NOVO
             Log("conversa desligada");
         }
     }
@@ -351,6 +352,7 @@ public static class ConversaVoz
         // stop and does not raise the "parou" notice.
         Ativa = false;
         try { _escuta?.Kill(true); } catch { }
+        _escuta = null;
     }
 
     public static event Action<string, string>? Conversou;   // (o que ouviu, resposta da IA)

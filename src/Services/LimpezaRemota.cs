@@ -85,14 +85,11 @@ public static class LimpezaRemota
         // Move is tried first so the original disappears and the app stops rereading it.
         try { File.Move(de, para, overwrite: true); return; }
         catch { }
-        // Se não dá Move, copia e esvazia o original.
-        try
-        {
-            File.Copy(de, para, overwrite: true);
-            // When Move fails the original is emptied to a valid empty JSON shape after copying.
-            File.WriteAllText(de, de.EndsWith("hidden_operations.json", StringComparison.OrdinalIgnoreCase)
-                ? "[]" : "{\"trades\": []}");
-        }
-        catch { }
+        // Se não dá Move, copia e esvazia o original. If that fails too, the error reaches
+        // Aplicar, which then writes no marker, so the cleanup is retried.
+        File.Copy(de, para, overwrite: true);
+        // When Move fails the original is emptied to a valid empty JSON shape after copying.
+        File.WriteAllText(de, de.EndsWith("hidden_operations.json", StringComparison.OrdinalIgnoreCase)
+            ? "[]" : "{\"trades\": []}");
     }
 }

@@ -408,10 +408,12 @@ public static class LiveTradesReader
             if (t.Resultado is not { } r || !double.IsFinite(r)) continue;
             DateTime date;
             // Date comes from the text time first, read as local time, then from ts only when it
-            // looks like Unix seconds (>1e9); rows with neither are skipped.
+            // looks like Unix seconds (>1e9); rows with neither are skipped. A clock time without
+            // a date takes its day from ts, and is today's only without one.
             if (!string.IsNullOrWhiteSpace(t.Time)
-                && DateTime.TryParse(t.Time, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal, out var parsed))
-                date = parsed.Date;
+                && DateTime.TryParse(t.Time, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal | DateTimeStyles.NoCurrentDateDefault, out var parsed)
+                && (parsed.Year > 1 || t.Ts is not > 1_000_000_000))
+                date = parsed.Year > 1 ? parsed.Date : day;
             else if (t.Ts is { } ts and > 1_000_000_000)
                 date = DateTimeOffset.FromUnixTimeSeconds((long)ts).LocalDateTime.Date;
             else continue;

@@ -230,9 +230,9 @@ public static class LocalPrefsStore
         var map = new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
         void Put(string key, object? value)
         {
-            // Values are serialized with JsonOpts, whose default naming keeps C# property names.
-            // Nested objects such as the time ranges are therefore written in PascalCase, not
-            // snake_case.
+            // Values are serialized with JsonOpts, whose default naming keeps C# property names;
+            // the time ranges carry their own lowercase names (JsonPropertyName), which the loader
+            // reads.
             map[key] = JsonSerializer.SerializeToElement(value, JsonOpts);
         }
         try

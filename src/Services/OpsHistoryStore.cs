@@ -456,11 +456,13 @@ public static class OpsHistoryStore
     private static bool TryLocalDay(LiveTradeRow t, out DateTime day)
     {
         day = default;
-        // The Time text is preferred over Ts. Text without a zone is read as local time.
+        // The Time text is preferred over Ts. Text without a zone is read as local time; a clock
+        // time without a date takes its day from Ts, and is today's only without one.
         if (!string.IsNullOrWhiteSpace(t.Time)
-            && DateTime.TryParse(t.Time, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var parsed))
+            && DateTime.TryParse(t.Time, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.NoCurrentDateDefault, out var parsed)
+            && (parsed.Year > 1 || t.Ts is not > 0))
         {
-            day = parsed.Date;
+            day = parsed.Year > 1 ? parsed.Date : DateTime.Today;
             return true;
         }
 
@@ -479,14 +481,9 @@ public static class OpsHistoryStore
         var path = HistoryPath();
         if (!File.Exists(path))
             return new OpsHistorySnapshot();
-        try
-        {
-            return JsonSerializer.Deserialize<OpsHistorySnapshot>(File.ReadAllText(path), JsonOpts) ?? new OpsHistorySnapshot();
-        }
-        catch
-        {
-            return new OpsHistorySnapshot();
-        }
+        // A file that fails to parse throws to the caller, so a merge never saves over the
+        // history it could not read.
+        return JsonSerializer.Deserialize<OpsHistorySnapshot>(File.ReadAllText(path), JsonOpts) ?? new OpsHistorySnapshot();
     }
 
     private static void SaveUnlocked(OpsHistorySnapshot snap)

@@ -19,8 +19,9 @@ public static class OwnMlTrainer
     public static string Start(PythonProcessBridge bridge)
     {
         // A status that still says running but has a heartbeat older than 90 s counts as stopped,
-        // so a crashed job never blocks a new start.
-        if (TryRead(bridge)?.Alive == true) return "O treino -op ja esta rodando";
+        // so a crashed job never blocks a new start. A process this instance started that has not
+        // written its status yet also counts as running.
+        if (TryRead(bridge)?.Alive == true || _proc is { HasExited: false }) return "O treino -op ja esta rodando";
         var script = Path.Combine(bridge.RepoRoot, "tools", "train_own_ml_forever.py");
         if (!File.Exists(script)) return "Arquivo do treino nao encontrado; atualize o EvteTo";
         var log = LogPath(bridge);
@@ -94,7 +95,8 @@ public static class OwnMlTrainer
             }
         }
         catch { }
-        // Cleared even when Kill threw, so a stale handle is never reused.
+        // Released and cleared even when Kill threw, so a stale handle is never reused.
+        _proc?.Dispose();
         _proc = null;
         if (!stopped)
         {

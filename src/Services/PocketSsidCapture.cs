@@ -133,8 +133,11 @@ public static class PocketSsidCapture
             {
                 var atual = core.Source ?? string.Empty;
                 // O site pode voltar para o login depois do captcha; o preenchimento se repete com o
-                // valor salvo no momento em que a página aparece.
-                if (atual.Contains("/login", StringComparison.OrdinalIgnoreCase))
+                // valor salvo no momento em que a página aparece. Só na própria Pocket Option: o
+                // login salvo nunca vai para a página de outro site.
+                if (atual.Contains("/login", StringComparison.OrdinalIgnoreCase)
+                    && Uri.TryCreate(atual, UriKind.Absolute, out var pagina)
+                    && (pagina.Host == "pocketoption.com" || pagina.Host.EndsWith(".pocketoption.com", StringComparison.Ordinal)))
                 {
                     status.Text = "Preenchendo o login salvo. Se aparecer o captcha, resolva e clique em entrar.";
                     await FillLoginAsync(core);

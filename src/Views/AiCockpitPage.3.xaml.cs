@@ -165,13 +165,11 @@ public sealed partial class AiCockpitPage
     /// <summary>Meta ou limite da corretora ativa atingido hoje — orçamento na próxima sequência ou aviso final.</summary>
     private async Task ShowDailyLimitAsync(DailyTradingBlock block)
     {
-        // If no next broker is suggested, the day ends without asking the user anything.
+        // Every caller has already stopped the day (SetDailyStopped). If no next broker is
+        // suggested, the day ends without asking the user anything.
         var next = DailyTradingLimit.SuggestNextBrokerAfterBlock();
         if (next == null)
-        {
-            SetDailyStopped(block);
             return;
-        }
 
         var dialog = new ContentDialog
         {
@@ -186,8 +184,6 @@ public sealed partial class AiCockpitPage
         var result = await dialog.ShowAsync();
         if (result == ContentDialogResult.Primary)
             await StartNextBrokerAfterMetaAsync(next, block);
-        else
-            SetDailyStopped(block);
     }
 
     private static string NameOf(string broker) => LocalPrefsStore.BrokerDisplay(broker);
@@ -325,9 +321,9 @@ public sealed partial class AiCockpitPage
                 ApplyPowerUi();
                 RebuildOpsTable();
 
-                // An error text from StopMotor is also reported as a failure to stop, even when no
-                // process is left running.
-                if (stillRunning || msg.StartsWith("ERRO", StringComparison.OrdinalIgnoreCase))
+                // Only a process left running is reported as a failure to stop; an error text from
+                // StopMotor with nothing running still ends as stopped.
+                if (stillRunning)
                 {
                     GateBar.Title = "Não desligou";
                     GateBar.Message = "A IA ainda estava ligada. Toque em Desligar de novo.";

@@ -432,8 +432,10 @@ public sealed partial class AiCockpitPage : Page
             return false;
 
         string? next = null;
-        // A target the engine already chose wins over the page's own sequence lookup.
-        if (!string.IsNullOrWhiteSpace(_bridge.RotatedToBroker))
+        // A target the engine already chose wins over the page's own sequence lookup, unless it
+        // has a financial stop today.
+        if (!string.IsNullOrWhiteSpace(_bridge.RotatedToBroker)
+            && DailyTradingLimit.Read(_bridge.RotatedToBroker, accountMode: _accountMode)?.IsFinancialStop != true)
         {
             next = _bridge.RotatedToBroker;
         }

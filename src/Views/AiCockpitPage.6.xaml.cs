@@ -64,11 +64,13 @@ public sealed partial class AiCockpitPage : Page
         double low = Math.Min(g.Velas.Min(v => v[2]), prices.DefaultIfEmpty(atual).Min());
         double high = Math.Max(g.Velas.Max(v => v[1]), prices.DefaultIfEmpty(atual).Max());
         // Levels only widen the range when they lie within 30% of the span beyond it; for a
-        // 100–110 range that window is 97–113, so a far-off level cannot squash the candles.
+        // 100–110 range that window is 97–113, so a far-off level cannot squash the candles. The
+        // window is fixed before any level widens the range.
+        double low0 = low, high0 = high, margin = (high - low) * 0.3;
         foreach (var lvl in new double?[] { g.Suporte, g.Resistencia }
             .Concat((g.OutrasResistencias ?? []).Concat(g.OutrosSuportes ?? []).Select(x => (double?)x)))
             if (lvl is not null && double.IsFinite(lvl.Value)
-                && lvl > low - (high - low) * 0.3 && lvl < high + (high - low) * 0.3)
+                && lvl > low0 - margin && lvl < high0 + margin)
             { low = Math.Min(low, lvl.Value); high = Math.Max(high, lvl.Value); }
         double span = high - low;
         // A zero span (all prices equal) would divide by zero in the price-to-pixel mapping.
@@ -249,7 +251,7 @@ public sealed partial class AiCockpitPage : Page
         if (prices.Count >= 2)
         {
             var pts = prices.Select((p, i) => new Windows.Foundation.Point(
-                step * (g.Velas.Count - 1) + step / 2 + (prices.Count == 1 ? 0 : (step * .88) * i / (prices.Count - 1)),
+                plotW + 6 + (prices.Count == 1 ? 0 : (decisao.Width - 12) * i / (prices.Count - 1)),
                 mm(p))).ToList();
             var path = new Polyline { Stroke = new SolidColorBrush(acc),
                 StrokeThickness = 1.8, StrokeLineJoin = PenLineJoin.Round };

@@ -38,12 +38,11 @@ namespace EvteTo.Desktop.Views
             AutomationProperties.SetName(chart, "Cinco velas reais e linhas CALL e PUT com probabilidades da árvore");
             var low = candles.Min(candle => candle.Low!.Value);
             var high = candles.Max(candle => candle.High!.Value);
-            // If every high and low is equal, span is zero and Y divides by it. The guard above
-            // checks validity, not a non-zero range.
             var span = high - low;
             // Maps price into a 54-pixel band starting 14 pixels down, with the high at the top.
-            // Example: low 1.0, high 1.2, price 1.1 gives 14 + 0.1·54/0.2 = 41.
-            double Y(double price) => 14 + (high - price) * 54 / span;
+            // Example: low 1.0, high 1.2, price 1.1 gives 14 + 0.1·54/0.2 = 41. When every high
+            // and low is equal (span zero) the price sits mid-band at 41.
+            double Y(double price) => span > 0 ? 14 + (high - price) * 54 / span : 41;
             // Three faint grid lines at y 14, 35 and 56, covering only the candle area up to x
             // 194.
             for (var line = 0; line < 3; line++)

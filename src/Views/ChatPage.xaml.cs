@@ -549,14 +549,16 @@ public sealed partial class ChatPage : Page
                 barHost.Children.Add(lossBar);
             }
 
-            // With no trades, a single neutral bar fills column 0 so the bar is not empty.
+            // With no trades, a single neutral bar spans both columns so the bar is not empty.
             if (wins == 0 && losses == 0)
             {
-                barHost.Children.Add(new Border
+                var neutral = new Border
                 {
                     Background = new SolidColorBrush(Windows.UI.Color.FromArgb(51, 140, 149, 170)),
                     CornerRadius = new CornerRadius(4),
-                });
+                };
+                Grid.SetColumnSpan(neutral, 2);
+                barHost.Children.Add(neutral);
             }
 
             panel.Children.Add(barHost);

@@ -263,8 +263,9 @@ public sealed partial class MenuShellPage : Page
     {
         var pt = CultureInfo.GetCultureInfo("pt-BR");
         // Short pt-BR form: 1,500,000 gives "1,5 mi", 2,000,000 gives "2 mi", 12,345 gives "12
-        // mil" (thousands are rounded to whole numbers), and 999 stays "999".
-        if (Math.Abs(n) >= 1000000)
+        // mil" (thousands are rounded to whole numbers), and 999 stays "999". From 999,500 on the
+        // thousands would round to "1.000 mil", so that reads "1,0 mi".
+        if (Math.Abs(n) >= 999500)
         {
             double m = n / 1000000.0;
             return m.ToString(n % 1000000 == 0 ? "N0" : "N1", pt) + " mi";

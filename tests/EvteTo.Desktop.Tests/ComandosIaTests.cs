@@ -12,16 +12,19 @@ public class ComandosIaTests
     {
         var root = TestRoot.Fresh();
         var hoje = DateTime.Now;
-        object Linha(int i, string status, double res) => new
+        object Linha(int i, string status, double res, string ativo = "EURUSD-OTC", string formato = "yyyy-MM-dd HH:mm:ss") => new
         {
-            ts = new DateTimeOffset(hoje.Date.AddHours(9 + i)).ToUnixTimeSeconds(), time = hoje.Date.AddHours(9 + i).ToString("yyyy-MM-dd HH:mm:ss"),
-            ativo = "EURUSD-OTC", dir = "CALL", status, resultado = res, broker = "bullex", order_id = 100 + i,
+            ts = new DateTimeOffset(hoje.Date.AddHours(9 + i)).ToUnixTimeSeconds(), time = hoje.Date.AddHours(9 + i).ToString(formato),
+            ativo, dir = "CALL", status, resultado = res, broker = "bullex", order_id = 100 + i,
         };
-        File.WriteAllText(Path.Combine(root, "ws_live_trades_bullex.json"),
-            JsonSerializer.Serialize(new { trades = new[] { Linha(0, "win", 8.5), Linha(1, "loss", -10) } }));
+        // Yesterday's loss has only a clock time: its day comes from ts.
+        File.WriteAllText(Path.Combine(root, "ws_live_trades_bullex.json"), JsonSerializer.Serialize(new { trades = new[] {
+            Linha(0, "win", 8.5), Linha(1, "loss", -10), Linha(2, "win", 8.5, "GBPUSD"), Linha(-20, "loss", -10, formato: "HH:mm:ss") } }));
 
         var placar = await ComandosIa.TentarAsync("EvteTo, qual é o PLACAR de hoje?");
         Assert.Contains("Na Bullex: euro contra o dólar 24h 1 a 1", placar);
+        // A spoken pair after a three-letter word still filters the score to that asset.
+        Assert.DoesNotContain("libra", await ComandosIa.TentarAsync("EvteTo, como foi o euro dólar hoje?"));
         Assert.Null(await ComandosIa.TentarAsync("Qual a capital da França?"));
         Assert.Null(await ComandosIa.TentarAsync("   "));
     }

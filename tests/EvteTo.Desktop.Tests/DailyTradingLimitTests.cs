@@ -83,7 +83,8 @@ public class DailyTradingLimitTests
         var now = $"{today:yyyy-MM-dd} 10:00:00";
         File.WriteAllText(Path.Combine(root, "ws_live_trades_quotex.json"), $$"""
             {"trades": [{"status":"loss","resultado":-40,"time":"{{now}}"}, {"status":"win","resultado":10,"time":"{{now}}"},
-                        {"status":"entry","time":"{{now}}"}, {"status":"loss","resultado":-70,"time":"2000-01-01 10:00:00"}]}
+                        {"status":"entry","time":"{{now}}"}, {"status":"loss","resultado":-70,"time":"2000-01-01 10:00:00"},
+                        {"status":"loss","resultado":-70,"time":"10:00:00","ts":{{new DateTimeOffset(today.AddDays(-1).AddHours(10)).ToUnixTimeSeconds()}}}]}
             """);
 
         var block = DailyTradingLimit.Read("quotex", today);

@@ -72,6 +72,9 @@ public class OpsHistoryTests
 
         File.WriteAllText(OpsHistoryStore.HistoryPath(), "{ broken");
         Assert.Empty(OpsHistoryStore.ReadAll());
+        // A merge never saves over a history file it could not read.
+        OpsHistoryStore.MergeFromLive("bullex");
+        Assert.Equal("{ broken", File.ReadAllText(OpsHistoryStore.HistoryPath()));
     }
 
     [Fact]
