@@ -302,9 +302,9 @@ public sealed partial class AiCockpitPage
 
             if (_aiOn)
             {
-                string msg;
-                try { msg = _bridge.StopMotor(); }
-                catch (Exception stopEx) { msg = "ERRO: " + stopEx.Message; }
+                // The stop's reply is not read: whether a process is left decides, below.
+                try { _bridge.StopMotor(); }
+                catch { }
 
                 // _aiOn reflects whether a process is actually still alive, not whether the stop
                 // call succeeded, so an orphaned motor keeps the UI in its on state.
