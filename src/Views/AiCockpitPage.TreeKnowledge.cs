@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using EvteTo.Desktop.Services;
-using EvteTo.Desktop.ViewModels;
 using Windows.UI;
 using Microsoft.UI;
 using Microsoft.UI.Text;

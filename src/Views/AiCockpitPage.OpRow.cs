@@ -54,7 +54,7 @@ public sealed partial class AiCockpitPage : Page
         public LiveTreeDecision LiveAlignment { get; set; }
         public int? Support { get; set; }
         public string DecisionMode { get; set; }
-        // Lidos pela assinatura de mudança do feed (AiCockpitPage.3). Id, State e RealPnl vêm da linha
+        // Lidos pela assinatura de mudança do feed (StartLiveOpsFeed). Id, State e RealPnl vêm da linha
         // do motor; os demais não têm fonte e ficam no padrão.
         public string Display { get; set; } = ""; public string State { get; set; } = ""; public double? RealPnl { get; set; }
         public long? Id { get; set; } public string? Outcome { get; set; } public double? SmoothedBalance { get; set; } public double GreenEnd { get; set; }
