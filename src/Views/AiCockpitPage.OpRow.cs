@@ -59,38 +59,38 @@ public sealed partial class AiCockpitPage : Page
         public string Display { get; set; } = ""; public string State { get; set; } = ""; public double? RealPnl { get; set; }
         public long? Id { get; set; } public string? Outcome { get; set; } public double? SmoothedBalance { get; set; } public double GreenEnd { get; set; }
     }
-    private sealed class ba
-    {public static readonly ba rs=new ba();
+    private sealed class OpsHelpers
+    {public static readonly OpsHelpers Instance=new OpsHelpers();
         /// <summary>
         /// Builds a change signature for a row; a row whose fields here are unchanged gives the
         /// same string.
         /// </summary>
-        internal string tg(OpRow o){return $"{o.Key}:{o.Result}:{o.Conf}:{o.EntryCandles?.Count}:{o.Support}:{o.DirectionProbabilities?.Count}";}
-        internal (double,double) uk(JsonElement point){return (point.GetProperty("ts").GetDouble(),point.GetProperty("price").GetDouble());}
+        internal string RowSignature(OpRow o){return $"{o.Key}:{o.Result}:{o.Conf}:{o.EntryCandles?.Count}:{o.Support}:{o.DirectionProbabilities?.Count}";}
+        internal (double,double) ReadTracePoint(JsonElement point){return (point.GetProperty("ts").GetDouble(),point.GetProperty("price").GetDouble());}
         /// <summary>
         /// True means the point is unusable: non-finite time, or non-finite or non-positive price.
         /// </summary>
-        internal bool ul((double,double) point){return !double.IsFinite(point.Item2)||point.Item2<=0||!double.IsFinite(point.Item1);}
+        internal bool IsUnusableTracePoint((double,double) point){return !double.IsFinite(point.Item2)||point.Item2<=0||!double.IsFinite(point.Item1);}
     }
-    private sealed class bc
-    {public AiCockpitPage uo;public Microsoft.UI.Xaml.Controls.MenuFlyout menu;
-        internal void up(string label,string filter){var a=new bd{ur=this,filter=filter};var item=new MenuFlyoutItem{Text=label,Tag=a.filter};item.Click+=a.us;menu.Items.Add(item);}
-        internal void uq(object a,Microsoft.UI.Xaml.RoutedEventArgs b){OpsHistoryStore.HideClosed(uo._brokerFilter,uo._displayOpsDay);uo.RebuildOpsTable();}
+    private sealed class OpsMenuHandlers
+    {public AiCockpitPage page;public Microsoft.UI.Xaml.Controls.MenuFlyout menu;
+        internal void AddFilterItem(string label,string filter){var a=new FilterItemHandler{menuHandlers=this,filter=filter};var item=new MenuFlyoutItem{Text=label,Tag=a.filter};item.Click+=a.FilterItem_Click;menu.Items.Add(item);}
+        internal void HideClosed_Click(object a,Microsoft.UI.Xaml.RoutedEventArgs b){OpsHistoryStore.HideClosed(page._brokerFilter,page._displayOpsDay);page.RebuildOpsTable();}
     }
-    private sealed class bd
-    {public string filter;public AiCockpitPage.bc ur;
+    private sealed class FilterItemHandler
+    {public string filter;public AiCockpitPage.OpsMenuHandlers menuHandlers;
         /// <summary>
         /// Filters starting with "__" are internal tokens (WIN, LOSS, OPEN), so the search box is
         /// cleared and the filter is shown only in the placeholder; plain text is echoed into the
         /// box.
         /// </summary>
-        internal void us(object a,Microsoft.UI.Xaml.RoutedEventArgs b){ur.uo._opsFilter=filter ?? string.Empty;if(ur.uo.OpsSearchBox!=null){if(!ur.uo._opsFilter.StartsWith("__",StringComparison.Ordinal)&&ur.uo._opsFilter.Length>0)ur.uo.OpsSearchBox.Text=ur.uo._opsFilter;else ur.uo.OpsSearchBox.Text="";ur.uo.OpsSearchBox.PlaceholderText=ur.uo._opsFilter switch{"__WIN__"=>"Filtro: WIN","__LOSS__"=>"Filtro: LOSS","__OPEN__"=>"Filtro: abertas","" =>"Buscar ativo",_=>"Buscar ativo"};}ur.uo.RebuildOpsTable();}
+        internal void FilterItem_Click(object a,Microsoft.UI.Xaml.RoutedEventArgs b){menuHandlers.page._opsFilter=filter ?? string.Empty;if(menuHandlers.page.OpsSearchBox!=null){if(!menuHandlers.page._opsFilter.StartsWith("__",StringComparison.Ordinal)&&menuHandlers.page._opsFilter.Length>0)menuHandlers.page.OpsSearchBox.Text=menuHandlers.page._opsFilter;else menuHandlers.page.OpsSearchBox.Text="";menuHandlers.page.OpsSearchBox.PlaceholderText=menuHandlers.page._opsFilter switch{"__WIN__"=>"Filtro: WIN","__LOSS__"=>"Filtro: LOSS","__OPEN__"=>"Filtro: abertas","" =>"Buscar ativo",_=>"Buscar ativo"};}menuHandlers.page.RebuildOpsTable();}
     }
-    private sealed class be
-    {public AiCockpitPage ut;public Microsoft.UI.Xaml.Controls.TextBox email;public Microsoft.UI.Xaml.Controls.PasswordBox senha;public Microsoft.UI.Xaml.Controls.TextBlock erro;
+    private sealed class BrokerLoginHandler
+    {public AiCockpitPage page;public Microsoft.UI.Xaml.Controls.TextBox email;public Microsoft.UI.Xaml.Controls.PasswordBox senha;public Microsoft.UI.Xaml.Controls.TextBlock erro;
         /// <summary>
         /// Setting Cancel keeps the dialog open so the error can be read and the login corrected.
         /// </summary>
-        internal void uu(Microsoft.UI.Xaml.Controls.ContentDialog a,Microsoft.UI.Xaml.Controls.ContentDialogButtonClickEventArgs args){var (ok,msg)=EvteTo.Desktop.Services.LocalPrefsStore.SaveBrokerLogin(ut._loginHelpBroker,email.Text,senha.Password);if(!ok){erro.Text=msg;args.Cancel=true;}}
+        internal void SaveLogin_PrimaryButtonClick(Microsoft.UI.Xaml.Controls.ContentDialog a,Microsoft.UI.Xaml.Controls.ContentDialogButtonClickEventArgs args){var (ok,msg)=EvteTo.Desktop.Services.LocalPrefsStore.SaveBrokerLogin(page._loginHelpBroker,email.Text,senha.Password);if(!ok){erro.Text=msg;args.Cancel=true;}}
     }
 }

@@ -32,7 +32,7 @@ public sealed partial class AiCockpitPage : Page
             // Points with a non-finite time or a non-finite or non-positive price are dropped, so
             // the list can come back empty while the entry stays valid.
             var points = doc.RootElement.GetProperty("points").EnumerateArray()
-                .Select(ba.rs.uk).Where(p => !ba.rs.ul(p)).ToList();
+                .Select(OpsHelpers.Instance.ReadTracePoint).Where(p => !OpsHelpers.Instance.IsUnusableTracePoint(p)).ToList();
             // The whole trace is rejected when the entry price is unusable, because it anchors the
             // current-price line in the chart.
             return double.IsFinite(entry) && entry > 0 ? (entry, points) : null;
@@ -94,7 +94,7 @@ public sealed partial class AiCockpitPage : Page
         canvas.Children.Add(decisao);
         // Maps price to pixels: high lands at y = 14 and low at y = 186, matching the five grid
         // lines.
-        double mm(double v) => 14 + 172 * (high - v) / span;
+        double PrecoY(double v) => 14 + 172 * (high - v) / span;
         double step = plotW / g.Velas.Count;                     // só o plotW, não o canvas inteiro
         for (int i = 0; i < g.Velas.Count; i++)
         {
@@ -102,14 +102,14 @@ public sealed partial class AiCockpitPage : Page
             double cx = step * i + step / 2;
             // A candle with close equal to open is drawn gray.
             var col = new SolidColorBrush(c > o ? green : c < o ? red : Color.FromArgb(255, 161, 161, 170));
-            canvas.Children.Add(new Line { X1 = cx, X2 = cx, Y1 = mm(h), Y2 = mm(l),
+            canvas.Children.Add(new Line { X1 = cx, X2 = cx, Y1 = PrecoY(h), Y2 = PrecoY(l),
                 Stroke = col, StrokeThickness = 1 });
             // Bodies take 62% of the slot but never less than 2 px; the body height floor of 1.5
             // px keeps doji candles visible.
             double bw = Math.Max(2, step * 0.62);
-            var body = new Rectangle { Width = bw, Height = Math.Max(1.5, Math.Abs(mm(o) - mm(c))),
+            var body = new Rectangle { Width = bw, Height = Math.Max(1.5, Math.Abs(PrecoY(o) - PrecoY(c))),
                 Fill = col, RadiusX = .6, RadiusY = .6 };
-            Canvas.SetLeft(body, cx - bw / 2); Canvas.SetTop(body, Math.Min(mm(o), mm(c)));
+            Canvas.SetLeft(body, cx - bw / 2); Canvas.SetTop(body, Math.Min(PrecoY(o), PrecoY(c)));
             canvas.Children.Add(body);
         }
         var gray = Color.FromArgb(255, 161, 161, 170);
@@ -121,30 +121,30 @@ public sealed partial class AiCockpitPage : Page
         /// price 1.15 gives 14+0.05/0.2*172 = 57. span must be nonzero or the result is infinite or
         /// NaN.
         /// </summary>
-        double vb(double price){var clamped=Math.Clamp(price,low,high);return 14+(high-clamped)/span*172;}
-        TextBlock Vc(string text,WinColor color,double x,double y){var tb=new TextBlock{Text=text,FontSize=8.5,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(color)};var bg=new Border{Child=tb,Padding=new Thickness(4,1,4,1),CornerRadius=new CornerRadius(3),Background=new SolidColorBrush(WinColor.FromArgb(225,18,20,26)),BorderBrush=new SolidColorBrush(WinColor.FromArgb(120,color.R,color.G,color.B)),BorderThickness=new Thickness(1)};Canvas.SetLeft(bg,x);Canvas.SetTop(bg,y);canvas.Children.Add(bg);return tb;}
+        double PrecoYLimitado(double price){var clamped=Math.Clamp(price,low,high);return 14+(high-clamped)/span*172;}
+        TextBlock Etiqueta(string text,WinColor color,double x,double y){var tb=new TextBlock{Text=text,FontSize=8.5,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(color)};var bg=new Border{Child=tb,Padding=new Thickness(4,1,4,1),CornerRadius=new CornerRadius(3),Background=new SolidColorBrush(WinColor.FromArgb(225,18,20,26)),BorderBrush=new SolidColorBrush(WinColor.FromArgb(120,color.R,color.G,color.B)),BorderThickness=new Thickness(1)};Canvas.SetLeft(bg,x);Canvas.SetTop(bg,y);canvas.Children.Add(bg);return tb;}
         /// <summary>
-        /// Draws nothing for null, non-finite or out-of-range prices, because vb would clamp them
+        /// Draws nothing for null, non-finite or out-of-range prices, because PrecoYLimitado would clamp them
         /// onto the edge and draw a misleading line.
         /// </summary>
-        void Vf(double? price,WinColor color,string? label=null)
+        void Nivel(double? price,WinColor color,string? label=null)
         {
             if(price is not double p||!double.IsFinite(p)||p<low||p>high)return;
             // Sem rótulo: a linha fina e apagada de um nível avulso.
-            if(label==null){var fina=new Line{X1=0,X2=plotW,Y1=vb(p),Y2=vb(p),Stroke=new SolidColorBrush(color),StrokeThickness=.8,StrokeDashArray=new Microsoft.UI.Xaml.Media.DoubleCollection{2,4},Opacity=.45};canvas.Children.Add(fina);return;}
-            var line=new Line{X1=0,X2=plotW,Y1=vb(p),Y2=vb(p),Stroke=new SolidColorBrush(color),StrokeThickness=1.1,StrokeDashArray=new Microsoft.UI.Xaml.Media.DoubleCollection{4,3},Opacity=.9};canvas.Children.Add(line);Vc(label,color,2,vb(p)-15);
+            if(label==null){var fina=new Line{X1=0,X2=plotW,Y1=PrecoYLimitado(p),Y2=PrecoYLimitado(p),Stroke=new SolidColorBrush(color),StrokeThickness=.8,StrokeDashArray=new Microsoft.UI.Xaml.Media.DoubleCollection{2,4},Opacity=.45};canvas.Children.Add(fina);return;}
+            var line=new Line{X1=0,X2=plotW,Y1=PrecoYLimitado(p),Y2=PrecoYLimitado(p),Stroke=new SolidColorBrush(color),StrokeThickness=1.1,StrokeDashArray=new Microsoft.UI.Xaml.Media.DoubleCollection{4,3},Opacity=.9};canvas.Children.Add(line);Etiqueta(label,color,2,PrecoYLimitado(p)-15);
         }
         /// <summary>
         /// A 4-value list is (index1, price1, index2, price2) with indexes mapped to candle
         /// centres; a 2-value list is (startPrice, endPrice) drawn from the left edge to the centre
         /// of the last candle. Any other count draws nothing.
         /// </summary>
-        void Vc2(List<double> pts,WinColor color,string label,bool canal=false){if(pts==null||(pts.Count!=2&&pts.Count!=4))return;double x1,x2,y1,y2;if(pts.Count==4){x1=step*pts[0]+step/2;x2=step*pts[2]+step/2;y1=pts[1];y2=pts[3];}else{x1=0;x2=plotW-step/2;y1=pts[0];y2=pts[1];}
+        void LinhaTendencia(List<double> pts,WinColor color,string label,bool canal=false){if(pts==null||(pts.Count!=2&&pts.Count!=4))return;double x1,x2,y1,y2;if(pts.Count==4){x1=step*pts[0]+step/2;x2=step*pts[2]+step/2;y1=pts[1];y2=pts[3];}else{x1=0;x2=plotW-step/2;y1=pts[0];y2=pts[1];}
             // The label goes about 30 px left of the line end, kept at least 44 px from the right
             // edge. Solid "LTA" or "canal" lines put it just below the end point, all others put
             // it above.
-            var line=new Line{X1=x1,X2=x2,Y1=vb(y1),Y2=vb(y2),Stroke=new SolidColorBrush(color),StrokeThickness=canal?1.1:1.6,Opacity=canal?.75:.9};if(canal)line.StrokeDashArray=new Microsoft.UI.Xaml.Media.DoubleCollection{5,3};canvas.Children.Add(line);Vc(label, color, Math.Min(x2 - 30, plotW - 44), vb(y2) + ((label == "LTA" || label == "canal") && !canal ? 3 : -16));}
-        TextBlock Vg(string text,WinColor color,double x,double y){var tb=new TextBlock{Text=text,FontSize=7,Foreground=new SolidColorBrush(WinColor.FromArgb(200,color.R,color.G,color.B))};Canvas.SetLeft(tb,x);Canvas.SetTop(tb,y);canvas.Children.Add(tb);return tb;}
+            var line=new Line{X1=x1,X2=x2,Y1=PrecoYLimitado(y1),Y2=PrecoYLimitado(y2),Stroke=new SolidColorBrush(color),StrokeThickness=canal?1.1:1.6,Opacity=canal?.75:.9};if(canal)line.StrokeDashArray=new Microsoft.UI.Xaml.Media.DoubleCollection{5,3};canvas.Children.Add(line);Etiqueta(label, color, Math.Min(x2 - 30, plotW - 44), PrecoYLimitado(y2) + ((label == "LTA" || label == "canal") && !canal ? 3 : -16));}
+        TextBlock Rotulo(string text,WinColor color,double x,double y){var tb=new TextBlock{Text=text,FontSize=7,Foreground=new SolidColorBrush(WinColor.FromArgb(200,color.R,color.G,color.B))};Canvas.SetLeft(tb,x);Canvas.SetTop(tb,y);canvas.Children.Add(tb);return tb;}
 
         // Zonas do backend: cada nível é desenhado na altura exata do seu preço.
         var zonas = g.Zonas;
@@ -159,22 +159,22 @@ public sealed partial class AiCockpitPage : Page
                 bool sup = z.Tipo?.Contains("suporte") == true;
                 bool macro = z.Tipo?.StartsWith("regiao") == true;
                 var c = sup ? green : red;
-                var lvl = new Line { X1 = 0, X2 = plotW, Y1 = mm(z.Preco.Value), Y2 = mm(z.Preco.Value),
+                var lvl = new Line { X1 = 0, X2 = plotW, Y1 = PrecoY(z.Preco.Value), Y2 = PrecoY(z.Preco.Value),
                     Stroke = new SolidColorBrush(c), StrokeThickness = macro ? 2.2 : 0.9,
                     StrokeDashArray = macro ? null : new DoubleCollection { 4, 3 },
                     Opacity = macro ? 0.28 : 0.7 };
                 canvas.Children.Add(lvl);
                 // Support labels sit just below their line and resistance labels just above; macro
                 // regions put the label at the right end of the plot.
-                Vg(z.Rotulo ?? "", gray, macro ? plotW - 34 : 2, mm(z.Preco.Value) - (sup ? -1 : 9));
+                Rotulo(z.Rotulo ?? "", gray, macro ? plotW - 34 : 2, PrecoY(z.Preco.Value) - (sup ? -1 : 9));
             }
         }
         else
         {
             // Sem zonas: níveis avulsos de suporte/resistência.
-            foreach (var r3 in g.OutrasResistencias ?? []) Vf(r3, red);
-            foreach (var s3 in g.OutrosSuportes ?? []) Vf(s3, green);
-            void NivelOpcional(double? v, Color c, string lbl) { if (v is > 0 && double.IsFinite(v.Value)) Vf(v.Value, c, lbl); }
+            foreach (var r3 in g.OutrasResistencias ?? []) Nivel(r3, red);
+            foreach (var s3 in g.OutrosSuportes ?? []) Nivel(s3, green);
+            void NivelOpcional(double? v, Color c, string lbl) { if (v is > 0 && double.IsFinite(v.Value)) Nivel(v.Value, c, lbl); }
             NivelOpcional(g.Resistencia, red, AppLanguage.T("resistência", "resistance"));
             NivelOpcional(g.Suporte, green, AppLanguage.T("suporte", "support"));
         }
@@ -190,15 +190,15 @@ public sealed partial class AiCockpitPage : Page
                 : tp == "regressao" ? Color.FromArgb(255, 162, 155, 254)
                 : Color.FromArgb(255, 79, 195, 247);   // azul claro = canal
             bool curta = tp.EndsWith("curta") || tp == "regressao";
-            var seg = new Line { X1 = step * pt[0] + step / 2, Y1 = mm(pt[1]),
-                X2 = step * pt[2] + step / 2, Y2 = mm(pt[3]),
+            var seg = new Line { X1 = step * pt[0] + step / 2, Y1 = PrecoY(pt[1]),
+                X2 = step * pt[2] + step / 2, Y2 = PrecoY(pt[3]),
                 Stroke = new SolidColorBrush(c), StrokeThickness = curta ? 0.9 : 1.5,
                 Opacity = curta ? 0.7 : 0.95 };
             if (curta) seg.StrokeDashArray = new DoubleCollection { 4, 3 };
             canvas.Children.Add(seg);
             // The label is drawn only when the line's end price falls inside the visible range.
             if (pt[3] >= low && pt[3] <= high)
-                Vg(ln.Rotulo ?? "", c, Math.Max(0, step * pt[2] - 40), mm(pt[3]) - 9);
+                Rotulo(ln.Rotulo ?? "", c, Math.Max(0, step * pt[2] - 40), PrecoY(pt[3]) - 9);
         }
         // Zigzag menor (traço fino) e zigzag principal (traço grosso).
         void DesenharZigzag(List<List<double>>? pts, double th, double op)
@@ -212,7 +212,7 @@ public sealed partial class AiCockpitPage : Page
             var zcolor = Color.FromArgb(255, 162, 155, 254);
             var zz = new Polyline { Stroke = new SolidColorBrush(zcolor),
                 StrokeThickness = th, StrokeLineJoin = PenLineJoin.Round, Opacity = op };
-            foreach (var p in pts) zz.Points.Add(new Windows.Foundation.Point(step * p[0] + step / 2, mm(p[1])));
+            foreach (var p in pts) zz.Points.Add(new Windows.Foundation.Point(step * p[0] + step / 2, PrecoY(p[1])));
             canvas.Children.Add(zz);
         }
         DesenharZigzag(g.ZigzagMenor, .7, .5);
@@ -226,16 +226,16 @@ public sealed partial class AiCockpitPage : Page
             if (pb.Count < 3 || pb[1] < low || pb[1] > high) continue;
             double fx = step * pb[0] + step / 2;
             var dot = new Ellipse { Width = 3.5, Height = 3.5, Fill = new SolidColorBrush(laranja) };
-            Canvas.SetLeft(dot, fx - 1.75); Canvas.SetTop(dot, mm(pb[1]) - 1.75);
+            Canvas.SetLeft(dot, fx - 1.75); Canvas.SetTop(dot, PrecoY(pb[1]) - 1.75);
             canvas.Children.Add(dot);
-            Vg($"{Math.Round(pb[2] * 100)}%", laranja, fx - 8, mm(pb[1]) - 11);
+            Rotulo($"{Math.Round(pb[2] * 100)}%", laranja, fx - 8, PrecoY(pb[1]) - 11);
         }
-        Vc2(g.Lta, Color.FromArgb(255, 165, 200, 235), AppLanguage.T("LTA", "uptrend"), false);
-        Vc2(g.Ltb, Color.FromArgb(255, 251, 146, 60), AppLanguage.T("LTB", "downtrend"), false);
-        Vc2(g.CanalLta, Color.FromArgb(255, 165, 200, 235), AppLanguage.T("canal", "channel"), true);
-        Vc2(g.CanalLtb, Color.FromArgb(255, 251, 146, 60), AppLanguage.T("canal", "channel"), true);
+        LinhaTendencia(g.Lta, Color.FromArgb(255, 165, 200, 235), AppLanguage.T("LTA", "uptrend"), false);
+        LinhaTendencia(g.Ltb, Color.FromArgb(255, 251, 146, 60), AppLanguage.T("LTB", "downtrend"), false);
+        LinhaTendencia(g.CanalLta, Color.FromArgb(255, 165, 200, 235), AppLanguage.T("canal", "channel"), true);
+        LinhaTendencia(g.CanalLtb, Color.FromArgb(255, 251, 146, 60), AppLanguage.T("canal", "channel"), true);
 
-        double cY = mm(atual);
+        double cY = PrecoY(atual);
         // The current-price line starts at the centre of the last candle and runs to the canvas
         // edge through the decision column.
         double cx0 = step * (g.Velas.Count - 1) + step / 2;
@@ -252,7 +252,7 @@ public sealed partial class AiCockpitPage : Page
         {
             var pts = prices.Select((p, i) => new Windows.Foundation.Point(
                 plotW + 6 + (prices.Count == 1 ? 0 : (decisao.Width - 12) * i / (prices.Count - 1)),
-                mm(p))).ToList();
+                PrecoY(p))).ToList();
             var path = new Polyline { Stroke = new SolidColorBrush(acc),
                 StrokeThickness = 1.8, StrokeLineJoin = PenLineJoin.Round };
             canvas.Children.Add(path);
@@ -271,15 +271,15 @@ public sealed partial class AiCockpitPage : Page
                 var endp = pts[^1];
                 // The result label follows the path's end, clamped vertically to stay inside the
                 // canvas.
-                Vc(result, resCor, endp.X + 6, Math.Clamp(endp.Y - 8, 8, 176));
+                Etiqueta(result, resCor, endp.X + 6, Math.Clamp(endp.Y - 8, 8, 176));
             }
         }
         else if (result is "WIN" or "LOSS" or "EMPATE")
         {
             // With no usable trace, the result label goes at the bottom of the decision column.
-            Vc(result, resCor, plotW + 29 - 13, 174);
+            Etiqueta(result, resCor, plotW + 29 - 13, 174);
         }
-        Vc(side, acc, plotW + 29 - (side == "CALL" ? 14 : 12), 4);
+        Etiqueta(side, acc, plotW + 29 - (side == "CALL" ? 14 : 12), 4);
         var tl = new TextBlock { Text = "1 min", FontSize = 8, Foreground = new SolidColorBrush(Color.FromArgb(160, 161, 161, 170)) };
         Canvas.SetLeft(tl, plotW + 29 - 10); Canvas.SetTop(tl, 190);
         canvas.Children.Add(tl);
