@@ -21,7 +21,7 @@ public sealed partial class AiCockpitPage : Page
 
     private void BuildNeuralBrain()
     {
-        ((Panel)BrainCanvas).Children.Clear();
+        BrainCanvas.Children.Clear();
         _nodes.Clear();
         _nodeTransforms.Clear();
         _nodeAlphas.Clear();
@@ -84,7 +84,7 @@ public sealed partial class AiCockpitPage : Page
             // The bitmap is square and matches the renderer's Size, because RenderDotBrain copies
             // Pixels straight into PixelBuffer.
             _dotBitmap = new WriteableBitmap(_dotBrain.Size, _dotBrain.Size);
-            ((Panel)BrainCanvas).Children.Add(new Image
+            BrainCanvas.Children.Add(new Image
             {
                 Source = _dotBitmap,
                 Width = _dotBrain.Size,
@@ -104,7 +104,7 @@ public sealed partial class AiCockpitPage : Page
             // Clearing both fields makes RenderDotBrain return early from now on, and emptying the
             // canvas removes any Image that was added before the failure.
             _dotBitmap = null;
-            ((Panel)BrainCanvas).Children.Clear();
+            BrainCanvas.Children.Clear();
         }
 
         // Gradiente grande e macio + silhueta
@@ -129,7 +129,7 @@ public sealed partial class AiCockpitPage : Page
             IsHitTestVisible = false,
         };
 
-        ((Panel)BrainCanvas).Children.Add(_brainFill);
+        BrainCanvas.Children.Add(_brainFill);
 
         // Nós (coordenadas normalizadas × 640)
         for (int i = 0; i < BrainSvgNodes.Length; i++)
@@ -159,7 +159,7 @@ public sealed partial class AiCockpitPage : Page
             };
             ln.X1 = _brainBase[ai].X; ln.Y1 = _brainBase[ai].Y;
             ln.X2 = _brainBase[bi].X; ln.Y2 = _brainBase[bi].Y;
-            ((Panel)BrainCanvas).Children.Insert(1, ln);
+            BrainCanvas.Children.Insert(1, ln);
             // Inserted at index 1, just above _brainFill at index 0, so the lines are drawn under
             // the nodes. Tuple: random phase offset 0..1 and a speed multiplier from 0.08 to 0.26.
             _brainEdges.Add((ai, bi, ln, rng.NextDouble(), 0.08 + rng.NextDouble() * 0.18));
@@ -179,12 +179,12 @@ public sealed partial class AiCockpitPage : Page
             glow.RenderTransform = t; glow.RenderTransformOrigin = new Windows.Foundation.Point(0.5, 0.5);
             // Glow and core share one transform, so they always move together.
             core.RenderTransform = t; core.RenderTransformOrigin = new Windows.Foundation.Point(0.5, 0.5);
-            ((Panel)BrainCanvas).Children.Add(glow);
-            ((Panel)BrainCanvas).Children.Add(core);
+            BrainCanvas.Children.Add(glow);
+            BrainCanvas.Children.Add(core);
             _packets.Add((k, core, glow, t, orange));
         }
 
-        ((Panel)BrainCanvas).Children.Add(_brainRim);
+        BrainCanvas.Children.Add(_brainRim);
         ApplyBrainTheme(false);
         SyncBrainLines();
         SyncPackets();
@@ -281,9 +281,9 @@ public sealed partial class AiCockpitPage : Page
         };
         Canvas.SetLeft(spec, x - r * 0.34); Canvas.SetTop(spec, y - r * 0.34);
 
-        ((Panel)BrainCanvas).Children.Add(halo);
-        ((Panel)BrainCanvas).Children.Add(node);
-        ((Panel)BrainCanvas).Children.Add(spec);
+        BrainCanvas.Children.Add(halo);
+        BrainCanvas.Children.Add(node);
+        BrainCanvas.Children.Add(spec);
 
         _nodeHalos.Add(halo); _haloBrushes.Add(haloBrush);
         // Every per-node list gets exactly one entry per node, so they can all be read with the

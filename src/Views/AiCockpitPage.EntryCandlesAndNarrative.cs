@@ -80,10 +80,9 @@ namespace EvteTo.Desktop.Views
             targetLabel.Width = 42;
             targetLabel.Foreground = SystemBrush("TextFillColorSecondaryBrush", Windows.UI.Color.FromArgb(255, 161, 161, 170));
             targetLabel.TextAlignment = TextAlignment.Center;
-            var targetLabelForCanvas = targetLabel;
-            Canvas.SetLeft(targetLabelForCanvas, 205);
-            Canvas.SetTop(targetLabelForCanvas, 65);
-            chart.Children.Add(targetLabelForCanvas);
+            Canvas.SetLeft(targetLabel, 205);
+            Canvas.SetTop(targetLabel, 65);
+            chart.Children.Add(targetLabel);
             var probabilities = tree?.Probabilities;
             var probabilityKeys = new[] { "U", "D", "N" };
             // Lines are drawn only for the two named models, and only when U, D and N are all
@@ -136,27 +135,27 @@ namespace EvteTo.Desktop.Views
             var parts = motivo.Split("||", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             var m0 = M(motivo, @"DECISAO FINAL:\s*(CALL|PUT)");
             // DECISAO FINAL in the text takes precedence over the finalSide argument.
-            var candidateSide = (m0.Success ? m0.Groups[1].Value : finalSide);
+            var candidateSide = m0.Success ? m0.Groups[1].Value : finalSide;
             var otherSide = candidateSide == "CALL" ? "PUT" : "CALL";
             var sentences = new List<string>();
             // quem decidiu
             var m1 = M(motivo, @"LLM COM MEMORIA:\s*([A-Z ]+?)\s*\(");
             // The count is the number of comma-separated items after "a favor:" up to the next
             // pipe. An empty capture still counts as 1.
-            var nFavor = (int)(M(motivo, @"a favor:\s*([^|]+)") is { Success: true } f1 ? f1.Groups[1].Value.Split(',').Length : 0);
+            var nFavor = M(motivo, @"a favor:\s*([^|]+)") is { Success: true } f1 ? f1.Groups[1].Value.Split(',').Length : 0;
             // Here the capture also stops at a closing parenthesis, because the contra list can
             // sit inside one.
-            var nContra = (int)(M(motivo, @"contra:\s*([^|)]+)") is { Success: true } f2 ? f2.Groups[1].Value.Split(',').Length : 0);
+            var nContra = M(motivo, @"contra:\s*([^|)]+)") is { Success: true } f2 ? f2.Groups[1].Value.Split(',').Length : 0;
             var mMem = M(motivo, @"memoria (\d+)/(\d+) = (\d+)%");
             var hasOwnReading = false;
             if (!AppLanguage.IsEnglish)
             {
                 // English already receives an English LLM reading. A Portuguese LLM
                 // reading inserted here would remain untranslated in English mode.
-                var m17 = M(motivo, @"LEITURA:\s*(.*?)\s*\|");
-                if (m17.Success && m17.Groups[1].Value.Length > 0)
+                var leitura = M(motivo, @"LEITURA:\s*(.*?)\s*\|");
+                if (leitura.Success && leitura.Groups[1].Value.Length > 0)
                 {
-                    sentences.Add(m17.Groups[1].Value.Trim().TrimEnd('.') + ".");
+                    sentences.Add(leitura.Groups[1].Value.Trim().TrimEnd('.') + ".");
                     hasOwnReading = true;
                 }
             }
@@ -175,10 +174,10 @@ namespace EvteTo.Desktop.Views
                 var v8 = LerV8(motivo);
                 if (v8 != null)
                 {
-                    sentences.Add(AppLanguage.T($"Antes: o mercado estava em {RegimeLegivel(v8.Value.regime)}; eu vi {v8.Value.fa.Count} sinais de alta e {v8.Value.fb.Count} de baixa. " +
-                        $"A rede neural calculou {100 * v8.Value.pUp:0.0}% para CALL e {100 * v8.Value.pDown:0.0}% para PUT: entrei {candidateSide} com {v8.Value.conf:0.0}% de confiança (o mínimo é {v8.Value.min}%).",
-                        $"Before: the market was in {RegimeLegivel(v8.Value.regime)}; I saw {v8.Value.fa.Count} bullish and {v8.Value.fb.Count} bearish signals. " +
-                        $"The neural network computed {100 * v8.Value.pUp:0.0}% for CALL and {100 * v8.Value.pDown:0.0}% for PUT: I entered {candidateSide} with {v8.Value.conf:0.0}% confidence (minimum {v8.Value.min}%)."));
+                    sentences.Add(AppLanguage.T($"Antes: o mercado estava em {RegimeLegivel(v8.Value.regime)}; eu vi {v8.Value.sinaisAlta.Count} sinais de alta e {v8.Value.sinaisBaixa.Count} de baixa. " +
+                        $"A rede neural calculou {100 * v8.Value.pCall:0.0}% para CALL e {100 * v8.Value.pPut:0.0}% para PUT: entrei {candidateSide} com {v8.Value.conf:0.0}% de confiança (o mínimo é {v8.Value.limiar}%).",
+                        $"Before: the market was in {RegimeLegivel(v8.Value.regime)}; I saw {v8.Value.sinaisAlta.Count} bullish and {v8.Value.sinaisBaixa.Count} bearish signals. " +
+                        $"The neural network computed {100 * v8.Value.pCall:0.0}% for CALL and {100 * v8.Value.pPut:0.0}% for PUT: I entered {candidateSide} with {v8.Value.conf:0.0}% confidence (minimum {v8.Value.limiar}%)."));
                     // Clearing happens only when v8 parsing succeeded, so a malformed v8 block
                     // still gets the generic entry sentence.
                     frase = "";

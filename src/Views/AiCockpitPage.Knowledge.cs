@@ -82,7 +82,7 @@ public sealed partial class AiCockpitPage : Page
             foreach(var c in pel){var row=new StackPanel{Orientation=Orientation.Horizontal,Spacing=6};row.Children.Add(new Rectangle{Width=6,Height=6,RadiusX=1,RadiusY=1,Fill=new SolidColorBrush(cor),VerticalAlignment=VerticalAlignment.Center});row.Children.Add(new TextBlock{Text=c,FontSize=11.5,TextWrapping=TextWrapping.Wrap,MaxWidth=150});s.Children.Add(row);}
             // Cited facts show as filled dots at full opacity, uncited ones as outlined dots dimmed to
             // 0.7.
-            foreach(var f in fatos){bool cit=citados.Contains(f);var row=new StackPanel{Orientation=Orientation.Horizontal,Spacing=6};row.Children.Add(cit?(UIElement)new Ellipse{Width=6,Height=6,Fill=new SolidColorBrush(cor),VerticalAlignment=VerticalAlignment.Center}:(UIElement)new Ellipse{Width=6,Height=6,Stroke=new SolidColorBrush(cor),StrokeThickness=1,VerticalAlignment=VerticalAlignment.Center});row.Children.Add(new TextBlock{Text=FatoLegivel(f),FontSize=11.5,TextWrapping=TextWrapping.Wrap,MaxWidth=150,Opacity=cit?1:.7});s.Children.Add(row);}
+            foreach(var f in fatos){bool cit=citados.Contains(f);var row=new StackPanel{Orientation=Orientation.Horizontal,Spacing=6};row.Children.Add(cit?new Ellipse{Width=6,Height=6,Fill=new SolidColorBrush(cor),VerticalAlignment=VerticalAlignment.Center}:new Ellipse{Width=6,Height=6,Stroke=new SolidColorBrush(cor),StrokeThickness=1,VerticalAlignment=VerticalAlignment.Center});row.Children.Add(new TextBlock{Text=FatoLegivel(f),FontSize=11.5,TextWrapping=TextWrapping.Wrap,MaxWidth=150,Opacity=cit?1:.7});s.Children.Add(row);}
             return s;
         }
 
@@ -158,8 +158,8 @@ public sealed partial class AiCockpitPage : Page
     // Leitura do motivo do motor v8.
     // "P(CALL) 0.63 x P(PUT) 0.24 -> CALL com 63% (limiar 51%)"
     // ================================================================
-    private static (double pUp, double pDown, double conf, string min, string regime,
-        List<string> fa, List<string> fb)? LerV8(string motivo)
+    private static (double pCall, double pPut, double conf, string limiar, string regime,
+        List<string> sinaisAlta, List<string> sinaisBaixa)? LerV8(string motivo)
     {
         static System.Text.RegularExpressions.Match M(string t, string p)
             => System.Text.RegularExpressions.Regex.Match(t, p);
@@ -214,7 +214,7 @@ public sealed partial class AiCockpitPage : Page
     {
         var v8 = LerV8(motivo);
         if (v8 is null) return null;
-        var (pCall, pPut, conf, limiar, regime, favorables, against) = v8.Value;
+        var (pCall, pPut, conf, limiar, regime, sinaisAlta, sinaisBaixa) = v8.Value;
 
         var muted = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 161, 161, 170));
         var green = Windows.UI.Color.FromArgb(255, 122, 201, 155);
@@ -326,8 +326,8 @@ public sealed partial class AiCockpitPage : Page
         columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // Copies are made so the family label can be inserted without altering the lists returned
         // by LerV8.
-        var alta = favorables.ToList();
-        var baixa = against.ToList();
+        var alta = sinaisAlta.ToList();
+        var baixa = sinaisBaixa.ToList();
         var familia = System.Text.RegularExpressions.Regex.Match(
             motivo, @"FAMILIA (\d+) no (fundo|topo).*?DEPOIS:\s*([^(;/|]+)");
         if (familia.Success)

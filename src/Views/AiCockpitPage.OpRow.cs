@@ -28,7 +28,7 @@ public sealed partial class AiCockpitPage : Page
     {var row=new Grid{RowSpacing=4};row.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});row.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});row.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});row.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});row.Children.Add(new TextBlock{Text=titulo,FontSize=11.5,Foreground=muted});var v=new TextBlock{Text=valor,FontSize=11.5,FontWeight=FontWeights.SemiBold};Grid.SetColumn(v,1);row.Children.Add(v);var barra=new Grid{Height=5,CornerRadius=new CornerRadius(3),Background=new SolidColorBrush(WinColor.FromArgb(40,161,161,170))};barra.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(Math.Clamp(frac,0.001,1),GridUnitType.Star)});barra.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(Math.Clamp(1-frac,0.001,1),GridUnitType.Star)});barra.Children.Add(new Border{CornerRadius=new CornerRadius(3),Background=new SolidColorBrush(cor)});Grid.SetRow(barra,1);Grid.SetColumnSpan(barra,2);row.Children.Add(barra);card.Children.Add(row);}
 
     // Predição explícita: percentual de probabilidade de alta vs queda. Acima de 50 → favorável a CALL.
-    internal static string? Pos(double pctAlta)
+    internal static string? LadoPelaAlta(double pctAlta)
     {
         if (pctAlta>50)return "CALL";
         if (pctAlta<50)return "PUT";

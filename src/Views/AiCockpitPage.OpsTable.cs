@@ -360,10 +360,10 @@ public sealed partial class AiCockpitPage : Page
         {
             // The narrative's paragraph breaks become spaces so the speech flows as one sentence
             // run.
-            var versao_conversa = BuildAiNarrative(motivo, r.Side).Replace("\n\n", " ").Trim();
-            if (!string.IsNullOrWhiteSpace(versao_conversa))
+            var narrativa = BuildAiNarrative(motivo, r.Side).Replace("\n\n", " ").Trim();
+            if (!string.IsNullOrWhiteSpace(narrativa))
             {
-                fala += " " + versao_conversa;
+                fala += " " + narrativa;
             }
         }
         return fala;
@@ -406,10 +406,8 @@ public sealed partial class AiCockpitPage : Page
             var op = LocalPrefsStore.LoadOperationPrefs();
 
             // Corretora selecionada na Operação == corretora das operações + credenciais.
-            var op_prefs = op;
-            // Unknown filters fall back to iq_option. op_prefs and op refer to the same object, so
-            // LastBroker is set on op.
-            op_prefs.LastBroker = _brokerFilter switch
+            // Unknown filters fall back to iq_option.
+            op.LastBroker = _brokerFilter switch
             {
                 "iq" => "iq_option",
                 "bullex" => "bullex",

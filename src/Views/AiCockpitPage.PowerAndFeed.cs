@@ -175,8 +175,8 @@ public sealed partial class AiCockpitPage
         {
             XamlRoot = XamlRoot,
             Title = block.IsGain ? "Meta do dia batida!" : "Limite diário atingido",
-            Content = $"{block.Message}\n\nConfigurar hoje na {NameOf(next)} e iniciar?",
-            PrimaryButtonText = $"Usar {NameOf(next)}",
+            Content = $"{block.Message}\n\nConfigurar hoje na {BrokerDisplayName(next)} e iniciar?",
+            PrimaryButtonText = $"Usar {BrokerDisplayName(next)}",
             CloseButtonText = "Parar no Piloto",
             DefaultButton = ContentDialogButton.Primary,
         };
@@ -186,7 +186,7 @@ public sealed partial class AiCockpitPage
             await StartNextBrokerAfterMetaAsync(next, block);
     }
 
-    private static string NameOf(string broker) => LocalPrefsStore.BrokerDisplay(broker);
+    private static string BrokerDisplayName(string broker) => LocalPrefsStore.BrokerDisplay(broker);
 
     private void SetDailyStopped(DailyTradingBlock block)
     {
@@ -573,7 +573,7 @@ public sealed partial class AiCockpitPage
         if (OpsFilterButton == null) return;
         var menu = new MenuFlyout { Placement = FlyoutPlacementMode.Bottom };
 
-        void T(string text, string filter)
+        void AddFilterItem(string text, string filter)
         {
             var item = new MenuFlyoutItem { Text = text };
             item.Click += (_, _) =>
@@ -585,11 +585,11 @@ public sealed partial class AiCockpitPage
         }
 
         // Estado das operações.
-        T("Todas as operações", "");
+        AddFilterItem("Todas as operações", "");
         // These sentinel values select by trade state. Any other value filters by asset text.
-        T("Só WIN", "__WIN__");
-        T("Só LOSS", "__LOSS__");
-        T("Só abertas", "__OPEN__");
+        AddFilterItem("Só WIN", "__WIN__");
+        AddFilterItem("Só LOSS", "__LOSS__");
+        AddFilterItem("Só abertas", "__OPEN__");
 
         // Limpeza só visual da lista.
         menu.Items.Add(new MenuFlyoutSeparator());
@@ -615,7 +615,7 @@ public sealed partial class AiCockpitPage
         // Ativos mais operados — lista fixa em vez de uma segunda caixa de texto.
         menu.Items.Add(new MenuFlyoutSeparator());
         foreach (var asset in new[] { "EUR/USD", "GBP/USD", "EUR/JPY", "AUD/USD", "USD/CAD", "GBP/JPY" })
-            T(asset, asset);
+            AddFilterItem(asset, asset);
 
         OpsFilterButton.Flyout = menu;
     }

@@ -659,7 +659,7 @@ public sealed partial class AiCockpitPage : Page
                 refresh();
         }
 
-        var perOperation = false;
+        var resultChanged = false;
         foreach (var op in _ops)
         {
             if (op.SourceTrade is not null)
@@ -671,7 +671,7 @@ public sealed partial class AiCockpitPage : Page
                 {
                     op.Result = mapped;
                     op.CountdownSec = mapped == "OPEN" ? OpenCountdown(op.SourceTrade) : null;
-                    perOperation = true;
+                    resultChanged = true;
                     continue;
                 }
             }
@@ -688,7 +688,7 @@ public sealed partial class AiCockpitPage : Page
                 : $"ESPERA {left / 60:0}:{left % 60:00}";
         }
 
-        if (perOperation)
+        if (resultChanged)
         {
             // The signature is cleared so RebuildOpsTable doesn't skip the redraw as unchanged.
             _lastOpsSig = "";

@@ -147,10 +147,9 @@ public sealed partial class AiCockpitPage : Page
         TextBlock Rotulo(string text,WinColor color,double x,double y){var tb=new TextBlock{Text=text,FontSize=7,Foreground=new SolidColorBrush(WinColor.FromArgb(200,color.R,color.G,color.B))};Canvas.SetLeft(tb,x);Canvas.SetTop(tb,y);canvas.Children.Add(tb);return tb;}
 
         // Zonas do backend: cada nível é desenhado na altura exata do seu preço.
-        var zonas = g.Zonas;
-        if (zonas is { Count: > 0 })
+        if (g.Zonas is { Count: > 0 } zonas)
         {
-            foreach (var z in g.Zonas!)
+            foreach (var z in zonas)
             {
                 // Zones outside the padded range are skipped instead of being drawn off the
                 // canvas.

@@ -17,12 +17,9 @@ public sealed partial class AiCockpitPage : Page
     /// <summary>Constrói o cartão com a ROSCA DE CERTEZA CALL/PUT e as barras de certeza/acerto.</summary>
     private static FrameworkElement? BuildConhecimentoArvore(string motivo, string side)
     {
-        (double c, double p, double exi, double acerto, int n, long mil) r;
-        var v = LerArvore(motivo);
         // When LerArvore finds nothing in the reasoning, no card is built and the caller gets
         // null.
-        if (v is null) return null;
-        r = v.Value;
+        if (LerArvore(motivo) is not { } r) return null;
         var muted = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 161, 161, 170));
         Windows.UI.Color verde = Windows.UI.Color.FromArgb(255, 122, 201, 155);
         Windows.UI.Color verm = Windows.UI.Color.FromArgb(255, 228, 136, 136);
@@ -33,20 +30,20 @@ public sealed partial class AiCockpitPage : Page
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         head.Children.Add(new TextBlock { Text = AppLanguage.T("Análise da IA EvteTo", "EvteTo AI analysis"), FontSize = 13, FontWeight = FontWeights.SemiBold });
-        TextBlock acertoTxt;
-        head.Children.Add(acertoTxt = new TextBlock
+        TextBlock estudadosTxt;
+        head.Children.Add(estudadosTxt = new TextBlock
         {
-            Text = r.mil > 0 ? AppLanguage.T($"{r.mil / 1000.0:0} mil rompimentos estudados", $"{r.mil / 1000.0:0}k breakouts studied") : "",
+            Text = r.conhece > 0 ? AppLanguage.T($"{r.conhece / 1000.0:0} mil rompimentos estudados", $"{r.conhece / 1000.0:0}k breakouts studied") : "",
             FontSize = 11, Foreground = muted
         });
-        Grid.SetColumn(acertoTxt, 1);
+        Grid.SetColumn(estudadosTxt, 1);
         card.Children.Add(head);
 
         // rosca da certeza
-        double tot = Math.Max(r.c + r.p, 1e-9);
+        double tot = Math.Max(r.pCall + r.pPut, 1e-9);
         // The floor on the denominator avoids a division by zero. When both chances are zero, p is
-        // 0 and the whole ring is drawn in the PUT colour. Example: c=0.6 and p=0.2 give p=0.75.
-        var p = r.c / tot;
+        // 0 and the whole ring is drawn in the PUT colour. Example: pCall=0.6 and pPut=0.2 give p=0.75.
+        var p = r.pCall / tot;
 
         static Windows.Foundation.Point Pt(double cx, double cy, double rad, double ang)
             => new(cx + rad * Math.Cos(Rad(ang)), cy + rad * Math.Sin(Rad(ang)));
@@ -134,12 +131,12 @@ public sealed partial class AiCockpitPage : Page
 
         // barras de certeza
         var sideP = side == "CALL" ? p : 1 - p;
-        Barra(AppLanguage.T($"Certeza no {side} (mínimo para entrar: {100 * r.exi:0.0}%)", $"Confidence in {side} (minimum to enter: {100 * r.exi:0.0}%)"),
+        Barra(AppLanguage.T($"Certeza no {side} (mínimo para entrar: {100 * r.minimo:0.0}%)", $"Confidence in {side} (minimum to enter: {100 * r.minimo:0.0}%)"),
               $"{100 * sideP:0.0}%", sideP, Windows.UI.Color.FromArgb(200, 255, 179, 92));
         // The hit-rate bar only appears once at least one test was counted.
-        if (r.n > 0)
+        if (r.nProva > 0)
             Barra(AppLanguage.T("Acerto nas provas deste ativo (gráficos nunca vistos)", "Hit rate on this asset's tests (unseen charts)"),
-                  AppLanguage.T($"{100 * r.acerto:0.0}% em {r.n}", $"{100 * r.acerto:0.0}% in {r.n}"), r.acerto,
+                  AppLanguage.T($"{100 * r.prova:0.0}% em {r.nProva}", $"{100 * r.prova:0.0}% in {r.nProva}"), r.prova,
                   Windows.UI.Color.FromArgb(190, 156, 214, 180));
 
         var tr = new StackPanel { Spacing = 10 };
@@ -165,7 +162,7 @@ public sealed partial class AiCockpitPage : Page
             // Each block is matched by the first pattern that succeeds in this chain, in this
             // order, so at most one layer type is read per block. The three committee numbers are
             // up percentages, each voted separately.
-            if ((mm = M(bloco, @"^COMITE.*?backtest (\d+)% \| IA1 (\d+)% \| IA2 (\d+)% alta")).Success) { Vota($"Backtest {mm.Groups[1].Value}% {alta}", Pos(double.Parse(mm.Groups[1].Value))); Vota($"IA1 {mm.Groups[2].Value}% {alta}", Pos(double.Parse(mm.Groups[2].Value))); Vota($"IA2 {mm.Groups[3].Value}% {alta}", Pos(double.Parse(mm.Groups[3].Value))); }
+            if ((mm = M(bloco, @"^COMITE.*?backtest (\d+)% \| IA1 (\d+)% \| IA2 (\d+)% alta")).Success) { Vota($"Backtest {mm.Groups[1].Value}% {alta}", LadoPelaAlta(double.Parse(mm.Groups[1].Value))); Vota($"IA1 {mm.Groups[2].Value}% {alta}", LadoPelaAlta(double.Parse(mm.Groups[2].Value))); Vota($"IA2 {mm.Groups[3].Value}% {alta}", LadoPelaAlta(double.Parse(mm.Groups[3].Value))); }
             else if ((mm = M(bloco, @"^COMPORTAMENTO:? (?:alinhamento )?([+-]?\d+) -> (CALL|PUT)")).Success)
                 Vota(AppLanguage.T($"Comportamento {mm.Groups[1].Value} → {mm.Groups[2].Value}", $"Behavior {mm.Groups[1].Value} → {mm.Groups[2].Value}"), mm.Groups[2].Value);
             else if ((mm = M(bloco, @"^ROMPIMENTO.*?(real|falso|REAL|FALSO).*?-> (CALL|PUT)")).Success)

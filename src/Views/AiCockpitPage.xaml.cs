@@ -64,10 +64,10 @@ namespace EvteTo.Desktop.Views
         private readonly List<SolidColorBrush> _haloBrushes = new();
         private readonly List<Ellipse> _nodeSpecs = new();
         private readonly List<SolidColorBrush> _specBrushes = new();
-        private readonly List<(double p, double fase, double amp)> _nodeMotion = new();
+        private readonly List<(double phase, double amp, double speed)> _nodeMotion = new();
         private readonly List<(double X, double Y)> _brainBase = new();
         private readonly List<(int from, int to, Line Line, double fase, double vel)> _brainEdges = new();
-        private readonly List<(int ei, Ellipse outer, Ellipse core, TranslateTransform xf, bool backward)> _packets = new();
+        private readonly List<(int edgeIndex, Ellipse core, Ellipse glow, TranslateTransform transform, bool orange)> _packets = new();
         private readonly List<OpRow> _ops = new();
         private string _lastOpsSig = "";
         private string _lastOpsChartSig = "";
@@ -99,11 +99,10 @@ namespace EvteTo.Desktop.Views
         {
             if (trade == null)
                 return null;
-            var t = trade;
             // Clock skew is read for the current broker, so the countdown follows that broker's
             // clock rather than the local one.
             var skew = Services.LiveTradesReader.TryReadClockSkew(_brokerFilter);
-            return Services.LiveTradesReader.CountdownSeconds(t, null, skew);
+            return Services.LiveTradesReader.CountdownSeconds(trade, null, skew);
         }
         private double _sessionStartTs;
         private bool _liveSession;
@@ -187,7 +186,7 @@ namespace EvteTo.Desktop.Views
                     _aiOn = true;
                     _liveSession = true;
                     if (_sessionStartTs <= 0)
-                        _sessionStartTs = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 2L;
+                        _sessionStartTs = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 2;
                     StartLiveOpsFeed();
                 }
                 else if (!Services.MotorSession.UserArmed && motorVivo)
