@@ -86,14 +86,14 @@ public sealed partial class AgentesPage : Page
                 // The page can open several times (Loaded, reload button), so the guard keeps the
                 // handlers from being attached twice to the same core.
                 _travaNavegacao = true;
-                Sala.CoreWebView2.NavigationStarting += (_cw, a) =>
+                Sala.CoreWebView2.NavigationStarting += (_, a) =>
                 {
                     // Only addresses under the local dashboard are allowed; any other navigation
                     // is cancelled.
                     if (!a.Uri.StartsWith(Url, StringComparison.OrdinalIgnoreCase)) a.Cancel = true;
                 };
                 // Marking it handled without providing a window means popups never open.
-                Sala.CoreWebView2.NewWindowRequested += (_cw, a) => a.Handled = true;
+                Sala.CoreWebView2.NewWindowRequested += (_, a) => a.Handled = true;
             }
         }
         catch { /* navega mesmo assim - o proprio Navigate inicia o ambiente */ }

@@ -133,20 +133,20 @@ public sealed partial class ChangePasswordPage : Page
         SaveButton.IsEnabled = false;
         try
         {
-            var ok = await DesktopAuthBridge.SavePasswordAsync(
+            var resultado = await DesktopAuthBridge.SavePasswordAsync(
                 email,
                 newPassword,
                 CurrentPasswordBox.Password);
-            if (!ok.Ok)
+            if (!resultado.Ok)
             {
-                ShowStatus(string.IsNullOrWhiteSpace(ok.Message) ? "Não foi possível gravar a senha." : ok.Message, true);
+                ShowStatus(string.IsNullOrWhiteSpace(resultado.Message) ? "Não foi possível gravar a senha." : resultado.Message, true);
                 return;
             }
 
             // The e-mail returned by the bridge wins over the typed one so the prefill and the
             // session use the same address.
-            DesktopAuthBridge.SaveLoginPrefill(ok.Email ?? email, newPassword);
-            AuthSession.SignInPlaceholder(ok.Email ?? email, null);
+            DesktopAuthBridge.SaveLoginPrefill(resultado.Email ?? email, newPassword);
+            AuthSession.SignInPlaceholder(resultado.Email ?? email, null);
             ShowStatus("Senha gravada. Abrindo o login com e-mail e senha preenchidos.", false);
             // Leaves the success message visible for 700 ms before leaving the page.
             await Task.Delay(700);

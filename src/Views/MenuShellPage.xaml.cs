@@ -33,7 +33,7 @@ public sealed partial class MenuShellPage : Page
     private DispatcherTimer? _updateTimer;
     private string? _baixada;
     private bool _baixando;
-    private string? _autoFalhou;
+    private string? _versaoAutoFalhou;
     private DispatcherTimer? _licenseTimer;
     private DispatcherTimer? _creditosTimer;
     private DateTime _ultimoAvisoCreditos = DateTime.MinValue;
@@ -309,8 +309,8 @@ public sealed partial class MenuShellPage : Page
             // tooltip.
             MostrarSaldo(saldo, saldoTeste, ehHoje ? LerLong(hoje,"tokens") : 0);
             bool ehTeste = ultimo.ValueKind == JsonValueKind.Object &&
-                           ultimo.TryGetProperty("teste", out var tsEl2) &&
-                           tsEl2.ValueKind == JsonValueKind.True;
+                           ultimo.TryGetProperty("teste", out var testeEl) &&
+                           testeEl.ValueKind == JsonValueKind.True;
             // "ts" is in Unix seconds, possibly fractional; it is scaled to milliseconds here. A
             // notice for usage older than two minutes is dropped, so a backlog found after the app
             // was closed does not pop up.
@@ -398,7 +398,7 @@ public sealed partial class MenuShellPage : Page
                         // The update installs itself only when the robot is stopped and this
                         // version has not already failed an automatic attempt; otherwise it is
                         // pre-downloaded and waits for a click.
-                        if (!RoboLigado() && _autoFalhou != info.LatestVersion)
+                        if (!RoboLigado() && _versaoAutoFalhou != info.LatestVersion)
                         {
                             ShellUpdate_Click(ShellUpdateButton, new RoutedEventArgs());
                         }
@@ -488,7 +488,7 @@ public sealed partial class MenuShellPage : Page
             // On failure the version is recorded so the timer does not retry it automatically; a
             // manual click is still allowed.
             _updating = false;
-            _autoFalhou = _updateVersion;
+            _versaoAutoFalhou = _updateVersion;
             if (ShellUpdateButton is not null) ShellUpdateButton.IsEnabled = true;
             if (ShellUpdateLabel is not null) ShellUpdateLabel.Text = "Falha no update — tente de novo";
         }

@@ -1,6 +1,6 @@
-using global::System;
-using global::Microsoft.UI.Xaml;
-using global::Microsoft.UI.Xaml.Controls;
+using System;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 
 namespace EvteTo.Desktop.Views
 {
@@ -10,23 +10,23 @@ namespace EvteTo.Desktop.Views
     /// <summary>
     /// Placeholder page that shows a section title and body passed on navigation.
     /// </summary>
-    public sealed partial class SectionStubPage : global::Microsoft.UI.Xaml.Controls.Page
+    public sealed partial class SectionStubPage : Page
     {
         public SectionStubPage()
         {
             // Must run first so GridOverlay and the text blocks exist before any handler uses
             // them.
-            this.InitializeComponent();
-            this.Loaded += OnLoaded;
+            InitializeComponent();
+            Loaded += OnLoaded;
             // SizeChanged can fire before Loaded; the try block in RebuildScratch keeps an early
             // failure from escaping the event.
-            this.SizeChanged += (_, _) => RebuildScratch();
+            SizeChanged += (_, _) => RebuildScratch();
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             RebuildScratch();
-            global::EvteTo.Desktop.Services.HandCursor.ApplyWhenLoaded(this);
+            Services.HandCursor.ApplyWhenLoaded(this);
         }
 
         private void RebuildScratch()
@@ -35,7 +35,7 @@ namespace EvteTo.Desktop.Views
             {
                 // Called from both Loaded and SizeChanged, so the overlay is redrawn from the
                 // current ActualWidth and ActualHeight each time.
-                global::EvteTo.Desktop.Services.ScratchGrid.Rebuild(this.GridOverlay, this.ActualWidth, this.ActualHeight, 56d, 8);
+                Services.ScratchGrid.Rebuild(GridOverlay, ActualWidth, ActualHeight, 56, 8);
             }
             catch
             {

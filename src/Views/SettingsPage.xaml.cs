@@ -208,9 +208,9 @@ public sealed partial class SettingsPage : Page {
       if (CredBrokerCombo != null && CredBrokerCombo.SelectedIndex < 0) CredBrokerCombo.SelectedIndex = 0;
       ShowCredBroker();
       if (MetaBox != null) MetaBox.Text = _prefs.DailyMeta ?? string.Empty;
-      var accountMode = string.Equals(_prefs.AccountMode, "REAL", StringComparison.OrdinalIgnoreCase);
-      if (ModeReal != null) ModeReal.IsChecked = accountMode;
-      if (ModeDemo != null) ModeDemo.IsChecked = !accountMode;
+      var contaReal = string.Equals(_prefs.AccountMode, "REAL", StringComparison.OrdinalIgnoreCase);
+      if (ModeReal != null) ModeReal.IsChecked = contaReal;
+      if (ModeDemo != null) ModeDemo.IsChecked = !contaReal;
 
       ApplyRangesToUi(operation.TradingTimeRanges);
       SelectComboByTag(SeqModeCombo, operation.AutoBrokerRotationEnabled ? "auto" : (operation.AutoBrokerRotationMode ?? "manual"), 0);
@@ -219,9 +219,8 @@ public sealed partial class SettingsPage : Page {
       // nearest allowed one.
       if (StopLossBox != null) StopLossBox.Text = FormatPercent(ClampPercent(operation.TradingStopLossPercent));
       if (StopGainBox != null) StopGainBox.Text = FormatGoal(operation.TradingGoalPercent);
-      var stakeModeStored = operation.StakeMode;
       // Any stake mode other than fixed or masaniello, including null, is shown as dynamic.
-      SelectComboByTag(StakeModeCombo, stakeModeStored is "fixed" or "masaniello" ? operation.StakeMode : "dynamic", 0);
+      SelectComboByTag(StakeModeCombo, operation.StakeMode is "fixed" or "masaniello" ? operation.StakeMode : "dynamic", 0);
       if (FixedStakeBox != null) FixedStakeBox.Text = FormatStakePercent(ClampStakePercent(operation.FixedStakePercent));
       SyncStakeModeUi();
       SelectComboByTag(MotorIaCombo, string.Equals(operation.MotorIa, "familia", StringComparison.OrdinalIgnoreCase) ? "familia" : "maestro", 0);
@@ -436,7 +435,7 @@ public sealed partial class SettingsPage : Page {
     // Masaniello cycle multiplier target: the cycle must turn a stake of "stop" into "stop +
     // meta". Example: stop 3.5, meta 1.5 gives need = 1 + 1.5/3.5 ≈ 1.43. Math.Max guards the
     // division even though ParsePercent already keeps stop at or above 0.1.
-    var need = 1.0 + meta / Math.Max(stop, 0.1);
+    var need = 1.0 + meta / Math.Max(stop, PercentMin);
     // Starting value used only when no searched pair beats Vn(10, 6). 6 wins out of 10 lies
     // outside the searched win ratio, so it can still be shown if nothing in the search does
     // better.
@@ -483,12 +482,12 @@ public sealed partial class SettingsPage : Page {
     }
   }
 
-  private void StopLossMinus_Click(object sender, RoutedEventArgs e) => NudgePercent(StopLossBox, -0.1);
-  private void StopLossPlus_Click(object sender, RoutedEventArgs e) => NudgePercent(StopLossBox, 0.1);
-  private void StopGainMinus_Click(object sender, RoutedEventArgs e) => NudgePercent(StopGainBox, -0.1);
-  private void StopGainPlus_Click(object sender, RoutedEventArgs e) => NudgePercent(StopGainBox, 0.1);
-  private void FixedStakeMinus_Click(object sender, RoutedEventArgs e) => NudgeStake(FixedStakeBox, -0.1);
-  private void FixedStakePlus_Click(object sender, RoutedEventArgs e) => NudgeStake(FixedStakeBox, 0.1);
+  private void StopLossMinus_Click(object sender, RoutedEventArgs e) => NudgePercent(StopLossBox, -PercentStep);
+  private void StopLossPlus_Click(object sender, RoutedEventArgs e) => NudgePercent(StopLossBox, PercentStep);
+  private void StopGainMinus_Click(object sender, RoutedEventArgs e) => NudgePercent(StopGainBox, -PercentStep);
+  private void StopGainPlus_Click(object sender, RoutedEventArgs e) => NudgePercent(StopGainBox, PercentStep);
+  private void FixedStakeMinus_Click(object sender, RoutedEventArgs e) => NudgeStake(FixedStakeBox, -StakeStep);
+  private void FixedStakePlus_Click(object sender, RoutedEventArgs e) => NudgeStake(FixedStakeBox, StakeStep);
 
   private void StopPercent_LostFocus(object sender, RoutedEventArgs e) {
     if (sender is TextBox box)
@@ -611,10 +610,10 @@ public sealed partial class SettingsPage : Page {
     var (chave, segredos) = CredChaves[b];
     // An empty email key marks a session-id login: the email box is hidden and the secret field is
     // labelled SSID.
-    var sso = chave.Length == 0;
-    CredEmailBox.Visibility = sso ? Visibility.Collapsed : Visibility.Visible;
-    CredEmailBox.Text = sso ? string.Empty : LocalPrefsStore.ReadEnvValue(chave) ?? string.Empty;
-    CredPassBox.Header = sso ? "SSID" : "Senha";
+    var porSsid = chave.Length == 0;
+    CredEmailBox.Visibility = porSsid ? Visibility.Collapsed : Visibility.Visible;
+    CredEmailBox.Text = porSsid ? string.Empty : LocalPrefsStore.ReadEnvValue(chave) ?? string.Empty;
+    CredPassBox.Header = porSsid ? "SSID" : "Senha";
     // Only the first secret key is read back, although saving writes every key in the list.
     var salvoSegredo = LocalPrefsStore.ReadEnvValue(segredos[0]);
     CredPassBox.Password = salvoSegredo ?? string.Empty;
@@ -622,8 +621,8 @@ public sealed partial class SettingsPage : Page {
     CredEyeIcon.Glyph = "\uE7B3";
     var temSalvo = salvoSegredo != null;
     CredPassBox.PlaceholderText = temSalvo
-      ? (sso ? "SSID salvo (cole um novo para trocar)" : "Senha salva (digite uma nova para trocar)")
-      : (sso ? "42[\"auth\",{\"session\":\"...\",\"isDemo\":1,...}]" : "Senha da corretora");
+      ? (porSsid ? "SSID salvo (cole um novo para trocar)" : "Senha salva (digite uma nova para trocar)")
+      : (porSsid ? "42[\"auth\",{\"session\":\"...\",\"isDemo\":1,...}]" : "Senha da corretora");
     CredStatus.Text = string.Empty;
     // Lists every broker whose first secret key has a stored value.
     var salvos = CredChaves
@@ -687,11 +686,11 @@ public sealed partial class SettingsPage : Page {
     try {
       // The test runs on a worker thread with a 25000 timeout so the UI stays responsive. The
       // button stays off until it ends.
-      var (ok2, _) = await Task.Run(() => new PythonProcessBridge().TestIqMcp(25000));
-      ShowSettingsNotice(ok2
+      var (conectou, _) = await Task.Run(() => new PythonProcessBridge().TestIqMcp(25000));
+      ShowSettingsNotice(conectou
           ? "Token conectado à IQ Option com sucesso."
           : "Não foi possível conectar à IQ Option. Confira o token e sua conexão.",
-        ok2 ? InfoBarSeverity.Success : InfoBarSeverity.Error);
+        conectou ? InfoBarSeverity.Success : InfoBarSeverity.Error);
     }
     catch (Exception) {
       ShowSettingsNotice("Não foi possível testar a conexão. Tente novamente.", InfoBarSeverity.Error);
@@ -722,14 +721,14 @@ public sealed partial class SettingsPage : Page {
       _prefs.ProductPlan = GetComboTag(PlanCombo) ?? "stub";
       LocalPrefsStore.SavePrefs(_prefs);
 
-      var ordemSeq = string.Equals(GetComboTag(SeqModeCombo) ?? "manual", "auto", StringComparison.OrdinalIgnoreCase);
+      var rotacaoAuto = string.Equals(GetComboTag(SeqModeCombo) ?? "manual", "auto", StringComparison.OrdinalIgnoreCase);
       // Normalize plus Distinct can shrink the list. lista[0] below relies on at least one broker
       // being selected.
       var lista = selected.Select(LocalPrefsStore.NormalizeBroker).Distinct().ToList();
 
       var options = new OperationPrefs {
-        AutoBrokerRotationEnabled = ordemSeq,
-        AutoBrokerRotationMode = ordemSeq ? "auto" : "manual",
+        AutoBrokerRotationEnabled = rotacaoAuto,
+        AutoBrokerRotationMode = rotacaoAuto ? "auto" : "manual",
         AutoBrokerRotationOrder = lista,
         LastBroker = lista[0],
         TradingTimeRanges = CollectRangesFromUi(),
@@ -872,20 +871,20 @@ public sealed partial class SettingsPage : Page {
 
   async System.Threading.Tasks.Task CelCarregarAsync() {
     try {
-      var e = await ContaServidor.TelegramAsync("estado");
-      if (!e.Ok) {
-        CelStatus.Text = e.Mensagem ?? "Faça login para ligar o celular.";
+      var estado = await ContaServidor.TelegramAsync("estado");
+      if (!estado.Ok) {
+        CelStatus.Text = estado.Mensagem ?? "Faça login para ligar o celular.";
         Cel2faStatus.Text = "";
         return;
       }
-      CelStatus.Text = e.Ligado
-        ? "Ligado ao Telegram" + (string.IsNullOrWhiteSpace(e.Nome) ? "" : $" de {e.Nome}") + ". Abra o bot e toque em Minha IA."
+      CelStatus.Text = estado.Ligado
+        ? "Ligado ao Telegram" + (string.IsNullOrWhiteSpace(estado.Nome) ? "" : $" de {estado.Nome}") + ". Abra o bot e toque em Minha IA."
         : "Toque em Gerar código, abra o bot EvteTo no Telegram, vá em Minha IA e digite o código.";
-      CelDesligarButton.Visibility = e.Ligado ? Visibility.Visible : Visibility.Collapsed;
-      Cel2faStatus.Text = e.Totp
+      CelDesligarButton.Visibility = estado.Ligado ? Visibility.Visible : Visibility.Collapsed;
+      Cel2faStatus.Text = estado.Totp
         ? "Ativo. Para ligar a IA pelo celular, o Telegram vai pedir o código do Google Authenticator."
         : "Ative para poder LIGAR a IA pelo celular (desligar funciona sem código).";
-      Cel2faAtivarButton.Visibility = e.Totp ? Visibility.Collapsed : Visibility.Visible;
+      Cel2faAtivarButton.Visibility = estado.Totp ? Visibility.Collapsed : Visibility.Visible;
     }
     catch (Exception ex) { CelStatus.Text = "Não foi possível carregar: " + ex.Message; }
   }
