@@ -223,13 +223,13 @@ public static class AssistenteWs
     /// </summary>
     public static string? Perguntar(string t)
     {
-        var ativoHoje = AtivoDaFrase(t);
-        var corrHoje = CorretoraDaFrase(t);
+        var ativo = AtivoDaFrase(t);
+        var corretora = CorretoraDaFrase(t);
         string? assunto = null;
         // Placar matches score words, or "como foi/estamos" tied to an asset or to the day.
         // Mentioning settings or balance cancels it, so the status branch can take over.
         if (Regex.IsMatch(t, @"\b(placar|resultados?\s+(de\s+)?hoje|quant[oa]s?\s+(win|loss|acert|err|ganh|perd|vitoria|derrota)\w*|acertos|desempenho|ganhamos|perdemos)\b")
-            || (Regex.IsMatch(t, @"\bcomo\s+(foi|fomos|estamos|vamos)\b") && (ativoHoje != null || Regex.IsMatch(t, @"\b(hoje|o\s+dia|dia)\b"))))
+            || (Regex.IsMatch(t, @"\bcomo\s+(foi|fomos|estamos|vamos)\b") && (ativo != null || Regex.IsMatch(t, @"\b(hoje|o\s+dia|dia)\b"))))
         {
             if (!Regex.IsMatch(t, @"\b(configurac|saldo)\w*")) { assunto = "placar"; }
         }
@@ -238,19 +238,19 @@ public static class AssistenteWs
         if (Regex.IsMatch(t, @"\b(conectad\w*|conexao|saldo|banca|status|online|funcionando|esta\s+rodando|ta\s+rodando|esta\s+ligad\w*|ta\s+ligad\w*)\b")) { assunto = "status"; }   // "está rodando / está ligada"
         if (Regex.IsMatch(t, @"\b(ultima\s+(entrada|operac\w*|ordem)|por\s*que\s+(entrou|entrei|ela\s+entrou|voce\s+entrou)|o\s+que\s+(a\s+ia|voce|ela)\s+(esta|ta)\s+vendo|o\s+que\s+(esta|ta)\s+vendo|o\s+que\s+(voce|ela)\s+(viu|ve)|leitura\s+atual|motivo\s+da\s+entrada)\b")) { assunto = "ultima"; }
         // Pergunta de seguimento sem assunto e sem ativo/corretora nova: "e na Bullex", "e o euro", "na IQ" -> herda o assunto da fala anterior
-        if (assunto is null && (ativoHoje != null || corrHoje != null)
+        if (assunto is null && (ativo != null || corretora != null)
             && Regex.IsMatch(t, @"^\s*(e|e\s+(na|no|a|o|da|do)|e\s+agora\s+(na|no))\b") && t.Trim().Split(' ').Length <= 6)
         {
             // Inherits the topic only while it is still inside Validade. An asset or broker that
             // is not named is taken from the previous turn, but only when the other one was named
             // now.
-            lock (Gate) { if (_assunto != null && DateTime.Now - _quando < Validade) { assunto = _assunto; if (ativoHoje is null) { ativoHoje = corrHoje is null ? null : _ativo; } if (corrHoje is null) { corrHoje = ativoHoje is null ? null : _corretora; } } }
+            lock (Gate) { if (_assunto != null && DateTime.Now - _quando < Validade) { assunto = _assunto; if (ativo is null) { ativo = corretora is null ? null : _ativo; } if (corretora is null) { corretora = ativo is null ? null : _corretora; } } }
         }
         if (assunto is null) { return null; }                          // nao e sobre a pagina atual
 
         // The focus is saved under Gate so the next follow-up can inherit it.
-        lock (Gate) { _assunto = assunto; _ativo = ativoHoje; _corretora = corrHoje; _quando = DateTime.Now; }   // lembra o foco da conversa
-        return assunto switch { "placar" => Placar(corrHoje, ativoHoje), "status" => Status(corrHoje), _ => Ultima(corrHoje, ativoHoje) };
+        lock (Gate) { _assunto = assunto; _ativo = ativo; _corretora = corretora; _quando = DateTime.Now; }   // lembra o foco da conversa
+        return assunto switch { "placar" => Placar(corretora, ativo), "status" => Status(corretora), _ => Ultima(corretora, ativo) };
     }
 
     /// <summary>Placar de hoje de todas as corretoras/ativos (uso interno).</summary>
@@ -288,7 +288,7 @@ public static class AssistenteWs
         var conta = ai?.ContaAtual ?? "demo";
         var tipo = conta.Equals("REAL", StringComparison.OrdinalIgnoreCase) ? "conta real" : "conta demo";
         var conn = LiveTradesReader.TryReadRuntimeConnected(out var corrRodando, out var err);
-        var runtimePhase = LiveTradesReader.ReadRuntimePhase().Item1;   // idle | connecting | connected | error
+        var runtimePhase = LiveTradesReader.ReadRuntimePhase().Phase;   // idle | connecting | connected | error
         // When no broker is running, falls back to the last broker saved in local preferences.
         var corrAtiva = NormalizaCorretora(string.IsNullOrEmpty(corrRodando) ? LocalPrefsStore.LoadOperationPrefs().LastBroker : corrRodando);
         // If the user asked about a broker other than the active one, the reply says so and tells
@@ -318,14 +318,14 @@ public static class AssistenteWs
         try { OpsHistoryStore.MergeFromLive(); } catch { /* gravação do log pode estar em uso agora */ }
         var rows = OpsHistoryStore.ReadAll(corretora);
         if (ativo != null) { rows = rows.Where(r => ChaveAtivo(r.Ativo) == ativo).ToList(); }
-        var ia0 = Views.AiCockpitPage.Atual;
-        var iaLigada2 = ia0?.IaLigada ?? false;
+        var ia = Views.AiCockpitPage.Atual;
+        var iaLigada = ia?.IaLigada ?? false;
         // Takes the first row as the latest, so ReadAll must return rows newest first.
         var r = rows.FirstOrDefault();
-        if (r == null) { return (iaLigada2 ? "A IA está ligada olhando os gráficos, mas ainda não entrou" : "A IA está desligada e não tem entrada") + (ativo == null ? "" : " no " + NomeAtivo(ativo)) + "."; }
+        if (r == null) { return (iaLigada ? "A IA está ligada olhando os gráficos, mas ainda não entrou" : "A IA está desligada e não tem entrada") + (ativo == null ? "" : " no " + NomeAtivo(ativo)) + "."; }
         var dir = (r.Dir ?? "").ToUpperInvariant().Contains("PUT") ? "PUT, para baixo" : "CALL, para cima";
         var resultado = LiveTradesReader.MapResult(r) switch { "WIN" => "deu vitória", "LOSS" => "deu derrota", "EMPATE" => "deu empate", "OPEN" => "ainda está aberta", _ => "ficou sem resultado" };
-        var sb = new StringBuilder($"{(iaLigada2 ? "A IA está ligada. " : "")}A última entrada foi {dir} no {NomeAtivo(r.Ativo)}, às {LiveTradesReader.FormatTime(r.Time)}, na {Corretora(r.Broker)}, e {resultado}.");
+        var sb = new StringBuilder($"{(iaLigada ? "A IA está ligada. " : "")}A última entrada foi {dir} no {NomeAtivo(r.Ativo)}, às {LiveTradesReader.FormatTime(r.Time)}, na {Corretora(r.Broker)}, e {resultado}.");
         if (!string.IsNullOrWhiteSpace(r.MotivoIa)) { sb.Append(" O que ela viu: ").Append(Corta(r.MotivoIa.Trim().TrimEnd('.'), 220)).Append('.'); }
         if (r.FatosFavor is { Count: > 0 } a) { sb.Append(" A favor: ").Append(string.Join(", ", a.Take(3))).Append('.'); }
         if (r.FatosContra is { Count: > 0 } c) { sb.Append(" Contra: ").Append(string.Join(", ", c.Take(2))).Append('.'); }

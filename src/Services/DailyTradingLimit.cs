@@ -95,22 +95,22 @@ public static class DailyTradingLimit
         try
         {
             // Soma das operacoes de hoje ja fechadas.
-            var now = LiveTradesReader.SumTodaySettledPnL(broker);
+            var pnlHoje = LiveTradesReader.SumTodaySettledPnL(broker);
             // So recalcula em direcao que combina com o bloqueio (lucro no de lucro, prejuizo
             // no de prejuizo); senao fica o resumo da IA.
-            if (!double.IsFinite(now) || Math.Abs(now) < 0.01) return block;
+            if (!double.IsFinite(pnlHoje) || Math.Abs(pnlHoje) < 0.01) return block;
             // A live total with the opposite sign from the block keeps the stored summary instead
             // of, e.g., showing a loss under a gain headline.
-            if (block.IsGain && now <= 0) return block;
-            if (!block.IsGain && now >= 0) return block;
+            if (block.IsGain && pnlHoje <= 0) return block;
+            if (!block.IsGain && pnlHoje >= 0) return block;
 
             double percent = 0;
             var riskNums = TryReadRiskNumbers(broker, accountMode);
-            // The percent is recomputed only with a baseline above 1; e.g. now -30 and baseline
+            // The percent is recomputed only with a baseline above 1; e.g. pnlHoje -30 and baseline
             // 600 gives -5.00.
             if (riskNums is { } rn && rn.baseline > 1.0)
-                percent = Math.Round(now / rn.baseline * 100.0, 2);
-            var formatted = FormatFinancial(block.IsGain, now, percent, block.Reason);
+                percent = Math.Round(pnlHoje / rn.baseline * 100.0, 2);
+            var formatted = FormatFinancial(block.IsGain, pnlHoje, percent, block.Reason);
             // The locked-for-today sentence is carried over from the old message so recalculating
             // the value does not drop it.
             var suffix = ExtractLockSuffix(block.Message);
@@ -257,8 +257,7 @@ public static class DailyTradingLimit
 
     private static string ExtractLockSuffix(string message)
     {
-        var marker = LockMarker;
-        var idx = message.IndexOf(marker, StringComparison.Ordinal);
+        var idx = message.IndexOf(LockMarker, StringComparison.Ordinal);
         // Also recognises an alternate lock sentence; everything from the marker to the end is
         // treated as the suffix.
         if (idx < 0)

@@ -334,9 +334,9 @@ public static class LiveTradesReader
             if (left > windowSec + 180) left = (int)windowSec;
             return left;
         }
-        if (trade.ExpiryTs is > 0 and var exp0)
+        if (trade.ExpiryTs is > 0 and var expiryTs)
         {
-            var left = (int)Math.Floor(exp0 - nowSec + 1e-6);
+            var left = (int)Math.Floor(expiryTs - nowSec + 1e-6);
             if (left < -120) left = -120;
             if (left > windowSec + 180) left = (int)windowSec;
             return left;
@@ -432,8 +432,8 @@ public static class LiveTradesReader
             if (!File.Exists(path)) return null;
             using var doc = JsonDocument.Parse(File.ReadAllText(path));
             var root = doc.RootElement;
-            var kind = root.TryGetProperty("broker", out var bk) ? bk.GetString() ?? "" : "";
-            if (!AccountBrokerMatches(kind, broker)) return null;
+            var fileBroker = root.TryGetProperty("broker", out var bk) ? bk.GetString() ?? "" : "";
+            if (!AccountBrokerMatches(fileBroker, broker)) return null;
             if (root.TryGetProperty("ts", out var ts)
                 && TryJsonDouble(ts, out var writeTs)
                 && writeTs > 0)
@@ -469,10 +469,10 @@ public static class LiveTradesReader
                 using var doc = JsonDocument.Parse(File.ReadAllText(path));
                 var root = doc.RootElement;
                 var wanted = (broker ?? "iq").Trim();
-                var kind = root.TryGetProperty("broker", out var bk) ? bk.GetString() ?? "" : "";
+                var fileBroker = root.TryGetProperty("broker", out var bk) ? bk.GetString() ?? "" : "";
                 // Balance counts only if the writing bot's process is still running, so a dead
                 // bot's last balance is not shown.
-                if (AccountBrokerMatches(kind, wanted)
+                if (AccountBrokerMatches(fileBroker, wanted)
                     && root.TryGetProperty("pid", out var pidEl)
                     && pidEl.TryGetInt32(out var pid)
                     && ProcessAlive(pid)

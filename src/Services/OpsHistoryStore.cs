@@ -39,8 +39,8 @@ public static class OpsHistoryStore
             // merge chave-a-chave substitui o existing pelo incoming — lendo nessa ordem
             // o win/loss não pode ser apagado pelo entry mais antigo.
             var incoming = new List<LiveTradeRow>(ReadDecisionLogRows(brokerFilter));
-            foreach (var bid in brokers)
-                incoming.AddRange(LiveTradesReader.ReadTrades(bid));
+            foreach (var broker in brokers)
+                incoming.AddRange(LiveTradesReader.ReadTrades(broker));
 
             // If nothing was read, the saved file is left untouched and Updated does not change.
             if (incoming.Count == 0)
@@ -387,9 +387,9 @@ public static class OpsHistoryStore
         return new LiveTradeRow
         {
             Ts = primary.Ts ?? fallback.Ts,
-            Time = Of(primary.Time, fallback.Time),
-            Ativo = Of(primary.Ativo, fallback.Ativo),
-            Dir = Of(primary.Dir, fallback.Dir),
+            Time = FirstFilled(primary.Time, fallback.Time),
+            Ativo = FirstFilled(primary.Ativo, fallback.Ativo),
+            Dir = FirstFilled(primary.Dir, fallback.Dir),
             Status = primary.Status,
             Stake = primary.Stake ?? fallback.Stake,
             Resultado = primary.Resultado ?? fallback.Resultado,
@@ -400,17 +400,17 @@ public static class OpsHistoryStore
             Confidence = primary.Confidence ?? fallback.Confidence,
             ExpMin = primary.ExpMin ?? fallback.ExpMin,
             OrderId = primary.OrderId ?? fallback.OrderId,
-            DecisionId = Of(primary.DecisionId, fallback.DecisionId),
-            Broker = Of(primary.Broker, fallback.Broker),
+            DecisionId = FirstFilled(primary.DecisionId, fallback.DecisionId),
+            Broker = FirstFilled(primary.Broker, fallback.Broker),
             EntryCandles = primary.EntryCandles?.Count == 5 ? primary.EntryCandles : fallback.EntryCandles,
             DirectionProbabilities = primary.DirectionProbabilities ?? fallback.DirectionProbabilities,
             LiveAlignment = primary.LiveAlignment ?? fallback.LiveAlignment,
-            MotivoIa = Of(primary.MotivoIa, fallback.MotivoIa),
+            MotivoIa = FirstFilled(primary.MotivoIa, fallback.MotivoIa),
             GraficoIa = primary.GraficoIa ?? fallback.GraficoIa,
             FatosFavor = primary.FatosFavor ?? fallback.FatosFavor,
             FatosContra = primary.FatosContra ?? fallback.FatosContra,
             Support = primary.Support ?? fallback.Support,
-            DecisionMode = Of(primary.DecisionMode, fallback.DecisionMode),
+            DecisionMode = FirstFilled(primary.DecisionMode, fallback.DecisionMode),
             AiWr = primary.AiWr ?? fallback.AiWr,
             AiWins = primary.AiWins ?? fallback.AiWins,
             AiLosses = primary.AiLosses ?? fallback.AiLosses,
@@ -568,6 +568,6 @@ public static class OpsHistoryStore
     /// <summary>
     /// "-" counts as empty, just like null or whitespace.
     /// </summary>
-    internal static string? Of(string? value, string? other) =>
+    internal static string? FirstFilled(string? value, string? other) =>
         !string.IsNullOrWhiteSpace(value) && value != "-" ? value : other;
 }

@@ -186,11 +186,11 @@ public static class OwnMlTrainer
             // "running" sozinho nao basta: um processo morto de forma brusca deixa
             // "running": true gravado para sempre. O treino regrava o heartbeat a cada
             // poucos segundos.
-            var labelling = doc.RootElement.TryGetProperty("running", out var runningEl) && runningEl.ValueKind == JsonValueKind.True;
+            var runningFlag = doc.RootElement.TryGetProperty("running", out var runningEl) && runningEl.ValueKind == JsonValueKind.True;
             // The heartbeat is in Unix seconds with a fraction; 1700000000.5 becomes 1700000000500
             // ms.
             var heartbeat = DateTimeOffset.FromUnixTimeMilliseconds((long)(D("heartbeat", r) * 1000));
-            var running = labelling && DateTimeOffset.UtcNow - heartbeat < TimeSpan.FromSeconds(90);
+            var running = runningFlag && DateTimeOffset.UtcNow - heartbeat < TimeSpan.FromSeconds(90);
             var folders = new List<string>();
             if (r.TryGetProperty("folders", out var fEl) && fEl.ValueKind == JsonValueKind.Array)
                 foreach (var f in fEl.EnumerateArray())
