@@ -82,7 +82,7 @@ public sealed class AiOrbRenderer : IDotVisual
         // Sprite level is bright × 2.2 truncated and clamped to 0..5, so brighter dots get wider
         // Gaussians; e.g. bright 1.0 gives level 2.
         var sprite = _sprites[Math.Clamp((int)(bright * 2.2f), 0, SpriteLevels - 1)];
-        float w = bright * 2.2f;
+        float r = bright * 2.2f;
         // Green scales with hot and depth, blue mostly with hot, so dimmer or farther dots stay
         // reddish and hot ones shift toward white.
         float g = (0.46f + 0.32f * hot) * (0.7f + 0.3f * depthTint) * bright * 2.2f;
@@ -105,7 +105,7 @@ public sealed class AiOrbRenderer : IDotVisual
                 // visible.
                 if (a < 0.003f) continue;
                 int p = (rowBase + xx) * 3;
-                _accum[p] += w * a;
+                _accum[p] += r * a;
                 _accum[p + 1] += g * a;
                 _accum[p + 2] += b * a;
             }

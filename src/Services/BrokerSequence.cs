@@ -91,23 +91,23 @@ public static class BrokerSequence
         string? completedBroker,
         Func<string, DailyTradingBlock?> readLimit)
     {
-        var broker = Normalize(order).ToList();
+        var brokers = Normalize(order).ToList();
         var start = 0;
         if (completedBroker is not null)
         {
             // Normalize drops unknown names, so an unrecognised completed broker yields null here,
             // then -1, then no next broker.
             var completed = Normalize([completedBroker]).FirstOrDefault();
-            start = completed is null ? -1 : broker.IndexOf(completed);
+            start = completed is null ? -1 : brokers.IndexOf(completed);
             if (start < 0) return null;
             start++;
         }
 
         // Searches only after the completed broker; it never wraps back to earlier ones.
-        for (var i = start; i < broker.Count; i++)
+        for (var i = start; i < brokers.Count; i++)
         {
-            if (readLimit(broker[i])?.IsFinancialStop != true)
-                return broker[i];
+            if (readLimit(brokers[i])?.IsFinancialStop != true)
+                return brokers[i];
         }
 
         return null;

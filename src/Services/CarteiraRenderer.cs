@@ -28,15 +28,15 @@ public sealed class CarteiraRenderer : IDotVisual
 
         var rng = new Random(seed);
         // Forma: retângulo de cantos arredondados; pontos da borda são puxados para dentro dele.
-        bool Dentro(float el, float en)
+        bool Dentro(float x, float y)
         {
             // Distance outside an inner box of half-size 0.91 by 0.54; within 0.09 of it (0.0081 =
             // 0.09 squared) counts as inside, giving corner radius 0.09.
-            var ex = MathF.Max(MathF.Abs(el) - 0.91f, 0f);
-            var ey = MathF.Max(MathF.Abs(en) - 0.54f, 0f);
+            var ex = MathF.Max(MathF.Abs(x) - 0.91f, 0f);
+            var ey = MathF.Max(MathF.Abs(y) - 0.54f, 0f);
             return ex * ex + ey * ey <= 0.0081f;
         }
-        var pontos = new List<(float, float, float, float)>();
+        var pontos = new List<(float X, float Y, float Z, float Peso)>();
         const int rimSeg = 520;
         for (var i = 0; i < rimSeg; i++)
         {
@@ -73,10 +73,10 @@ public sealed class CarteiraRenderer : IDotVisual
             pontos.Add((-1f + (float)rng.NextDouble() * 2f * 1f,
                         0.28f + (float)rng.NextDouble() * 0.16f, -0.035f, 0.6f));
 
-        _px = [.. pontos.Select(p => p.Item1)];
-        _py = [.. pontos.Select(p => p.Item2)];
-        _pz = [.. pontos.Select(p => p.Item3)];
-        _peso = [.. pontos.Select(p => p.Item4)];
+        _px = [.. pontos.Select(p => p.X)];
+        _py = [.. pontos.Select(p => p.Y)];
+        _pz = [.. pontos.Select(p => p.Z)];
+        _peso = [.. pontos.Select(p => p.Peso)];
         _seed = [.. pontos.Select(_ => (float)rng.NextDouble())];
 
         // Moedas: pontos de um disco (borda + miolo)
@@ -96,8 +96,8 @@ public sealed class CarteiraRenderer : IDotVisual
         for (var lv = 0; lv < SpriteLevels; lv++)
         {
             // Higher levels get wider core and halo, so brighter points look bigger.
-            var sg = 0.40f + 0.08f * lv;
-            var cr = 0.90f + 0.25f * lv;
+            var sigNucleo = 0.40f + 0.08f * lv;
+            var sigHalo = 0.90f + 0.25f * lv;
             var s = new float[c * c];
             for (var dx = -SpriteRadius; dx <= SpriteRadius; dx++)
                 for (var dy = -SpriteRadius; dy <= SpriteRadius; dy++)
@@ -105,7 +105,7 @@ public sealed class CarteiraRenderer : IDotVisual
                     float d2 = dy * dy + dx * dx;
                     // Indexed as [dx][dy]; Splat reads it with the same layout.
                     s[(dx + SpriteRadius) * c + (dy + SpriteRadius)] =
-                        MathF.Exp(-d2 / (2 * sg * sg)) + 0.15f * MathF.Exp(-d2 / (2 * cr * cr));
+                        MathF.Exp(-d2 / (2 * sigNucleo * sigNucleo)) + 0.15f * MathF.Exp(-d2 / (2 * sigHalo * sigHalo));
                 }
 
             _sprites[lv] = s;
@@ -118,27 +118,27 @@ public sealed class CarteiraRenderer : IDotVisual
         // Level = floor(bright*2.4), so bright 0.5 picks level 1 and anything from 2.08 up uses
         // the widest sprite.
         var spr = _sprites[Math.Clamp((int)(bright * 2.4f), 0, SpriteLevels - 1)];
-        var grada = bright * 2.0f;
+        var gradr = bright * 2.0f;
         var gradg = (0.48f + 0.34f * hot) * bright * 2.0f;
         var gradb = (0.08f + 0.45f * hot) * bright * 2.0f;
         var cx = (int)MathF.Round(x); var cy = (int)MathF.Round(y);
         const int c = SpriteRadius * 2 + 1;
         for (var dx = -SpriteRadius; dx <= SpriteRadius; dx++)
         {
-            // Rows come from the y coordinate and columns from x despite the names; each is
+            // Rows come from the y coordinate and columns from x; each is
             // bounds-checked with one unsigned compare that also rejects negatives.
-            var px = cy + dx;
-            if ((uint)px >= (uint)_size) continue;
+            var row = cy + dx;
+            if ((uint)row >= (uint)_size) continue;
             var baseSpr = (dx + SpriteRadius) * c + SpriteRadius;
             for (var dy = -SpriteRadius; dy <= SpriteRadius; dy++)
             {
-                var py = cx + dy;
-                if ((uint)py >= (uint)_size) continue;
+                var col = cx + dy;
+                if ((uint)col >= (uint)_size) continue;
                 var g = spr[baseSpr + dy];
                 // Skips negligible halo tails to save work.
                 if (g < 0.003f) continue;
-                var idx = (px * _size + py) * 3;
-                _accum[idx] += grada * g;
+                var idx = (row * _size + col) * 3;
+                _accum[idx] += gradr * g;
                 _accum[idx + 1] += gradg * g;
                 _accum[idx + 2] += gradb * g;
             }
@@ -195,10 +195,10 @@ public sealed class CarteiraRenderer : IDotVisual
         const float raioMoedaBase = 0.17f;
         for (var grupo = 0; grupo < 3; grupo++)
         {
-            var cire = t * 0.6f + grupo * MathF.PI * 2f / 3f;
-            var ox = 1.30f * MathF.Cos(cire);
-            var oy = 0.95f * MathF.Sin(cire);
-            var oz = 0.62f + 0.10f * MathF.Sin(cire * 2f + grupo);
+            var orbita = t * 0.6f + grupo * MathF.PI * 2f / 3f;
+            var ox = 1.30f * MathF.Cos(orbita);
+            var oy = 0.95f * MathF.Sin(orbita);
+            var oz = 0.62f + 0.10f * MathF.Sin(orbita * 2f + grupo);
             var spin = t * 2.2f + grupo;
             var sx1 = MathF.Cos(spin); var sy1 = MathF.Sin(spin);
             for (var c = 0; c < _porMoeda; c++)
@@ -222,12 +222,12 @@ public sealed class CarteiraRenderer : IDotVisual
             // Near-black pixels become fully transparent so the frame composes over any
             // background.
             if (r <= 0.004f) { Pixels[o] = Pixels[o + 1] = Pixels[o + 2] = 0; Pixels[o + 3] = 0; continue; }
-            var a = (byte)Math.Min(255f, r * 255f);
+            var rd = (byte)Math.Min(255f, r * 255f);
             var g = (byte)Math.Min(255f, _accum[i + 1] * 255f);
             var bl = (byte)Math.Min(255f, _accum[i + 2] * 255f);
             // Stored as B,G,R,A; alpha is the largest channel so the glow blends with no dark
             // fringe.
-            Pixels[o] = bl; Pixels[o + 1] = g; Pixels[o + 2] = a; Pixels[o + 3] = Math.Max(a, Math.Max(g, bl));
+            Pixels[o] = bl; Pixels[o + 1] = g; Pixels[o + 2] = rd; Pixels[o + 3] = Math.Max(rd, Math.Max(g, bl));
         }
     }
 }

@@ -422,9 +422,9 @@ Tom: profissional, direto, marca EvteTo. Se a pergunta sair do escopo, recuse ed
             }
             // The "response" field covers servers that answer in the generate-style shape rather
             // than the chat shape.
-            if (doc.RootElement.TryGetProperty("response", out var resp2))
+            if (doc.RootElement.TryGetProperty("response", out var generated))
             {
-                var t = resp2.GetString()?.Trim();
+                var t = generated.GetString()?.Trim();
                 return string.IsNullOrWhiteSpace(t) ? null : t;
             }
         }

@@ -25,7 +25,7 @@ public sealed class EsferaVozRenderer : IDotVisual
     private string _corUsada = "";     // paleta aplicada atualmente (detecta troca pelo menu)
 
     /// <summary>Paleta escolhida pelo usuario (persistida na pasta local).</summary>
-    public static readonly System.Collections.Generic.Dictionary<string, (uint C1, uint C2)> Cores = new()
+    public static readonly Dictionary<string, (uint C1, uint C2)> Cores = new()
     {
         ["Gelo"]      = (0xE0F2FE, 0x7DD3FC),
         ["Aurora"]    = (0x22D3EE, 0xA78BFA),
@@ -35,7 +35,7 @@ public sealed class EsferaVozRenderer : IDotVisual
     /// <summary>
     /// Shared by every sphere instance; the palette survives restarts.
     /// </summary>
-    private static readonly string ArqCor = System.IO.Path.Combine(
+    private static readonly string ArqCor = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvteTo", "esfera_cor.txt");
     private static string? _cor;
     public static string Cor
@@ -45,7 +45,7 @@ public sealed class EsferaVozRenderer : IDotVisual
             // Read lazily once; any read failure or unknown name falls back to "Gelo".
             if (_cor == null)
             {
-                try { _cor = System.IO.File.Exists(ArqCor) ? System.IO.File.ReadAllText(ArqCor).Trim() : "Gelo"; } catch { _cor = "Gelo"; }
+                try { _cor = File.Exists(ArqCor) ? File.ReadAllText(ArqCor).Trim() : "Gelo"; } catch { _cor = "Gelo"; }
                 if (!Cores.ContainsKey(_cor)) _cor = "Gelo";
             }
             return _cor;
@@ -55,7 +55,7 @@ public sealed class EsferaVozRenderer : IDotVisual
             // Unknown names are stored as "Gelo", so the file only ever holds a key of Cores.
             _cor = Cores.ContainsKey(value) ? value : "Gelo";
             // Write failures are ignored; the choice still holds in memory for this run.
-            try { System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(ArqCor)!); System.IO.File.WriteAllText(ArqCor, _cor); } catch { }
+            try { Directory.CreateDirectory(Path.GetDirectoryName(ArqCor)!); File.WriteAllText(ArqCor, _cor); } catch { }
         }
     }
 
@@ -92,13 +92,13 @@ public sealed class EsferaVozRenderer : IDotVisual
     private static float[] Rgb(uint c) => new[] { ((c >> 16) & 0xFF) / 255f, ((c >> 8) & 0xFF) / 255f, (c & 0xFF) / 255f };
 
     /// <summary>
-    /// Additive splat of one antialiased disc; mis blends C1 to C2 by point height.
+    /// Additive splat of one antialiased disc; mix blends C1 to C2 by point height.
     /// </summary>
-    private void Ponto(float x, float y, float alpha, float raio, float mis)
+    private void Ponto(float x, float y, float alpha, float raio, float mix)
     {
-        float r1 = C1[0] + (C2[0] - C1[0]) * mis;
-        float g1 = C1[1] + (C2[1] - C1[1]) * mis;
-        float b1 = C1[2] + (C2[2] - C1[2]) * mis;
+        float r1 = C1[0] + (C2[0] - C1[0]) * mix;
+        float g1 = C1[1] + (C2[1] - C1[1]) * mix;
+        float b1 = C1[2] + (C2[2] - C1[2]) * mix;
         // One extra pixel of margin covers the soft antialiased edge.
         int ext = (int)MathF.Ceiling(raio + 1);
         int cx = (int)x, cy = (int)y;

@@ -23,7 +23,7 @@ public static class HandCursor
     /// </summary>
     private static readonly PropertyInfo? CursorProp =
         typeof(UIElement).GetProperty("ProtectedCursor",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
     /// <summary>
     /// Weak table marks elements already given the hand without keeping them alive.

@@ -134,15 +134,15 @@ public sealed class ModelBrainRenderer : IDotVisual
             float oc = _coreO[i] * 1.2f + _glowO[i] * 1.8f;
             {
                 float r = vc * 0.816f + oc, gr = vc * 0.839f + oc * 0.478f, b = vc * 0.878f;
-                float the = MathF.Max(r, MathF.Max(gr, b));
+                float pico = MathF.Max(r, MathF.Max(gr, b));
                 // Near-black pixels are zeroed, which also avoids dividing by a tiny maximum in
                 // the tonemap.
-                if (the > 0.002f)
+                if (pico > 0.002f)
                 {
                     // Scales all channels by one factor so hue is kept while the brightest channel
                     // approaches 1.
-                    float g = (1f - MathF.Exp(-the * 1.4f)) / the; // tonemap suave
-                    r *= g; gr *= g; b *= g;
+                    float ganho = (1f - MathF.Exp(-pico * 1.4f)) / pico; // tonemap suave
+                    r *= ganho; gr *= ganho; b *= ganho;
                     float a = MathF.Max(r, MathF.Max(gr, b));
                     // Bytes are written in B, G, R, A order, alpha being the largest channel.
                     Pixels[p] = (byte)Math.Min(255f, b * 255f);

@@ -25,7 +25,7 @@ public static class PocketSsidCapture
   };
 })();";
 
-    private static Microsoft.UI.Xaml.Window? _open;
+    private static Window? _open;
 
     public static bool HasSsid(bool demo)
     {
@@ -169,7 +169,7 @@ public static class PocketSsidCapture
     }
 
     // Se o login passar de 25 s sem terminar, a janela volta para o centro da tela e para o Alt+Tab.
-    private static async Task MostrarSeDemorarAsync(Microsoft.UI.Xaml.Window window, Task<string?> pronto)
+    private static async Task MostrarSeDemorarAsync(Window window, Task<string?> pronto)
     {
         // Once the login finishes within the 25 s, the window is never revealed.
         if (await Task.WhenAny(pronto, Task.Delay(TimeSpan.FromSeconds(25))) == pronto)

@@ -119,14 +119,14 @@ public static class VozIa
 
     /// <summary>RMS de cada janela de 50 ms do PCM de 16 bits, ×4 e limitado a 1 (a fala do
     /// espeak-ng fica perto de 0,2 de RMS), e a duração do áudio.</summary>
-    static (float[] Niveis, TimeSpan Duracao) LerNiveis(byte[] w)
+    static (float[] Niveis, TimeSpan Duracao) LerNiveis(byte[] wav)
     {
-        int taxa = BitConverter.ToInt32(w, 24), canais = BitConverter.ToInt16(w, 22);
+        int taxa = BitConverter.ToInt32(wav, 24), canais = BitConverter.ToInt16(wav, 22);
         // Walks the RIFF chunks to "data"; the header before it is not always 44 bytes.
         int p = 12;
-        while (p + 8 <= w.Length && System.Text.Encoding.ASCII.GetString(w, p, 4) != "data")
-            p += 8 + BitConverter.ToInt32(w, p + 4);
-        int ini = p + 8, n = (w.Length - ini) / 2;
+        while (p + 8 <= wav.Length && System.Text.Encoding.ASCII.GetString(wav, p, 4) != "data")
+            p += 8 + BitConverter.ToInt32(wav, p + 4);
+        int ini = p + 8, n = (wav.Length - ini) / 2;
         int janela = Math.Max(1, taxa * canais / 20);
         var niveis = new float[Math.Max(1, (n + janela - 1) / janela)];
         for (int j = 0; j < niveis.Length; j++)
@@ -135,7 +135,7 @@ public static class VozIa
             int fim = Math.Min(n, (j + 1) * janela);
             for (int i = j * janela; i < fim; i++)
             {
-                double s = BitConverter.ToInt16(w, ini + 2 * i) / 32768.0;
+                double s = BitConverter.ToInt16(wav, ini + 2 * i) / 32768.0;
                 soma += s * s;
             }
             niveis[j] = (float)Math.Min(1, 4 * Math.Sqrt(soma / Math.Max(1, fim - j * janela)));
