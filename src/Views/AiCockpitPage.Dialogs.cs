@@ -124,7 +124,7 @@ public sealed partial class AiCockpitPage : Page
     /// Shows one informational dialog for a daily trading block; a second request while one is open
     /// is dropped, not queued.
     /// </summary>
-    private async System.Threading.Tasks.Task ShowDailyBlockDialogAsync(DailyTradingBlock block)
+    private async Task ShowDailyBlockDialogAsync(DailyTradingBlock block)
     {
         // A second ContentDialog in the same window while one is showing makes ShowAsync throw,
         // hence the guard.

@@ -46,7 +46,7 @@ namespace EvteTo.Desktop.Views
             // Three faint grid lines at y 14, 35 and 56, covering only the candle area up to x
             // 194.
             for (var line = 0; line < 3; line++)
-                chart.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = 0, X2 = 194, Y1 = 14 + line * 21, Y2 = 14 + line * 21, Stroke = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(30, 161, 161, 170)), StrokeThickness = 1 });
+                chart.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = 0, X2 = 194, Y1 = 14 + line * 21, Y2 = 14 + line * 21, Stroke = new SolidColorBrush(Windows.UI.Color.FromArgb(30, 161, 161, 170)), StrokeThickness = 1 });
             for (var i = 0; i < 5; i++)
             {
                 var candle = candles[i];
@@ -55,7 +55,7 @@ namespace EvteTo.Desktop.Views
                 // Candle centres fall at x 20, 60, 100, 140 and 180. The last one, 180, is where
                 // the probability lines start.
                 var x = 20 + i * 40;
-                var color = new Microsoft.UI.Xaml.Media.SolidColorBrush(close > open ? Windows.UI.Color.FromArgb(255, 122, 201, 155) : close < open ? Windows.UI.Color.FromArgb(255, 228, 136, 136) : Windows.UI.Color.FromArgb(255, 161, 161, 170));
+                var color = new SolidColorBrush(close > open ? Windows.UI.Color.FromArgb(255, 122, 201, 155) : close < open ? Windows.UI.Color.FromArgb(255, 228, 136, 136) : Windows.UI.Color.FromArgb(255, 161, 161, 170));
                 chart.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = x, X2 = x, Y1 = Y(candle.High!.Value), Y2 = Y(candle.Low!.Value), Stroke = color, StrokeThickness = 1.5 });
                 // A minimum height of 2 keeps a doji visible when open equals close.
                 var rectangle = new Microsoft.UI.Xaml.Shapes.Rectangle { Width = 18, Height = Math.Max(2, Math.Abs(Y(open) - Y(close))), Fill = color };
@@ -96,7 +96,7 @@ namespace EvteTo.Desktop.Views
                 foreach (var side in new[] { "CALL", "PUT" })
                 {
                     var bullish = side == "CALL";
-                    var color = new Microsoft.UI.Xaml.Media.SolidColorBrush(bullish ? Windows.UI.Color.FromArgb(255, 122, 201, 155) : Windows.UI.Color.FromArgb(255, 228, 136, 136));
+                    var color = new SolidColorBrush(bullish ? Windows.UI.Color.FromArgb(255, 122, 201, 155) : Windows.UI.Color.FromArgb(255, 228, 136, 136));
                     // CALL ends near the top of the canvas and PUT near the bottom, whatever the
                     // probability; only the label carries the number.
                     var endY = bullish ? 6 : 60;

@@ -240,7 +240,7 @@ public sealed partial class AiCockpitPage : Page
             foreach (var s in itens)
             {
                 var linha = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-                linha.Children.Add(new Microsoft.UI.Xaml.Shapes.Ellipse
+                linha.Children.Add(new Ellipse
                 {
                     Width = 6, Height = 6,
                     Fill = new SolidColorBrush(cor),

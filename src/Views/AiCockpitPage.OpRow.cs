@@ -91,6 +91,6 @@ public sealed partial class AiCockpitPage : Page
         /// <summary>
         /// Setting Cancel keeps the dialog open so the error can be read and the login corrected.
         /// </summary>
-        internal void SaveLogin_PrimaryButtonClick(Microsoft.UI.Xaml.Controls.ContentDialog a,Microsoft.UI.Xaml.Controls.ContentDialogButtonClickEventArgs args){var (ok,msg)=EvteTo.Desktop.Services.LocalPrefsStore.SaveBrokerLogin(page._loginHelpBroker,email.Text,senha.Password);if(!ok){erro.Text=msg;args.Cancel=true;}}
+        internal void SaveLogin_PrimaryButtonClick(Microsoft.UI.Xaml.Controls.ContentDialog a,Microsoft.UI.Xaml.Controls.ContentDialogButtonClickEventArgs args){var (ok,msg)=LocalPrefsStore.SaveBrokerLogin(page._loginHelpBroker,email.Text,senha.Password);if(!ok){erro.Text=msg;args.Cancel=true;}}
     }
 }

@@ -13,7 +13,7 @@ public sealed partial class AiCockpitPage : Page
     /// Builds the tree-decision card. It returns a header plus a placeholder line when the decision
     /// is null, not ready, from another model or malformed, so callers always get an element.
     /// </summary>
-    private static FrameworkElement BuildTreeDecision(EvteTo.Desktop.Services.LiveTreeDecision tree)
+    private static FrameworkElement BuildTreeDecision(LiveTreeDecision tree)
     {
         // Prices that are missing, NaN or infinite print as "-" so a half-filled
         // support/resistance pair still renders. G7 keeps at most seven significant digits, so

@@ -26,10 +26,10 @@ public sealed partial class AiCockpitPage : Page
         {
             return fe;
         }
-        var n = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root);
+        var n = VisualTreeHelper.GetChildrenCount(root);
         for (var i = 0; i < n; i++)
         {
-            var found = FindTagged<T>(Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i), tag);
+            var found = FindTagged<T>(VisualTreeHelper.GetChild(root, i), tag);
             if (found is not null)
             {
                 return found;

@@ -57,7 +57,7 @@ public sealed partial class AiCockpitPage
             {
                 // Maps the sine into 0..1. With the AI on, the fill breathes twice as fast as with
                 // it off.
-                var wave = 0.5 + 0.5 * System.Math.Sin(_animT * (_aiOn ? 2.2 : 1.1));
+                var wave = 0.5 + 0.5 * Math.Sin(_animT * (_aiOn ? 2.2 : 1.1));
                 _brainFill.Opacity = signal ? 0.85 + 0.15 * wave : (_aiOn ? 0.5 + 0.25 * wave : 0.28 + 0.07 * wave);
                 _brainRim.Opacity = signal ? 0.6 : (_aiOn ? 0.3 + 0.2 * wave : 0.2 + 0.05 * wave);
                 _brainRim.StrokeThickness = signal ? 1.4 : (_aiOn ? 1.0 + 0.3 * wave : 0.9);
@@ -81,12 +81,12 @@ public sealed partial class AiCockpitPage
                     spd = 1.0;
                 }
                 var t = _animT * spd + phase;
-                _nodeTransforms[i].X = System.Math.Sin(t) * amp;
+                _nodeTransforms[i].X = Math.Sin(t) * amp;
                 // The 0.83 factor keeps Y out of step with X, so each node traces a drifting loop
                 // instead of a circle.
-                _nodeTransforms[i].Y = System.Math.Cos(t * 0.83 + phase) * amp;
+                _nodeTransforms[i].Y = Math.Cos(t * 0.83 + phase) * amp;
 
-                var flicker = 0.5 + 0.5 * System.Math.Sin(t * 2.4 + phase);
+                var flicker = 0.5 + 0.5 * Math.Sin(t * 2.4 + phase);
                 // Every 13th node (i = 0, 13, 26...) pulses much wider. Its size ranges over
                 // 1.25..3.05, while other nodes range over 1.25..1.9.
                 var size = 1.25 + flicker * (i % 13 == 0 ? 1.8 : 0.65);

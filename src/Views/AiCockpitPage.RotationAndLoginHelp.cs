@@ -57,8 +57,8 @@ public sealed partial class AiCockpitPage : Page
         // Nunca reinicia com operação aberta — antes de mais nada, busca o
         // resultado de qualquer trade OPEN na corretora (mesmo se o motor já
         // tiver encerrado).
-        var openTrades = EvteTo.Desktop.Services.LiveTradesReader.ReadTrades(_brokerFilter)
-            .Where(row => EvteTo.Desktop.Services.LiveTradesReader.MapResult(row) == "OPEN")
+        var openTrades = LiveTradesReader.ReadTrades(_brokerFilter)
+            .Where(row => LiveTradesReader.MapResult(row) == "OPEN")
             .ToList();
         // Open trades get resolved first. If recovery can't settle them, the banner says the
         // engine is restarting to fetch the result. The daily-limit check below still runs either
@@ -172,8 +172,8 @@ public sealed partial class AiCockpitPage : Page
         {
             completedLimit = DailyTradingLimit.WithLiveDayPnL(
                 completedLimit, _brokerFilter, _accountMode);
-            var stillOpenAfterMeta = EvteTo.Desktop.Services.LiveTradesReader.ReadTrades(_brokerFilter)
-                .Any(row => EvteTo.Desktop.Services.LiveTradesReader.MapResult(row) == "OPEN");
+            var stillOpenAfterMeta = LiveTradesReader.ReadTrades(_brokerFilter)
+                .Any(row => LiveTradesReader.MapResult(row) == "OPEN");
             // While any trade is still OPEN, rotation waits and the AI stays armed. A later tick
             // retries once the result is in.
             if (stillOpenAfterMeta)
@@ -664,7 +664,7 @@ public sealed partial class AiCockpitPage : Page
         {
             if (op.SourceTrade is not null)
             {
-                var mapped = EvteTo.Desktop.Services.LiveTradesReader.MapResult(op.SourceTrade);
+                var mapped = LiveTradesReader.MapResult(op.SourceTrade);
                 // A result change triggers a full table rebuild. The loop skips the label update
                 // for that row because the rebuild redraws it.
                 if (mapped != op.Result)

@@ -36,7 +36,7 @@ namespace EvteTo.Desktop.Views
 
         // Pedido vindo do celular: reaproveita o MESMO toque do botão de força e
         // confirma olhando o estado, nunca por estimativa.
-        internal async System.Threading.Tasks.Task<string> PedidoCelularAsync(bool ligar)
+        internal async Task<string> PedidoCelularAsync(bool ligar)
         {
             // If the request matches the current state, nothing is pressed, since one more tap
             // would flip the engine the other way.
@@ -46,7 +46,7 @@ namespace EvteTo.Desktop.Views
             // Polls every 250 ms for up to 60 tries, about 15 s, and stops early once the state
             // matches the request, because the power handler may switch state asynchronously.
             for (var i = 0; i < 60 && _aiOn != ligar; i++)
-                await System.Threading.Tasks.Task.Delay(250);
+                await Task.Delay(250);
             if (_aiOn == ligar)
                 return ligar ? "IA ligada pelo celular." : "IA desligada pelo celular.";
             // When the state never matched, the open GateBar is taken as the refusal reason; a

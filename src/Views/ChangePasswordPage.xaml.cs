@@ -28,7 +28,7 @@ public sealed partial class ChangePasswordPage : Page
         }
         BuildGridOverlay();
         PlayEntrance();
-        EvteTo.Desktop.Services.HandCursor.ApplyWhenLoaded(this);
+        HandCursor.ApplyWhenLoaded(this);
     }
 
     private void ChangePasswordPage_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -48,7 +48,7 @@ public sealed partial class ChangePasswordPage : Page
             return;
         }
 
-        EvteTo.Desktop.Services.ScratchGrid.Rebuild(GridOverlay, ActualWidth, ActualHeight, 56, 18);
+        ScratchGrid.Rebuild(GridOverlay, ActualWidth, ActualHeight, 56, 18);
         _gridBuilt = true;
     }
 

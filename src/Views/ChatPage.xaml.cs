@@ -464,7 +464,7 @@ public sealed partial class ChatPage : Page
                 string lower = line.ToLowerInvariant();
                 // Lines are lowered first, so "Métricas:" and "METRICAS:" both match. Both the
                 // accented and unaccented spellings are accepted.
-                bool metricasHeader = lower == "metricas:" || lower == "métricas:" || lower.StartsWith("metricas:", System.StringComparison.Ordinal) || lower.StartsWith("métricas:", System.StringComparison.Ordinal);
+                bool metricasHeader = lower == "metricas:" || lower == "métricas:" || lower.StartsWith("metricas:", StringComparison.Ordinal) || lower.StartsWith("métricas:", StringComparison.Ordinal);
                 if (metricasHeader)
                 {
                     skippingMetricas = true;
@@ -505,8 +505,8 @@ public sealed partial class ChatPage : Page
             BrokerDayStats stats = OpsHistoryStore.ComputeStats("all");
             // Negative counts are clamped to zero so the chip text and bar proportions never go
             // below zero.
-            int wins = System.Math.Max(0, stats.Wins);
-            int losses = System.Math.Max(0, stats.Losses);
+            int wins = Math.Max(0, stats.Wins);
+            int losses = Math.Max(0, stats.Losses);
             double winRate = stats.WinRate;
             double pnl = stats.Pnl;
             OperationPrefs prefs = LocalPrefsStore.LoadOperationPrefs();
@@ -525,8 +525,8 @@ public sealed partial class ChatPage : Page
             var barHost = new Grid { Height = 8 };
             // Star widths split the bar in proportion to wins and losses. The 0.001 floor avoids a
             // zero star width. Example: 6W/2L gives 75% green and 25% red.
-            barHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(System.Math.Max(wins, 0.001), GridUnitType.Star) });
-            barHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(System.Math.Max(losses, 0.001), GridUnitType.Star) });
+            barHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(Math.Max(wins, 0.001), GridUnitType.Star) });
+            barHost.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(Math.Max(losses, 0.001), GridUnitType.Star) });
             var winBar = new Border
             {
                 Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 46, 196, 122)),
@@ -787,7 +787,7 @@ public sealed partial class ChatPage : Page
         double dash = 40;
         // The 120 floor keeps a sensible gap on very small shells, where perimeter minus dash
         // could be tiny or negative.
-        double gap = System.Math.Max(120, perimeter - dash);
+        double gap = Math.Max(120, perimeter - dash);
         SnakePath.StrokeDashArray = new DoubleCollection { dash, gap };
     }
 }

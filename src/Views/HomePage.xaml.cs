@@ -281,9 +281,9 @@ public sealed partial class HomePage : Page
         var p = new Paragraph();
         // Rebuilt as three runs so only the middle part gets the accent brush. The XAML default
         // uses the same layout.
-        p.Inlines.Add(new Run { Text = pre, Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["BrandTextBrush"] });
-        p.Inlines.Add(new Run { Text = accent, Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["BrandAccentBrush"] });
-        p.Inlines.Add(new Run { Text = post, Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["BrandTextBrush"] });
+        p.Inlines.Add(new Run { Text = pre, Foreground = (Brush)Application.Current.Resources["BrandTextBrush"] });
+        p.Inlines.Add(new Run { Text = accent, Foreground = (Brush)Application.Current.Resources["BrandAccentBrush"] });
+        p.Inlines.Add(new Run { Text = post, Foreground = (Brush)Application.Current.Resources["BrandTextBrush"] });
         TitleBlock.Blocks.Add(p);
     }
 
@@ -291,9 +291,9 @@ public sealed partial class HomePage : Page
     {
         ParagraphBlock.Blocks.Clear();
         var p = new Paragraph();
-        p.Inlines.Add(new Run { Text = pre, Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["BrandMutedBrush"] });
-        p.Inlines.Add(new Run { Text = bold, FontWeight = FontWeights.Bold, Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["BrandTextBrush"] });
-        p.Inlines.Add(new Run { Text = post, Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["BrandMutedBrush"] });
+        p.Inlines.Add(new Run { Text = pre, Foreground = (Brush)Application.Current.Resources["BrandMutedBrush"] });
+        p.Inlines.Add(new Run { Text = bold, FontWeight = FontWeights.Bold, Foreground = (Brush)Application.Current.Resources["BrandTextBrush"] });
+        p.Inlines.Add(new Run { Text = post, Foreground = (Brush)Application.Current.Resources["BrandMutedBrush"] });
         ParagraphBlock.Blocks.Add(p);
     }
 
@@ -365,7 +365,7 @@ public sealed partial class HomePage : Page
     private void PrimaryCta_PointerExited(object sender, PointerRoutedEventArgs e)
     {
         // Goes back to the resource brush that the XAML sets, undoing the hover colour.
-        EnterButton.Background = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["BrandAccentBrush"];
+        EnterButton.Background = (Brush)Application.Current.Resources["BrandAccentBrush"];
     }
 
     private void OpBinarias_Click(object sender, RoutedEventArgs e)

@@ -155,14 +155,14 @@ public sealed partial class MenuShellPage : Page
 
     private long _ultimoPedidoCelular;
 
-    private async System.Threading.Tasks.Task<string> CumprirPedidoCelularAsync(bool ligar)
+    private async Task<string> CumprirPedidoCelularAsync(bool ligar)
     {
         if (AiCockpitPage.Atual is null)
         {
             NavigateTo("ia");
             // Waits up to 20 × 250 ms = 5 s for the AI page to register itself after navigation;
             // if it never does, a failure message is returned instead of throwing.
-            for (int i = 0; i < 20 && AiCockpitPage.Atual is null; i++) await System.Threading.Tasks.Task.Delay(250);
+            for (int i = 0; i < 20 && AiCockpitPage.Atual is null; i++) await Task.Delay(250);
         }
         var ia = AiCockpitPage.Atual;
         return ia is null ? "O app não conseguiu abrir a tela da IA." : await ia.PedidoCelularAsync(ligar);
@@ -343,7 +343,7 @@ public sealed partial class MenuShellPage : Page
         e.TryGetProperty(k, out var v) && v.TryGetInt64(out var n) ? n : 0;
 
     private static string Numero(long v) =>
-        v.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("pt-BR"));
+        v.ToString("N0", CultureInfo.GetCultureInfo("pt-BR"));
 
     private async Task EnforceLicenseAsync()
     {

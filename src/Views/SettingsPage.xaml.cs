@@ -869,7 +869,7 @@ public sealed partial class SettingsPage : Page {
   DispatcherTimer? _celTimer;
   DateTime _celExpira;
 
-  async System.Threading.Tasks.Task CelCarregarAsync() {
+  async Task CelCarregarAsync() {
     try {
       var estado = await ContaServidor.TelegramAsync("estado");
       if (!estado.Ok) {
