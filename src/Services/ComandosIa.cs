@@ -98,8 +98,8 @@ public static class ComandosIa
 
     private static MenuShellPage? Menu() => App.RootWindow?.Content is Frame { Content: MenuShellPage menu } ? menu : null;
 
-    /// <summary>A tela da IA aberta; se não estiver, abre pelo menu e espera até 5 s por ela.</summary>
-    private static async Task<AiCockpitPage?> TelaIaAsync(MenuShellPage menu)
+    /// <summary>A tela da IA aberta (carregada: Atual guarda a última, mesmo fora da tela); se não estiver, abre pelo menu e espera até 5 s por ela. Também o pedido do celular.</summary>
+    internal static async Task<AiCockpitPage?> TelaIaAsync(MenuShellPage menu)
     {
         if (AiCockpitPage.Atual is not { IsLoaded: true })
         {

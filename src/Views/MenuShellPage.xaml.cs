@@ -157,14 +157,9 @@ public sealed partial class MenuShellPage : Page
 
     private async Task<string> CumprirPedidoCelularAsync(bool ligar)
     {
-        if (AiCockpitPage.Atual is null)
-        {
-            NavigateTo("ia");
-            // Waits up to 20 × 250 ms = 5 s for the AI page to register itself after navigation;
-            // if it never does, a failure message is returned instead of throwing.
-            for (int i = 0; i < 20 && AiCockpitPage.Atual is null; i++) await Task.Delay(250);
-        }
-        var ia = AiCockpitPage.Atual;
+        // The loaded AI page, opened and awaited for up to 5 s as the local commands do; if it never
+        // loads, a failure message is returned instead of throwing.
+        var ia = await ComandosIa.TelaIaAsync(this);
         return ia is null ? "O app não conseguiu abrir a tela da IA." : await ia.PedidoCelularAsync(ligar);
     }
 
