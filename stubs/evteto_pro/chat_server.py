@@ -21,6 +21,8 @@ from desktop_conta import resposta_chat  # noqa: E402
 
 
 class Chat(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keeps the connection, as the app's pooled HttpClient expects
+
     def responder(self, codigo, dados):
         corpo = json.dumps(dados, ensure_ascii=False).encode("utf-8")
         self.send_response(codigo)
